@@ -1,0 +1,9 @@
+namespace RenveNex.Core.Import;
+
+public enum PrilaFenExportFailure
+{
+    NotAnExport,
+    UnsupportedVersion,
+    WrongPassword,
+    Corrupted
+}

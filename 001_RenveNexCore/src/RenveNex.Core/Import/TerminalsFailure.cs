@@ -1,0 +1,8 @@
+namespace RenveNex.Core.Import;
+
+public enum TerminalsFailure
+{
+    DataNotFound,
+    WrongPassword,
+    Unreadable
+}

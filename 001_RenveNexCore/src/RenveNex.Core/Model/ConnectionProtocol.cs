@@ -1,0 +1,12 @@
+namespace RenveNex.Core.Model;
+
+public enum ConnectionProtocol
+{
+    Rdp,
+    Ssh,
+    Vnc,
+    Telnet,
+    Http,
+    Https,
+    Ftp
+}

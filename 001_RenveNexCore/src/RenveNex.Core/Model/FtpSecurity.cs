@@ -1,0 +1,9 @@
+namespace RenveNex.Core.Model;
+
+public enum FtpSecurity
+{
+    Auto,
+    None,
+    Explicit,
+    Implicit
+}

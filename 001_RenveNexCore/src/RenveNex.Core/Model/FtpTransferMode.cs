@@ -1,0 +1,8 @@
+namespace RenveNex.Core.Model;
+
+public enum FtpTransferMode
+{
+    Auto,
+    Binary,
+    Ascii
+}

@@ -1,0 +1,7 @@
+namespace RenveNex.Core.Model;
+
+public enum SshAuthMethod
+{
+    Password,
+    PrivateKey
+}

@@ -1,0 +1,9 @@
+namespace RenveNex.Core.Web;
+
+public enum RequestKind
+{
+    Document,
+    SubResource,
+    ServiceWorker,
+    Prefetch
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace RenveNex.Desktop.Views;
+
+public partial class ConnectionEditor : Window
+{
+}

@@ -1,0 +1,10 @@
+namespace RenveNex.App.Connections.Ftp;
+
+/// <summary>What kind of line a connection log holds.</summary>
+public enum LogKind {
+    Status,
+    Command,
+    Response,
+    Warning,
+    Error
+}

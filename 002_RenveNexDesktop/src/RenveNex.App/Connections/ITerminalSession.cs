@@ -1,0 +1,12 @@
+namespace RenveNex.App.Connections;
+
+public interface ITerminalSession {
+    void Type(string text);
+}
+
+public enum TabState {
+    Connecting,
+    Connected,
+    Failed,
+    Closed
+}

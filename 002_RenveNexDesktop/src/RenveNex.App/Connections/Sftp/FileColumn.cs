@@ -1,0 +1,8 @@
+namespace RenveNex.App.Connections.Sftp;
+
+/// <summary>The column a file list is sorted by.</summary>
+public enum FileColumn {
+    Name,
+    Size,
+    Modified
+}

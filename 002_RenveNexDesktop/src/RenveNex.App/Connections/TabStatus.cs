@@ -1,0 +1,3 @@
+namespace RenveNex.App.Connections;
+
+public sealed record TabStatus(TabState State, string Message);

@@ -1,0 +1,7 @@
+namespace RenveNex.App.Views;
+
+/// <summary>Where connections are imported from.</summary>
+public enum ImportSource {
+    Terminals,
+    PrilaFen
+}

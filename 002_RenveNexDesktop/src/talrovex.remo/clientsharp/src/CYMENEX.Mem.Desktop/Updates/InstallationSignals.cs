@@ -1,0 +1,3 @@
+namespace RenveNex.Desktop.Updates;
+
+internal sealed record InstallationSignals(bool DaemonExists, string? DaemonInstalling);
