@@ -447,6 +447,36 @@ public static partial class PrilaFenExport
     private static Guid? Id(XElement element, string attribute) =>
         Guid.TryParse((string?)element.Attribute(attribute), out var id) ? id : null;
 
+    /// <summary>O sal e a dificuldade do Argon2id guardados no elemento <c>Key</c>, dentro dos limites.</summary>
+    private static (byte[] Salt, Argon2Parameters Parameters) ReadKey(XElement? element)
+    {
+        if (element is null || (string?)element.Attribute("kdf") != "argon2id")
+            throw Corrupted();
+
+        int Number(string name, int maximum) =>
+            int.TryParse((string?)element.Attribute(name), System.Globalization.NumberStyles.None,
+                System.Globalization.CultureInfo.InvariantCulture, out var value) && value >= 1 && value <= maximum
+                ? value
+                : throw Corrupted();
+
+        var parameters = new Argon2Parameters(
+            Number("memoryKib", MaximumMemoryKib),
+            Number("iterations", MaximumIterations),
+            Number("parallelism", MaximumParallelism));
+
+        byte[] salt;
+        try
+        {
+            salt = Convert.FromBase64String((string?)element.Attribute("salt") ?? "");
+        }
+        catch (FormatException)
+        {
+            throw Corrupted();
+        }
+        if (salt.Length < 8) throw Corrupted();
+        return (salt, parameters);
+    }
+
     private static PrilaFenExportException Corrupted() =>
         new(PrilaFenExportFailure.Corrupted,
             "O ficheiro foi alterado ou está danificado.");

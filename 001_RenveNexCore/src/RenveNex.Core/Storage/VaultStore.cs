@@ -30,7 +30,7 @@ public sealed class VaultStore
         {
             return Vault.Vault.Open(blob, masterPassword, _protector);
         }
-        catch (VaultException) when (File.Exists(BackupPath))
+        catch (VaultException exception) when (exception.Failure != VaultFailure.WrongPassword && File.Exists(BackupPath))
         {
             // O cofre principal pode estar corrompido: tenta da cópia de segurança.
             return Vault.Vault.Open(File.ReadAllBytes(BackupPath), masterPassword, _protector);
@@ -44,7 +44,7 @@ public sealed class VaultStore
         {
             return Vault.Vault.OpenWithMasterKey(blob, masterKey, _protector);
         }
-        catch (VaultException) when (File.Exists(BackupPath))
+        catch (VaultException exception) when (exception.Failure != VaultFailure.WrongPassword && File.Exists(BackupPath))
         {
             return Vault.Vault.OpenWithMasterKey(File.ReadAllBytes(BackupPath), masterKey, _protector);
         }

@@ -2,8 +2,6 @@ using System.Globalization;
 
 namespace RenveNex.Core.Updates;
 
-public enum ReleaseStatus { Newer, UpToDate, Rejected }
-
 // Resultado da validação de uma entrada assinada.
 // Reason diz por que o estado é Rejected; null nos outros.
 public sealed record ReleaseValidation(ReleaseStatus Status, ReleaseEntry? Entry = null, string? Reason = null);

@@ -45,7 +45,8 @@ public sealed class Vault : IDisposable
         var masterKey = KeyDerivation.DeriveKey(masterPassword, salt, effective);
         var contentKey = RandomNumberGenerator.GetBytes(KeyDerivation.KeyBytes);
         var header = VaultHeader.Create(salt, effective);
-        return new Vault(protector, masterKey, contentKey, header, new VaultDocument());
+        return new Vault(protector, masterKey, contentKey, header,
+            new VaultDocument { SchemaVersion = VaultMigrations.CurrentSchema });
     }
 
     /// <summary>Returns the encrypted file bytes.</summary>

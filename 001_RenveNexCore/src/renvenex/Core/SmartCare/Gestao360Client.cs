@@ -123,7 +123,7 @@ public sealed class Gestao360Client : IDisposable
             hit.Record.HasPassword,
             hit.Record.HasNotas,
             hit.Record.IdToolsSafe,
-            Path: string.Join(" / ", hit.SafeTrail.Select(node => node.Name))))];
+            Trail: string.Join(" / ", hit.SafeTrail.Select(node => node.Name))))];
     }
 
     /// <summary>
