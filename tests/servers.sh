@@ -5,7 +5,8 @@
 #   tests/servers.sh start     install, then start every server that is not running yet
 #   tests/servers.sh stop      stops what start started
 # Idempotent. Account: tester / segredo-teste1. Ports: ssh 2222, telnet 2323, vnc 5921
-# (password segredo1), ftp 2121, ftps (explicit) 2122, rdp 3389, http 8000.
+# (password segredo1), ftp 2121, ftps (explicit) 2122, rdp 3389, http 8000, and the Gestão 360
+# stand-in (stubs/Gestao360) on 5360.
 set -euo pipefail
 
 STATE=${RENVENEX_SERVERS:-/tmp/renvenex-servers}
@@ -142,6 +143,14 @@ start_http() {
   wait_port 8000
 }
 
+start_gestao360() {
+  running gestao360 && return 0
+  dotnet build stubs/Gestao360 -nologo -v q -o "$STATE/gestao360" >"$STATE/gestao360-build.log" 2>&1
+  dotnet "$STATE/gestao360/Gestao360.Stub.dll" --urls http://127.0.0.1:5360 >"$STATE/gestao360.log" 2>&1 &
+  echo $! > "$STATE/gestao360.pid"
+  wait_port 5360
+}
+
 stop() {
   [ -d "$STATE" ] || return 0
   for pidfile in "$STATE"/*.pid; do
@@ -156,7 +165,7 @@ case "${1:-}" in
   start)
     install
     mkdir -p "$STATE"
-    start_ssh; start_telnet; start_vnc; start_ftp; start_rdp; start_http ;;
+    start_ssh; start_telnet; start_vnc; start_ftp; start_rdp; start_http; start_gestao360 ;;
   stop) stop ;;
   *) echo "usage: $0 install|start|stop" >&2; exit 2 ;;
 esac

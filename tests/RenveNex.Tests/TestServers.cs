@@ -15,4 +15,10 @@ public static class TestServers
     public const int Ftps = 2122;
     public const int Rdp = 3389;
     public const int Http = 8000;
+
+    /// <summary>The Gestão 360 stand-in (stubs/Gestao360) and its seeded account.</summary>
+    public const string Gestao360 = "http://127.0.0.1:5360";
+    public const string Gestao360User = "operador";
+    public const string Gestao360Password = "segredo-g360";
+    public const string Gestao360Pin = "123456";
 }
