@@ -11,7 +11,7 @@ public sealed class HostOverrideSet
     private readonly List<HostOverride> _rules;
 
     public HostOverrideSet(IEnumerable<HostOverride> rules)
-        => _rules = rules.Where(rule => rule.Enabled && Validate(rule) is null).ToList();
+        => _rules = rules.Where(rule => rule.Enabled).ToList();
 
     /// <summary>Para onde vai <paramref name="host"/>; <c>null</c> quando nenhuma regra o leva (DNS).</summary>
     public ResolvedEndpoint? Resolve(string host, int port)
