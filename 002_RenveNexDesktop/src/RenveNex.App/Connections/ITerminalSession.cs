@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections;
+namespace RenveNex.Desktop.Connections;
 
 public interface ITerminalSession {
     void Type(string text);

@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections;
+namespace RenveNex.Desktop.Connections;
 
 /// <summary>What a host key answered compared with what was already stored.</summary>
 public enum KnownHostDecision {

@@ -1,4 +1,4 @@
-namespace RenveNex.App.Services;
+namespace RenveNex.Desktop.Services;
 
 /// <summary>
 /// The options of Tema in Ajustes: the light look, the dark look, or following

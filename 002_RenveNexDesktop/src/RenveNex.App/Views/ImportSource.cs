@@ -1,4 +1,4 @@
-namespace RenveNex.App.Views;
+namespace RenveNex.Desktop.Views;
 
 /// <summary>Where connections are imported from.</summary>
 public enum ImportSource {

@@ -1,6 +1,6 @@
 using RenveNex.Core.Model;
 
-namespace RenveNex.App.Views;
+namespace RenveNex.Desktop.Views;
 
 /// <summary>
 /// The sidebar's right-click menu. Its actions follow the selection, the way every

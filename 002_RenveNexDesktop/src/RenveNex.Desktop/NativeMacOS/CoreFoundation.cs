@@ -117,6 +117,24 @@ internal static class CoreFoundation
         }
     }
 
+    /// <summary>Copies a <c>CFStringRef</c> out; zero gives null.</summary>
+    public static unsafe string? Text(nint value)
+    {
+        if (value == IntPtr.Zero)
+        {
+            return null;
+        }
+
+        var length = CFStringGetLength(value);
+        var text = new string('\0', (int)length);
+        fixed (char* buffer = text)
+        {
+            CFStringGetCharacters(value, new CFRange(0, length), buffer);
+        }
+
+        return text;
+    }
+
     /// <param name="value">The 32-bit integer to store.</param>
     public static unsafe CFObject Number(int value) => new(CFNumberCreate(IntPtr.Zero, NumberSInt32Type, &value));
 

@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using RenveNex.Core.Vault;
 using RenveNex.Desktop.Services.MacOS;
-using RenveNex.Desktop.Services.MacOS.Security;
+using static RenveNex.Desktop.Services.MacOS.Security;
 
 namespace RenveNex.Desktop.Services;
 
@@ -48,6 +48,13 @@ public sealed class TouchIdUnlock
     private readonly IBiometricPrompt _prompt;
     internal TouchIdUnlock(string recordPath, IMachineProtector protector, IBiometricPrompt prompt, AccessControlFlags keyFlags)
         => (RecordPath, _protector, _prompt, _keyFlags) = (recordPath, protector, prompt, keyFlags);
+
+    /// <summary>O pedido do macOS onde existe; nos restantes sistemas, nenhum.</summary>
+    public TouchIdUnlock(string recordPath, IMachineProtector protector)
+        : this(recordPath, protector, OperatingSystem.IsMacOS() ? new TouchIdPrompt() : new NoBiometricPrompt(),
+               AccessControlFlags.PrivateKeyUsage | AccessControlFlags.BiometryCurrentSet)
+    {
+    }
 
     /// <summary>Se o processo corre no macOS.</summary>
     public static bool IsPlatformSupported => OperatingSystem.IsMacOS();

@@ -59,17 +59,17 @@ public sealed class MachineKeyProtector : IMachineProtector
     {
         if (data.Length < 1 || data[0] != FormatVersion)
         {
-            throw new VaultException(VaultFailure.Corrupt, "O ficheiro protegido por esta máquina tem um formato desconhecido.");
+            throw new VaultException(VaultFailure.Corrupted, "O ficheiro protegido por esta máquina tem um formato desconhecido.");
         }
         var key = UseStore(Store.Read)
-            ?? throw new VaultException(VaultFailure.NotStored, "A chave desta máquina não existe: o ficheiro foi protegido noutra máquina ou noutra conta.");
+            ?? throw new VaultException(VaultFailure.ForeignMachine, "A chave desta máquina não existe: o ficheiro foi protegido noutra máquina ou noutra conta.");
         try
         {
             return AeadBox.Open(key, data.AsSpan(1), Aad);
         }
         catch (VaultException ex)
         {
-            throw new VaultException(VaultFailure.NotStored, "O ficheiro foi protegido com outra chave, noutra máquina ou noutra conta.", ex);
+            throw new VaultException(VaultFailure.ForeignMachine, "O ficheiro foi protegido com outra chave, noutra máquina ou noutra conta.", ex);
         }
         finally
         {
@@ -87,7 +87,7 @@ public sealed class MachineKeyProtector : IMachineProtector
         }
         catch (Exception ex) when (ex is KeychainException or IOException or UnauthorizedAccessException)
         {
-            throw new VaultException(VaultFailure.NotStored, $"A chave desta máquina não está acessível: {ex.Message}", ex);
+            throw new VaultException(VaultFailure.ForeignMachine, $"A chave desta máquina não está acessível: {ex.Message}", ex);
         }
     }
 }
