@@ -1,0 +1,46 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+
+namespace RenveNex.Tests.Foundations;
+
+/// <summary>Drives headless windows as a person would: clicks at a control's centre, typing, waiting.</summary>
+internal static class Ui
+{
+    public static T Find<T>(Window window, string name) where T : Control
+        => window.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
+
+    public static Button ButtonWith(Window window, string text)
+        => window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
+
+    public static void Click(Window window, Control control)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static void Type(Window window, TextBox box, string text)
+    {
+        box.Focus();
+        window.KeyTextInput(text);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Runs the dispatcher until <paramref name="done"/> holds (vault key derivation runs on the pool).</summary>
+    public static void WaitUntil(Func<bool> done, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("A janela não chegou ao estado esperado.");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+}
