@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections;
+namespace RenveNex.Desktop.Connections;
 
 /// <summary>How one cell of a terminal screen is drawn.</summary>
 [Flags]
@@ -8,4 +8,6 @@ public enum CellFlags : byte {
     Underline = 2,
     Inverse = 4,
     Typed = 8,
+    Dim = 16,
+    Italic = 32,
 }

@@ -1,83 +1,62 @@
 using System.Text;
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Controls;
-using System.Windows.Documents;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Styling;
+using Avalonia.Threading;
 
-namespace RenveNex.App.Connections;
+namespace RenveNex.Desktop.Connections;
 
 public sealed class TerminalControl : Control
 {
-    const int HistoryBlockLines = 100;
     const int MaxCharactersPerFlush = 256 * 1024;
+    const double ScrollBarWidth = 20;
 
-    readonly RichTextBox _surface;
-    readonly List<HistoryBlock> _history = [];
-    long _historyFirst, _historyNext;
-    List<ScreenRow> _drawnRows = [];
-    Brush _defaultForeground = Brushes.Black;
-    Brush _defaultBackground = Brushes.White;
-    Brush _typedForeground = Brushes.SteelBlue;
-    bool _dark = true;
+    readonly List<TerminalRowView> _rowViews = [];
+    readonly TerminalOverlay _overlay;
+    readonly ScrollBar _scrollBar;
+    TerminalPaint _paint = TerminalPaint.Fallback;
     int _historyGeneration = -1;
     readonly StringBuilder _pending = new();
     bool _flushScheduled;
     int _columns, _rows;
+    // Lines scrolled back from the live screen; 0 follows the output.
+    int _scrollOffset;
+    // Selection ends as (line counted from the first line ever kept, column); null when none.
+    (long Line, int Column)? _anchor;
+    ((long Line, int Column) Start, (long Line, int Column) End)? _selection;
     MenuItem _copyItem = new();
     readonly TerminalScreen _screen = new(120, 32);
 
     public event Action<string>? DataEntered;
 
-    static TerminalControl() => DefaultStyleKeyProperty.OverrideMetadata(
-        typeof(TerminalControl), new FrameworkPropertyMetadata(typeof(TerminalControl)));
-
-    sealed class HistoryBlock
-    {
-        public HistoryBlock(Paragraph paragraph) { Paragraph = paragraph; Lines = new Queue<List<Inline>>(); }
-        public Paragraph Paragraph { get; }
-        public Queue<List<Inline>> Lines { get; }
-    }
-
-    sealed class ScreenRow(Paragraph paragraph, IReadOnlyList<TerminalRun> runs, int hash)
-    {
-        public Paragraph Paragraph { get; } = paragraph;
-        public IReadOnlyList<TerminalRun> Runs { get; set; } = runs;
-        public int Hash { get; set; } = hash;
-    }
-
     public TerminalControl()
     {
         Focusable = true;
-        _surface = new RichTextBox
+        Cursor = new Cursor(StandardCursorType.Ibeam);
+        _overlay = new TerminalOverlay(RenderOverlay);
+        _scrollBar = new ScrollBar { Orientation = Orientation.Vertical, AllowAutoHide = false, SmallChange = 1 };
+        _scrollBar.Scroll += (_, e) =>
         {
-            IsReadOnly = true,
-            BorderThickness = new Thickness(0),
-            Background = Brushes.Transparent,
-            FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"),
-            FontSize = 13,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            IsTabStop = false,
-            IsReadOnlyCaretVisible = false,
-            IsUndoEnabled = false,
-            Document = new FlowDocument { PagePadding = new Thickness(0) }
+            _scrollOffset = Math.Clamp(_screen.ScrollbackCount - (int)Math.Round(e.NewValue), 0, _screen.ScrollbackCount);
+            Redraw();
         };
-        AddVisualChild(_surface);
-        AddLogicalChild(_surface);
-        _surface.PreviewKeyDown += OnKeyDown;
-        _surface.TextInput += OnTextInput;
-        _surface.ContextMenu = BuildContextMenu();
-        _surface.ContextMenuOpening += (_, _) =>
-            _copyItem.IsEnabled = _surface.Selection.Text.Length > 0;
-        ApplyTheme();
+        VisualChildren.Add(_overlay);
+        VisualChildren.Add(_scrollBar);
+        LogicalChildren.Add(_scrollBar);
+        ContextMenu = BuildContextMenu();
+        ContextMenu.Opening += (_, _) => _copyItem.IsEnabled = _selection is not null;
+        ActualThemeVariantChanged += (_, _) => ApplyTheme();
         Loaded += (_, _) =>
         {
             ApplyTheme();
-            RenveNex.App.Services.ThemeManager.Changed -= ApplyTheme;
-            RenveNex.App.Services.ThemeManager.Changed += ApplyTheme;
-            _surface.Focus();
+            Focus();
         };
-        Unloaded += (_, _) => RenveNex.App.Services.ThemeManager.Changed -= ApplyTheme;
         SizeChanged += (_, _) =>
         {
             var size = CharacterGrid();
@@ -90,35 +69,43 @@ public sealed class TerminalControl : Control
                 GridChanged?.Invoke(size.Columns, size.Rows);
             }
         };
+        ApplyTheme();
     }
 
     void ApplyTheme()
     {
-        _dark = RenveNex.App.Services.ThemeManager.IsDark;
-        _defaultBackground = (Brush)FindResource("TerminalBg");
-        _defaultForeground = (Brush)FindResource("TerminalFg");
-        _typedForeground = (Brush)FindResource("Accent");
-        Background = _defaultBackground;
-        _surface.Foreground = _defaultForeground;
-        _surface.SelectionBrush = _typedForeground;
-        _historyGeneration = -1;
+        var fallback = TerminalPaint.Fallback;
+        IBrush Brush(string key, IBrush other) =>
+            this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush ? brush : other;
+        var accent = Brush("Accent", fallback.Typed);
+        var selection = accent is ISolidColorBrush solid ? new ImmutableSolidColorBrush(solid.Color, 0.35) : fallback.Selection;
+        _paint = new TerminalPaint(TerminalFont.Shared, Brush("TerminalBg", fallback.Background),
+            Brush("TerminalFg", fallback.Foreground), accent, selection, ActualThemeVariant == ThemeVariant.Dark);
+        InvalidateVisual();
         Redraw();
     }
 
-    protected override int VisualChildrenCount => 1;
-    protected override Visual GetVisualChild(int index) => _surface;
-
-    protected override Size MeasureOverride(Size constraint)
+    protected override Size MeasureOverride(Size availableSize)
     {
-        _surface.Measure(constraint);
-        return _surface.DesiredSize;
+        _scrollBar.Measure(new Size(ScrollBarWidth, availableSize.Height));
+        var font = _paint.Font;
+        return new Size(
+            double.IsInfinity(availableSize.Width) ? _screen.Columns * font.CellWidth + ScrollBarWidth : availableSize.Width,
+            double.IsInfinity(availableSize.Height) ? _screen.Rows * font.CellHeight : availableSize.Height);
     }
 
-    protected override Size ArrangeOverride(Size arrangeBounds)
+    protected override Size ArrangeOverride(Size finalSize)
     {
-        _surface.Arrange(new Rect(arrangeBounds));
-        return arrangeBounds;
+        var font = _paint.Font;
+        for (int i = 0; i < _rowViews.Count; i++)
+            _rowViews[i].Arrange(new Rect(0, i * font.CellHeight, _screen.Columns * font.CellWidth, font.CellHeight));
+        _overlay.Arrange(new Rect(0, 0, Math.Max(finalSize.Width - ScrollBarWidth, 0), finalSize.Height));
+        _scrollBar.Arrange(new Rect(Math.Max(finalSize.Width - ScrollBarWidth, 0), 0, ScrollBarWidth, finalSize.Height));
+        return finalSize;
     }
+
+    public override void Render(DrawingContext context) =>
+        context.FillRectangle(_paint.Background, new Rect(Bounds.Size));
 
     public void AppendOutput(string text)
     {
@@ -128,7 +115,7 @@ public sealed class TerminalControl : Control
             if (_flushScheduled) return;
             _flushScheduled = true;
         }
-        Dispatcher.BeginInvoke(Flush, System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(Flush, DispatcherPriority.Background);
     }
 
     /// Redraws at most a bounded amount per dispatcher turn and schedules the
@@ -145,263 +132,182 @@ public sealed class TerminalControl : Control
             _flushScheduled = _pending.Length > 0;
         }
         if (_flushScheduled)
-            Dispatcher.BeginInvoke(Flush, System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(Flush, DispatcherPriority.Background);
+        long before = _screen.ScrollbackDropped + _screen.ScrollbackCount;
         _screen.Write(chunk);
+        // A view scrolled back stays on the lines it shows while output goes on.
+        if (_scrollOffset > 0)
+            _scrollOffset += (int)(_screen.ScrollbackDropped + _screen.ScrollbackCount - before);
         Redraw();
     }
 
-    /// Applies the emulated screen to the FlowDocument incrementally: committed
-    /// scrollback gains whole paragraphs while rows that did not change keep
-    /// their inline collections.
+    /// The first shown line, counted in scrollback plus screen.
+    int FirstShown => _screen.ScrollbackCount - _scrollOffset;
+
+    ReadOnlySpan<TerminalCell> Line(int index) => index < _screen.ScrollbackCount
+        ? _screen.ScrollbackRow(index)
+        : _screen.ScreenRow(index - _screen.ScrollbackCount);
+
+    /// Paints the emulated screen, or the part of scrollback plus screen the
+    /// view is scrolled to, one row view per screen row.
     void Redraw()
     {
-        var pinned = _surface.VerticalOffset >= _surface.ExtentHeight - _surface.ViewportHeight - 4;
-        _surface.BeginChange();
-        try
+        if (_screen.ScrollbackGeneration != _historyGeneration)
         {
-            if (_screen.ScrollbackGeneration != _historyGeneration)
-            {
-                // History identity and the committed scrollback cursor restart together.
-                _historyGeneration = _screen.ScrollbackGeneration;
-                _surface.Document.Blocks.Clear();
-                _history.Clear();
-                _drawnRows = [];
-                _historyFirst = _historyNext = _screen.ScrollbackDropped;
-            }
-            DropHistory();
-            DrawHistory();
-            DrawRows(_screen.ScreenLines());
+            _historyGeneration = _screen.ScrollbackGeneration;
+            _scrollOffset = 0;
+            _selection = null;
         }
-        finally { _surface.EndChange(); }
-        if (pinned) _surface.ScrollToEnd();
+        _scrollOffset = Math.Clamp(_scrollOffset, 0, _screen.ScrollbackCount);
+        if (_rowViews.Count != _screen.Rows)
+        {
+            while (_rowViews.Count < _screen.Rows)
+            {
+                var row = new TerminalRowView();
+                _rowViews.Add(row);
+                VisualChildren.Insert(_rowViews.Count - 1, row);
+            }
+            while (_rowViews.Count > _screen.Rows)
+            {
+                VisualChildren.Remove(_rowViews[^1]);
+                _rowViews.RemoveAt(_rowViews.Count - 1);
+            }
+            InvalidateArrange();
+        }
+        var first = FirstShown;
+        for (int i = 0; i < _rowViews.Count; i++)
+            _rowViews[i].Update(Line(first + i), _paint);
+        _scrollBar.Maximum = _screen.ScrollbackCount;
+        _scrollBar.ViewportSize = _screen.Rows;
+        _scrollBar.LargeChange = _screen.Rows;
+        _scrollBar.Value = first;
+        _overlay.InvalidateVisual();
     }
 
-    /// Removes committed history the emulator has rotated away, one row at a
-    /// time; a block's paragraph goes once its last row is gone.
-    void DropHistory()
+    /// The selection and the cursor, over the rows.
+    void RenderOverlay(DrawingContext context)
     {
-        while (_historyFirst < _screen.ScrollbackDropped && _history.Count > 0)
+        var font = _paint.Font;
+        long top = _screen.ScrollbackDropped + FirstShown;
+        if (_selection is var (start, end))
         {
-            var block = _history[0];
-            foreach (var inline in block.Lines.Dequeue())
-                block.Paragraph.Inlines.Remove(inline);
-            _historyFirst++;
-            if (block.Lines.Count == 0)
+            for (long line = Math.Max(start.Line, top); line <= Math.Min(end.Line, top + _screen.Rows - 1); line++)
             {
-                _surface.Document.Blocks.Remove(block.Paragraph);
-                _history.RemoveAt(0);
+                int from = line == start.Line ? start.Column : 0;
+                int to = line == end.Line ? end.Column : _screen.Columns - 1;
+                context.FillRectangle(_paint.Selection, new Rect(from * font.CellWidth, (line - top) * font.CellHeight,
+                    (to - from + 1) * font.CellWidth, font.CellHeight));
             }
+        }
+        if (_screen.CursorVisible && _scrollOffset == 0)
+        {
+            var cell = new Rect(Math.Min(_screen.CursorColumn, _screen.Columns - 1) * font.CellWidth,
+                _screen.CursorRow * font.CellHeight, font.CellWidth, font.CellHeight);
+            if (IsFocused)
+                using (context.PushOpacity(0.6)) context.FillRectangle(_paint.Typed, cell);
             else
-            {
-                var first = block.Lines.Peek();
-                if (first.Count >= 1 && first[0] is LineBreak lineBreak)
-                {
-                    block.Paragraph.Inlines.Remove(lineBreak);
-                    first.RemoveAt(0);
-                }
-            }
-        }
-        if (_history.Count == 0)
-            _historyFirst = _historyNext = Math.Max(_historyNext, _screen.ScrollbackDropped);
-    }
-
-    void DrawHistory()
-    {
-        long end = _screen.ScrollbackDropped + _screen.ScrollbackCount;
-        while (_historyNext < end)
-        {
-            var block = _history.Count > 0 && _history[^1].Lines.Count < HistoryBlockLines
-                ? _history[^1] : NewHistoryBlock();
-            var runs = _screen.ScrollbackLine((int)(_historyNext - _screen.ScrollbackDropped));
-            var inlines = new List<Inline>(runs.Count + 1);
-            if (block.Lines.Count > 0) inlines.Add(new LineBreak());
-            foreach (var run in runs) inlines.Add(Build(run));
-            block.Paragraph.Inlines.AddRange(inlines);
-            block.Lines.Enqueue(inlines);
-            _historyNext++;
+                context.DrawRectangle(new Pen(_paint.Foreground, 1), cell.Deflate(0.5));
         }
     }
 
-    /// History always sits before the live screen: a new paragraph goes in
-    /// directly above the first drawn row, otherwise it is appended.
-    HistoryBlock NewHistoryBlock()
+    protected override void OnGotFocus(FocusChangedEventArgs e)
     {
-        var block = new HistoryBlock(NewParagraph());
-        if (_drawnRows.Count > 0)
-            _surface.Document.Blocks.InsertBefore(_drawnRows[0].Paragraph, block.Paragraph);
-        else
-            _surface.Document.Blocks.Add(block.Paragraph);
-        _history.Add(block);
-        return block;
+        base.OnGotFocus(e);
+        _overlay.InvalidateVisual();
     }
 
-    /// Diffs the visible rows by content hash plus the stored runs: matched
-    /// rows keep their paragraphs, unmatched spans are refilled in place,
-    /// removed or inserted after the previous row.
-    void DrawRows(IReadOnlyList<IReadOnlyList<TerminalRun>> lines)
+    protected override void OnLostFocus(FocusChangedEventArgs e)
     {
-        var hashes = new int[lines.Count];
-        for (int i = 0; i < lines.Count; i++) hashes[i] = Hash(lines[i]);
-        var old = _drawnRows;
-        var matches = MatchRows(old, lines, hashes);
-        var rows = new List<ScreenRow>(lines.Count);
-        var after = _history.Count > 0 ? _history[^1].Paragraph : null;
-        int oi = 0, ni = 0;
-        foreach (var (o, n) in matches.Append((old.Count, lines.Count)))
-        {
-            int gap = o - oi, take = n - ni;
-            var shared = Math.Min(gap, take);
-            for (int k = 0; k < shared; k++)
-            {
-                var row = old[oi + k];
-                Fill(row.Paragraph, lines[ni + k]);
-                row.Runs = lines[ni + k];
-                row.Hash = hashes[ni + k];
-                rows.Add(row);
-                after = row.Paragraph;
-            }
-            for (int k = shared; k < gap; k++)
-                _surface.Document.Blocks.Remove(old[oi + k].Paragraph);
-            for (int k = shared; k < take; k++)
-            {
-                var paragraph = NewParagraph();
-                Fill(paragraph, lines[ni + k]);
-                if (after is not null) _surface.Document.Blocks.InsertAfter(after, paragraph);
-                else if (_surface.Document.Blocks.FirstBlock is { } first)
-                    _surface.Document.Blocks.InsertBefore(first, paragraph);
-                else _surface.Document.Blocks.Add(paragraph);
-                rows.Add(new ScreenRow(paragraph, lines[ni + k], hashes[ni + k]));
-                after = paragraph;
-            }
-            if (o < old.Count) { rows.Add(old[o]); after = old[o].Paragraph; }
-            oi = o + 1; ni = n + 1;
-        }
-        _drawnRows = rows;
+        base.OnLostFocus(e);
+        _overlay.InvalidateVisual();
     }
 
-    /// The longest set of (old row, new row) pairs to keep, by trimming a
-    /// shared prefix and suffix and, in between, an LCS: rows that merely
-    /// moved stay in place instead of being rewritten.
-    static List<(int Old, int New)> MatchRows(
-        List<ScreenRow> old, IReadOnlyList<IReadOnlyList<TerminalRun>> lines, int[] hashes)
-    {
-        bool Same(int o, int n) => old[o].Hash == hashes[n] && old[o].Runs.SequenceEqual(lines[n]);
-        var matches = new List<(int, int)>();
-        int prefix = 0;
-        while (prefix < old.Count && prefix < lines.Count && Same(prefix, prefix))
-            matches.Add((prefix, prefix++));
-        int o2 = old.Count, n2 = lines.Count;
-        var suffix = new List<(int, int)>();
-        while (o2 > prefix && n2 > prefix && Same(o2 - 1, n2 - 1))
-            suffix.Add(((--o2, --n2)));
-        int oc = o2 - prefix, nc = n2 - prefix;
-        if (oc > 0 && nc > 0)
-        {
-            int[,] len = new int[oc + 1, nc + 1];
-            for (int i = oc - 1; i >= 0; i--)
-                for (int j = nc - 1; j >= 0; j--)
-                    len[i, j] = Same(prefix + i, prefix + j)
-                        ? len[i + 1, j + 1] + 1 : Math.Max(len[i + 1, j], len[i, j + 1]);
-            int oi = 0, ni = 0;
-            while (oi < oc && ni < nc)
-            {
-                if (Same(prefix + oi, prefix + ni)) { matches.Add((prefix + oi, prefix + ni)); oi++; ni++; }
-                else if (len[oi + 1, ni] >= len[oi, ni + 1]) oi++;
-                else ni++;
-            }
-        }
-        suffix.Reverse();
-        matches.AddRange(suffix);
-        return matches;
-    }
-
-    static int Hash(IReadOnlyList<TerminalRun> runs)
-    {
-        var hash = new HashCode();
-        foreach (var run in runs) hash.Add(run);
-        return hash.ToHashCode();
-    }
-
-    void Fill(Paragraph paragraph, IReadOnlyList<TerminalRun> runs)
-    {
-        paragraph.Inlines.Clear();
-        foreach (var run in runs) paragraph.Inlines.Add(Build(run));
-    }
-
-    /// Zero margins keep one text row exactly one line of height, so the
-    /// viewport size maps to exact grid cells.
-    static Paragraph NewParagraph() => new() { Margin = new Thickness(0) };
-
-    Inline Build(TerminalRun run)
-    {
-        var style = run.Style;
-        bool bold = style.Has(CellFlags.Bold);
-        var foreground = TerminalPalette.Resolve(style.Foreground, _dark, bold) ?? _defaultForeground;
-        var background = TerminalPalette.Resolve(style.Background, _dark, false);
-        // Typed characters take the accent color, default-colored only.
-        if (style.Has(CellFlags.Typed) && style.Foreground == -1) foreground = _typedForeground;
-        if (style.Has(CellFlags.Inverse))
-            (foreground, background) = (background ?? _defaultBackground, foreground);
-        var inline = new Run(run.Text) { Foreground = foreground };
-        if (background is not null) inline.Background = background;
-        if (bold) inline.FontWeight = FontWeights.Bold;
-        if (style.Has(CellFlags.Underline)) inline.TextDecorations = System.Windows.TextDecorations.Underline;
-        return inline;
-    }
-
-    public string SnapshotText() => Dispatcher.Invoke(() => _screen.Render());
+    public string SnapshotText() => Dispatcher.UIThread.Invoke(() => _screen.Render());
 
     /// Raised with the new column and row count when the character grid changes.
     public event Action<int, int>? GridChanged;
 
     public (int Columns, int Rows) CharacterGrid()
     {
-        var typeface = new Typeface(_surface.FontFamily, _surface.FontStyle, _surface.FontWeight, _surface.FontStretch);
-        var formatted = new FormattedText("M", System.Globalization.CultureInfo.InvariantCulture,
-            FlowDirection.LeftToRight, typeface, _surface.FontSize, Brushes.Black,
-            VisualTreeHelper.GetDpi(this).PixelsPerDip);
-        double cellWidth = formatted.Width > 0 ? formatted.Width : 8;
-        double cellHeight = formatted.Height > 0 ? formatted.Height : 16;
-        // Pin the document's line height to the cell height so rows stack at
-        // integral multiples.
-        if (Math.Abs(_surface.Document.LineHeight - cellHeight) > 0.01)
-        {
-            _surface.Document.LineHeight = cellHeight;
-            _surface.Document.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
-        }
-
-        double width = _surface.ActualWidth > 0 ? _surface.ActualWidth : ActualWidth;
-        double height = _surface.ActualHeight > 0 ? _surface.ActualHeight : ActualHeight;
+        var font = _paint.Font;
+        double cellWidth = font.CellWidth > 0 ? font.CellWidth : 8;
+        double cellHeight = font.CellHeight > 0 ? font.CellHeight : 16;
         // Reserve room for the scrollbar, and floor (not round) the grid.
-        var columns = (int)Math.Floor((width - 20) / cellWidth);
-        var rows = (int)Math.Floor(height / cellHeight);
+        var columns = (int)Math.Floor((Bounds.Width - ScrollBarWidth) / cellWidth);
+        var rows = (int)Math.Floor(Bounds.Height / cellHeight);
         return (Math.Clamp(columns, 20, 500), Math.Clamp(rows, 5, 200));
     }
 
-    void OnTextInput(object sender, TextCompositionEventArgs e)
+    protected override void OnTextInput(TextInputEventArgs e)
     {
+        base.OnTextInput(e);
         if (string.IsNullOrEmpty(e.Text)) return;
         Send(e.Text);
         e.Handled = true;
     }
 
     /// The key, its modifiers and the translated sequence (null when none).
-    public event Action<Key, ModifierKeys, string?>? KeyTranslated;
+    public event Action<Key, KeyModifiers, string?>? KeyTranslated;
 
-    void OnKeyDown(object sender, KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
-        var modifiers = Keyboard.Modifiers;
-        if (modifiers.HasFlag(ModifierKeys.Control) && modifiers.HasFlag(ModifierKeys.Shift))
+        base.OnKeyDown(e);
+        var modifiers = e.KeyModifiers;
+        switch (TerminalKeys.ClipboardGesture(e.Key, modifiers, OperatingSystem.IsMacOS()))
         {
-            if (e.Key == Key.C) { CopySelection(); e.Handled = true; return; }
-            if (e.Key == Key.V) { Paste(); e.Handled = true; return; }
+            case TerminalClipboardGesture.Copy: CopySelection(); e.Handled = true; return;
+            case TerminalClipboardGesture.Paste: Paste(); e.Handled = true; return;
         }
-        if (e.Key == Key.Insert && modifiers.HasFlag(ModifierKeys.Shift)) { Paste(); e.Handled = true; return; }
-        var sequence = TerminalKeys.Translate(e.Key, modifiers);
+        var sequence = TerminalKeys.Translate(e.Key, modifiers, _screen.ApplicationCursorKeys);
         KeyTranslated?.Invoke(e.Key, modifiers, sequence);
         if (sequence is null) return;
         Send(sequence);
         e.Handled = true;
+    }
+
+    protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
+    {
+        base.OnPointerWheelChanged(e);
+        _scrollOffset = Math.Clamp(_scrollOffset + (int)Math.Round(e.Delta.Y * 3), 0, _screen.ScrollbackCount);
+        Redraw();
+        e.Handled = true;
+    }
+
+    /// The cell under a point, as (line counted from the first line ever kept, column).
+    (long Line, int Column) CellAt(Point point)
+    {
+        var font = _paint.Font;
+        int row = Math.Clamp((int)Math.Floor(point.Y / font.CellHeight), 0, _screen.Rows - 1);
+        int column = Math.Clamp((int)Math.Floor(point.X / font.CellWidth), 0, _screen.Columns - 1);
+        return (_screen.ScrollbackDropped + FirstShown + row, column);
+    }
+
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
+    {
+        base.OnPointerPressed(e);
+        Focus();
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
+        _anchor = CellAt(e.GetPosition(this));
+        _selection = null;
+        _overlay.InvalidateVisual();
+        e.Pointer.Capture(this);
+        e.Handled = true;
+    }
+
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+        if (_anchor is not { } anchor || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
+        var point = CellAt(e.GetPosition(this));
+        _selection = point.CompareTo(anchor) < 0 ? (point, anchor) : (anchor, point);
+        _overlay.InvalidateVisual();
+    }
+
+    protected override void OnPointerReleased(PointerReleasedEventArgs e)
+    {
+        base.OnPointerReleased(e);
+        _anchor = null;
+        e.Pointer.Capture(null);
     }
 
     ContextMenu BuildContextMenu()
@@ -411,10 +317,11 @@ public sealed class TerminalControl : Control
         menu.Items.Add(_copyItem);
         menu.Items.Add(MenuItem("Colar", "Ctrl+Shift+V", Paste));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuItem("Seleccionar tudo", "", () => _surface.SelectAll()));
+        menu.Items.Add(MenuItem("Seleccionar tudo", "", SelectAll));
         MenuItem MenuItem(string header, string gesture, Action action)
         {
-            var item = new MenuItem { Header = header, InputGestureText = gesture };
+            var item = new MenuItem { Header = header };
+            if (gesture.Length > 0) item.InputGesture = KeyGesture.Parse(gesture);
             item.Click += (_, _) => action();
             return item;
         }
@@ -424,10 +331,39 @@ public sealed class TerminalControl : Control
         return menu;
     }
 
-    /// Copies the whole buffer (scrollback plus the live screen).
-    void CopyEverything()
+    void SelectAll()
     {
-        try { Clipboard.SetText(_screen.Render()); }
+        long first = _screen.ScrollbackDropped;
+        _selection = ((first, 0), (first + _screen.ScrollbackCount + _screen.Rows - 1, _screen.Columns - 1));
+        _overlay.InvalidateVisual();
+    }
+
+    /// The selected cells as text, one line per row, trailing blanks left out.
+    string SelectedText()
+    {
+        if (_selection is not var (start, end)) return "";
+        var text = new StringBuilder();
+        for (long line = start.Line; line <= end.Line; line++)
+        {
+            long index = line - _screen.ScrollbackDropped;
+            if (index < 0 || index >= _screen.ScrollbackCount + _screen.Rows) continue;
+            var cells = Line((int)index);
+            int from = line == start.Line ? start.Column : 0;
+            int to = Math.Min(line == end.Line ? end.Column + 1 : cells.Length, cells.Length);
+            var row = new StringBuilder();
+            for (int column = from; column < to; column++) row.Append(cells[column].Character);
+            if (line > start.Line) text.Append(Environment.NewLine);
+            text.Append(row.ToString().TrimEnd());
+        }
+        return text.ToString();
+    }
+
+    IClipboard? Clipboard => TopLevel.GetTopLevel(this)?.Clipboard;
+
+    /// Copies the whole buffer (scrollback plus the live screen).
+    async void CopyEverything()
+    {
+        try { if (Clipboard is { } clipboard) await clipboard.SetTextAsync(_screen.Render()); }
         catch (Exception) { /* clipboard can be briefly unavailable; non-fatal */ }
     }
 
@@ -437,20 +373,20 @@ public sealed class TerminalControl : Control
         Redraw();
     }
 
-    void CopySelection()
+    async void CopySelection()
     {
-        var text = _surface.Selection.Text;
+        var text = SelectedText();
         if (string.IsNullOrEmpty(text)) return;
-        try { Clipboard.SetText(text); }
+        try { if (Clipboard is { } clipboard) await clipboard.SetTextAsync(text); }
         catch (Exception) { /* clipboard can be briefly unavailable; non-fatal */ }
     }
 
-    void Paste()
+    async void Paste()
     {
         try
         {
-            if (Clipboard.ContainsText())
-                Send(Clipboard.GetText().Replace("\r\n", "\r").Replace('\n', '\r'));
+            if (Clipboard is { } clipboard && await clipboard.TryGetTextAsync() is { } text)
+                Send(text.Replace("\r\n", "\r").Replace('\n', '\r'));
         }
         catch (Exception) { /* non-fatal */ }
     }
@@ -460,12 +396,16 @@ public sealed class TerminalControl : Control
     public void Type(string text)
     {
         if (text.Length > 0) Send(text);
-        _surface.Focus();
+        Focus();
     }
 
     void Send(string data)
     {
-        _surface.ScrollToEnd();
+        if (_scrollOffset != 0)
+        {
+            _scrollOffset = 0;
+            Redraw();
+        }
         // Register the expected echo before sending: the response can arrive
         // the instant the data goes out.
         _screen.ExpectEcho(data);

@@ -219,3 +219,11 @@ public static class TerminalKeys
         return description.ToString().TrimEnd();
     }
 }
+
+/// What a key chord asks of the clipboard, before any translation.
+public enum TerminalClipboardGesture
+{
+    None,
+    Copy,
+    Paste,
+}

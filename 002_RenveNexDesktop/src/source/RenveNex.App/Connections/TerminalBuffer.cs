@@ -1,15 +1,6 @@
-namespace RenveNex.App.Connections;
+namespace RenveNex.Desktop.Connections;
 
-[Flags]
-public enum CellFlags : byte
-{
-    None = 0,
-    Bold = 1 << 0,
-    Underline = 1 << 1,
-    Inverse = 1 << 2,
-}
-
-public readonly record struct TerminalStyle(int Foreground, int Background, CellFlags Flags)
+public record struct TerminalStyle(int Foreground, int Background, CellFlags Flags)
 {
     /// <summary>Sentinel for the terminal's own default foreground/background.</summary>
     public const int DefaultColour = -1;
