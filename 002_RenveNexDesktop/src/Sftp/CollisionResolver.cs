@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// One name that already exists at the target, as put to the person deciding what to do.
@@ -7,9 +7,9 @@ public sealed record CollisionQuestion(
     string Name,
     bool IncomingIsDirectory,
     bool ExistingIsDirectory,
-    bool ToRemote,
-    FileFacts Incoming,
-    FileFacts Existing,
+    bool Local,
+    FileFacts? New,
+    FileFacts? Existing,
     int Remaining)
 {
     public bool IsMerge => IncomingIsDirectory && ExistingIsDirectory;

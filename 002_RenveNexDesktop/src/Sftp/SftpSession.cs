@@ -3,7 +3,7 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
 
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// One SSH/SFTP session to a host. Wraps SSH.NET, a managed implementation, so the password
@@ -157,7 +157,7 @@ public sealed class SftpSession : IRemoteFileSystem
         FullPath: RemotePath.Normalise(file.FullName),
         IsDirectory: file.IsDirectory,
         Size: file.Length,
-        LastWriteUtc: new DateTimeOffset(DateTime.SpecifyKind(file.LastWriteTimeUtc, DateTimeKind.Utc)),
+        Modified: new DateTimeOffset(DateTime.SpecifyKind(file.LastWriteTimeUtc, DateTimeKind.Utc)),
         Permissions: RemoteEntry.PackPermissions(
             file.OwnerCanRead, file.OwnerCanWrite, file.OwnerCanExecute,
             file.GroupCanRead, file.GroupCanWrite, file.GroupCanExecute,

@@ -1,7 +1,7 @@
 using System.IO;
 using RenveNex.Core.Storage;
 
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// Where remote files are held while their window is open. Fresh for each app session, so it

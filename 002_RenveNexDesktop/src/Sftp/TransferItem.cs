@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// One file or folder crossing between here and the remote side, from the moment it was queued.

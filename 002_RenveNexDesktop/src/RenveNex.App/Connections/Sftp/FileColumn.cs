@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>The column a file list is sorted by.</summary>
 public enum FileColumn {

@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// The part of SFTP that the window needs, on its own so the window can be
@@ -10,12 +10,12 @@ public interface IRemoteFileSystem {
     string HomeDirectory { get; }
 
     Task<IReadOnlyList<RemoteEntry>> ListAsync(string path, CancellationToken token);
-    Task<RemoteEntry> StatAsync(string path, CancellationToken token);
-    Task DownloadAsync(string remotePath, Stream destination, IProgress<long>? progress, CancellationToken token);
-    Task UploadAsync(Stream source, string remotePath, bool overwrite, IProgress<long>? progress, CancellationToken token);
-    Task CreateDirectoryAsync(string path, CancellationToken token);
-    Task RenameAsync(string from, string to, CancellationToken token);
-    Task DeleteAsync(string path, bool isDirectory, CancellationToken token);
-    Task ChangePermissionsAsync(string path, short mode, CancellationToken token);
+    Task<RemoteEntry?> StatAsync(string path, CancellationToken token = default);
+    Task DownloadAsync(string remotePath, Stream destination, IProgress<long>? progress = null, CancellationToken cancellationToken = default);
+    Task UploadAsync(Stream source, string remotePath, bool overwrite, IProgress<long>? progress = null, CancellationToken cancellationToken = default);
+    Task CreateDirectoryAsync(string path, CancellationToken token = default);
+    Task RenameAsync(string from, string to, CancellationToken token = default);
+    Task DeleteAsync(string path, bool recursive, CancellationToken token = default);
+    Task ChangePermissionsAsync(string path, short mode, CancellationToken token = default);
     Task<bool> ExistsAsync(string path, CancellationToken token);
 }

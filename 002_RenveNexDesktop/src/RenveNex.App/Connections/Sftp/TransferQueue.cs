@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// How the queue decides what happens when the destination already has the file.

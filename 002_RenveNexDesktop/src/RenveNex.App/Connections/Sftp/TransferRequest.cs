@@ -1,6 +1,6 @@
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
-using RenveNex.App.Connections;
+using RenveNex.Desktop.Connections;
 
 /// <summary>Which way a file is copied between the local machine and the remote one.</summary>
 public enum TransferDirection {

@@ -73,6 +73,15 @@ public sealed record RemoteEntry(
     }
 
     /// <summary>
+    /// A mode typed as three or four octal digits ("644", "0755"); null when it is not one.
+    /// </summary>
+    public static short? ParsePermissions(string text)
+    {
+        text = text.Trim();
+        return text.Length is 3 or 4 && text.All(c => c is >= '0' and <= '7') ? Convert.ToInt16(text, 8) : null;
+    }
+
+    /// <summary>
     /// Packs nine read/write/execute flags into permission bits.
     /// </summary>
     public static short PackPermissions(

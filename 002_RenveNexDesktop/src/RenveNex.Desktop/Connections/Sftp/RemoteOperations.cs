@@ -87,7 +87,7 @@ public static class RemoteOperations
     public static async Task DeleteRecursiveAsync(
         IRemoteFileSystem fileSystem,
         RemoteEntry entry,
-        CancellationToken token)
+        CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
         if (!entry.IsDirectory || entry.IsSymbolicLink)

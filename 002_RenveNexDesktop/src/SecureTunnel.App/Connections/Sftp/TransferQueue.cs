@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace RenveNex.App.Connections.Sftp;
+namespace RenveNex.Desktop.Connections.Sftp;
 
 /// <summary>
 /// Um pedido de transferencia de um ficheiro, num dos dois sentidos, feito por outro meio
@@ -106,7 +106,7 @@ public sealed partial class TransferQueue : IDisposable
 
     /// <summary>Percorre a arvore antes de enfileirar: so entao a barra global sabe o total.</summary>
     public async Task EnqueueDownloadAsync(IEnumerable<RemoteEntry> entries, string localDirectory,
-        CancellationToken token, IProgress<WalkProgress>? progress = null)
+        CancellationToken token = default, IProgress<WalkProgress>? progress = null)
     {
         List<TransferItem> queued = new();
         List<RemoteEntry> picked = entries.ToList();
@@ -161,7 +161,7 @@ public sealed partial class TransferQueue : IDisposable
     /// soltou ao mesmo tempo espera por vez, nao em paralelo.
     /// </summary>
     public async Task EnqueueUploadAsync(IEnumerable<string> localPaths, string remoteDirectory,
-        CancellationToken token, IProgress<WalkProgress>? progress = null)
+        CancellationToken token = default, IProgress<WalkProgress>? progress = null)
     {
         List<TransferItem> queued = new();
         string directory = RemotePath.Normalise(remoteDirectory);
@@ -304,7 +304,7 @@ public sealed partial class TransferQueue : IDisposable
 
             // So o que ainda nao correu: o da vez recolhe o sinal quando largar o
             // ficheiro, e dar-lhe o estado aqui serve de nada.
-            if (item.State == TransferState.Queued)
+            if (item.State == TransferState.Pending)
             {
                 item.State = TransferState.Cancelled;
                 item.FinishedAt = DateTime.Now;
