@@ -11,7 +11,7 @@ namespace RenveNex.Tests.Foundations;
 internal static class Ui
 {
     public static T Find<T>(Window window, string name) where T : Control
-        => window.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
+        => window.FindControl<T>(name) ?? throw new InvalidOperationException(name);
 
     public static Button ButtonWith(Window window, string text)
         => window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);

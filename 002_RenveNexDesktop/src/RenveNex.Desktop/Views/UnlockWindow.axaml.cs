@@ -25,6 +25,25 @@ public partial class UnlockWindow : Window
     {
     }
 
+    /// <summary>Creates the vault when the store has none yet; otherwise unlocks it.</summary>
+    public UnlockWindow(VaultSession session)
+    {
+        InitializeComponent();
+        _session = session;
+        _creating = !session.Store.Exists;
+        Heading.Text = _creating ? "Criar o cofre" : "Desbloquear o cofre";
+        Subheading.Text = _creating
+            ? "Escolha a palavra-passe mestra que protege as suas ligações. Não é guardada e não pode ser recuperada."
+            : "Introduza a palavra-passe mestra para abrir as suas ligações.";
+        PrimaryText.Text = _creating ? "Criar cofre" : "Desbloquear";
+        ConfirmPanel.IsVisible = _creating;
+        PasswordBox.TextChanged += Password_TextChanged;
+        ConfirmBox.TextChanged += Inputs_TextChanged;
+        Opened += Window_Opened;
+        SizeChanged += Window_SizeChanged;
+        InitialiseTouchId();
+    }
+
     private static VaultSession DesignSession()
     {
         var dir = Path.Combine(Path.GetTempPath(), "renvenex-design-" + Guid.NewGuid().ToString("N"));
@@ -119,8 +138,8 @@ public partial class UnlockWindow : Window
             _attempts++;
             ShowError(ex.Failure switch
             {
-                VaultFailure.WrongPasswordOrCorrupt => "Palavra-passe mestra incorrecta.",
-                VaultFailure.Damaged => "O ficheiro do cofre está danificado e não foi possível abri-lo.",
+                VaultFailure.WrongPassword => "Palavra-passe mestra incorrecta.",
+                VaultFailure.Corrupted => "O ficheiro do cofre está danificado e não foi possível abri-lo.",
                 _ => ex.Message
             });
 

@@ -10,6 +10,16 @@ public partial class CredentialsWindow : Window
 {
     public CredentialsWindow() : this("CYMENEX Connect", "", "", "") { }
 
+    public CredentialsWindow(string title, string? reason, string username, string domain)
+    {
+        InitializeComponent();
+        TitleText.Text = title;
+        ReasonText.Text = reason;
+        ReasonText.IsVisible = !string.IsNullOrWhiteSpace(reason);
+        UserBox.Text = username;
+        DomainBox.Text = domain;
+        Opened += Window_Opened;
+    }
 
     public static Task<TypedCredentials?> AskAsync(
         Window owner, string title, string? reason, string username, string domain)

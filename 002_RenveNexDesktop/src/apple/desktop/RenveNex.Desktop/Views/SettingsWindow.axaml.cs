@@ -159,6 +159,15 @@ public partial class SettingsWindow : Window
         VaultError.IsVisible = true;
     }
 
+    /// <summary>The Touch ID card shows only where the platform supports it; availability is checked once open.</summary>
+    private void InitialiseTouchId()
+    {
+        TouchIdCard.IsVisible = TouchIdUnlock.IsPlatformSupported;
+        if (!TouchIdCard.IsVisible) return;
+        SetTouchIdQuietly(_session.TouchId.IsEnrolled);
+        Opened += ShowTouchIdAvailability;
+    }
+
     private void ShowTouchIdAvailability(object? sender, EventArgs e)
     {
         var availability = _session.TouchId.CheckAvailability();
