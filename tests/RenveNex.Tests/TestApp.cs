@@ -15,6 +15,17 @@ public sealed class TestApp : Application
 {
     private static readonly Uri Desktop = new("avares://RenveNex.Desktop/");
 
+    /// <summary>Every test keeps its data (settings, vault, machine key) in an empty folder of its own run.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void IsolateData()
+    {
+        var root = Directory.CreateTempSubdirectory("renvenex-tests-").FullName;
+        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MCRD_DATA_DIR")))
+            Environment.SetEnvironmentVariable("MCRD_DATA_DIR", Path.Combine(root, "data"));
+        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("XDG_STATE_HOME")))
+            Environment.SetEnvironmentVariable("XDG_STATE_HOME", Path.Combine(root, "state"));
+    }
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions());
 

@@ -18,6 +18,7 @@ internal static class Ui
 
     public static void Click(Window window, Control control)
     {
+        control.BringIntoView();
         Dispatcher.UIThread.RunJobs();
         var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(centre, MouseButton.Left);
