@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.VisualTree;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -8,11 +10,8 @@ using RenveNex.Desktop.Connections;
 
 namespace RenveNex.Tests.Terminal;
 
-public class TerminalControlTests
+public class TerminalControlTests : TerminalTesting
 {
-    // Each headless test has its own font manager; the terminal's shared font belongs to the last one.
-    public TerminalControlTests() => typeof(TerminalFont).GetField("_shared", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
-
     static (Window Window, TerminalControl Terminal, List<string> Sent, List<(int, int)> Grids) Show()
     {
         var terminal = new TerminalControl();
@@ -75,5 +74,23 @@ public class TerminalControlTests
         window.KeyPress(Key.V, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.V, null);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("ls\rpwd\r", sent.Single());
+    }
+
+    [AvaloniaFact]
+    public void The_wheel_scrolls_back_the_view_stays_while_output_goes_on_and_typing_returns_to_the_end()
+    {
+        var (window, terminal, _, _) = Show();
+        var bar = terminal.GetVisualChildren().OfType<ScrollBar>().Single();
+        terminal.AppendOutput(string.Concat(Enumerable.Range(1, 100).Select(i => $"{i}\r\n")));
+        Dispatcher.UIThread.RunJobs();
+        var end = bar.Maximum;
+        Assert.Equal(end, bar.Value);
+        window.MouseWheel(new(100, 100), new(0, 2));
+        Assert.Equal(end - 6, bar.Value);
+        terminal.AppendOutput("mais\r\numa\r\n");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((end + 2, end - 6), (bar.Maximum, bar.Value));
+        terminal.Type("x");
+        Assert.Equal(bar.Maximum, bar.Value);
     }
 }
