@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace RenveNex.App.Connections.Telnet;
+namespace RenveNex.Desktop.Connections.Telnet;
 
 /// <summary>
 /// the option parts of RFC 854.

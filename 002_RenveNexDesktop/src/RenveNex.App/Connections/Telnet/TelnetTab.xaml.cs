@@ -3,11 +3,11 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Threading;
 using RenveNex.Core.Model;
 
-namespace RenveNex.App.Connections.Telnet;
+namespace RenveNex.Desktop.Connections.Telnet;
 
 /// <summary>a telnet session, one per tab, drawn by <see cref="TerminalControl"/>. What the server
 /// sends goes through <see cref="TelnetNegotiator"/> first and the output is decoded as UTF‑8;
@@ -46,6 +46,9 @@ public partial class TelnetTab : UserControl, IConnectionTab, ITerminalSession
 
     /// <summary>ask the tool window to close this tab.</summary>
     public event Action? CloseRequested;
+
+    /// <summary>the server closed the session.</summary>
+    public event Action? Ended;
 
     private bool _started;
 
@@ -124,7 +127,7 @@ public partial class TelnetTab : UserControl, IConnectionTab, ITerminalSession
                     int read = await _stream.ReadAsync(buffer, token);
                     if (read <= 0)
                     {
-                        Dispatcher.BeginInvoke(OnRemoteClosed);
+                        Dispatcher.UIThread.Post(OnRemoteClosed);
                         break;
                     }
 
@@ -148,7 +151,7 @@ public partial class TelnetTab : UserControl, IConnectionTab, ITerminalSession
                 }
                 catch (Exception)
                 {
-                    Dispatcher.BeginInvoke(OnRemoteClosed);
+                    Dispatcher.UIThread.Post(OnRemoteClosed);
                     break;
                 }
             }
@@ -183,12 +186,14 @@ public partial class TelnetTab : UserControl, IConnectionTab, ITerminalSession
 
     private void OnRemoteClosed()
     {
-        if (Status.State == TabState.Connected) Close();
+        if (Status.State != TabState.Connected) return;
+        Close();
+        Ended?.Invoke();
     }
 
     private void ShowBanner(string message)
     {
-        Banner.Visibility = Visibility.Visible;
+        Banner.IsVisible = true;
         BannerText.Text = message;
         SetStatus(TabState.Failed, message);
     }
