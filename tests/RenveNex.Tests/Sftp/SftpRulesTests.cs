@@ -1,3 +1,4 @@
+using RenveNex.Desktop.Connections;
 using RenveNex.Desktop.Connections.Sftp;
 
 namespace RenveNex.Tests.Sftp;
@@ -46,5 +47,17 @@ public class SftpRulesTests
         Assert.Equal(CollisionChoice.Rename, await new CollisionResolver(null, CollisionPolicy.Rename).ResolveAsync(question));
         Assert.Equal(CollisionChoice.Overwrite, CollisionResolver.Without(CollisionPolicy.Overwrite));
         Assert.Equal(CollisionChoice.Skip, CollisionResolver.Without(CollisionPolicy.Skip));
+    }
+
+    [Fact]
+    public void TrustOnFirstUse_remembers_a_new_host_key_and_refuses_a_changed_one()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "known_hosts.json");
+        var trust = SftpLogin.TrustOnFirstUse(new KnownHosts(file), "127.0.0.1");
+
+        Assert.True(trust("SHA256:um"));
+        Assert.True(trust("SHA256:um"));
+        Assert.False(trust("SHA256:outro"));
+        Assert.Equal(KnownHostDecision.Known, new KnownHosts(file).Evaluate("127.0.0.1", "SHA256:um"));
     }
 }

@@ -6,9 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using RenveNex.Core.Connections.Sftp;
-using RenveNex.Desktop.Shell;
-using RenveNex.Desktop.Widgets;
 using System;
 
 namespace RenveNex.Desktop.Connections.Sftp;

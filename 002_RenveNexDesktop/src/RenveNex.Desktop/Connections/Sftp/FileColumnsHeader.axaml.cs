@@ -123,7 +123,7 @@ public partial class FileColumnsHeader : UserControl
         Mark(ModifiedText, ModifiedArrow, FileColumn.Modified);
     }
 
-    private void Mark(TextBlock label, Path arrow, FileColumn column)
+    private void Mark(TextBlock label, Avalonia.Controls.Shapes.Path arrow, FileColumn column)
     {
         var on = Order.Column == column;
         label.Classes.Set("muted", !on);

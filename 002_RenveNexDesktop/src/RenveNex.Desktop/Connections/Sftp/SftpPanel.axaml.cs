@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
-using RenveNex.Desktop.Connections.Common;
 
 namespace RenveNex.Desktop.Connections.Sftp;
 
@@ -168,24 +167,12 @@ public partial class SftpPanel : UserControl, IDisposable
 
     private async Task CopyAsync()
     {
-        await Services.ClipboardHelper.PutFilesAsync(this, FileUi.ClipboardLocalLines);
+        await CopySelectedToClipboardAsync();
     }
 
     private async Task PasteAsync()
     {
-        var lines = await Services.ClipboardHelper.GetFilesAsync(this);
-        var paths = lines?.Where(path => Directory.Exists(path) || File.Exists(path)).ToArray() ?? [];
-        if (paths.Length > 0 && _queue != null && _fileSystem != null)
-        {
-            await EnqueueAsync((token, progress) => _queue.EnqueueUploadAsync(paths, _current, token, progress));
-            return;
-        }
-        // Nothing on the clipboard is a file, which is the common case: plain text
-        // and system selections both land here. What follows mines SFTP paths out
-        // of it, so copying a remote row over here drops the same rows into the
-        // current folder. Between two remote servers that still goes through
-        // this machine, once; there is no server to server path to take instead.
-        await PasteRemoteAsync(StagedRemoteClipboard.PathsFrom(await Services.ClipboardHelper.Get(this)));
+        await PasteFromClipboardAsync();
     }
 
     /// <summary>
@@ -347,33 +334,7 @@ public partial class SftpPanel : UserControl, IDisposable
         var chosen = Selected();
         _pressing = false;
         if (chosen.Length == 0) return;
-        await StartDragOutAsync(chosen, press);
-    }
-
-    private async Task StartDragOutAsync(RemoteEntry[] chosen, PointerPressedEventArgs press)
-    {
-        // Only windows can host the OLE drag loop; on a platform without one
-        // the panes simply do not drag out.
-        if (TopLevel.GetTopLevel(this) is not { StorageProvider: { } storage }) return;
-        DragActive = true;
-        try
-        {
-            var staged = await StageAsync(chosen, storage, _cancel.Token);
-            if (staged.Count == 0) return;
-            var data = new DataTransfer();
-            data.Add(DataTransferItem.CreateFile(staged[0]));
-            for (var i = 1; i < staged.Count; i++)
-                data.Add(DataTransferItem.CreateFile(staged[i]));
-            await DragDrop.DoDragDropAsync(press, data, DragDropEffects.Copy);
-        }
-        catch (Exception ex)
-        {
-            ShowStatus("Não foi possível preparar as cópias para arrastar: " + FileUi.DescribeError(ex), false);
-        }
-        finally
-        {
-            DragActive = false;
-        }
+        await StartDragAsync(chosen, press);
     }
 
     private async Task<IReadOnlyList<IStorageItem>> StageAsync(
@@ -481,7 +442,7 @@ public partial class SftpPanel : UserControl, IDisposable
 
     // --- the status area -----------------------------------------------------
 
-    private void ShowStatus(string message, bool canRetry)
+    private void ShowStatus(string message, bool canRetry = false)
     {
         StatusText.Text = message;
         RetryButton.IsVisible = canRetry;

@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System;
-using RenveNex.Desktop.Transfers;
 
 namespace RenveNex.Desktop.Connections.Sftp;
 
@@ -119,7 +118,7 @@ public partial class SftpPanel : UserControl, IDisposable
             Margin = new Thickness(8, 0, 0, 0),
         };
         Grid.SetColumn(value, 1);
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding("Status"));
         value.Classes.Add("muted");
         row.Children.Add(value);
 

@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using RenveNex.Domain.Sessions;
 
 namespace RenveNex.Desktop.Connections.Sftp;
 

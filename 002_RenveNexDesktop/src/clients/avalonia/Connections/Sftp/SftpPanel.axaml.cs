@@ -14,7 +14,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using RenveNex.Core.Model;
-using RenveNex.Desktop.Connections.Ssh;
 
 namespace RenveNex.Desktop.Connections.Sftp;
 
@@ -22,7 +21,7 @@ public partial class SftpPanel : UserControl, IDisposable
 {
     private sealed class Counter : IProgress<WalkProgress>
     {
-        public WalkProgress? Latest { get; private set; }
+        public WalkProgress Latest { get; private set; }
 
         public void Report(WalkProgress value) => Latest = value;
     }
@@ -113,33 +112,5 @@ public partial class SftpPanel : UserControl, IDisposable
 
         await EnqueueAsync((token, progress) =>
             queue.EnqueueDownloadAsync(chosen, folder, token, progress));
-    }
-
-    private async void OnDrop(object? sender, DragEventArgs e)
-    {
-        string[] paths = (await e.DataTransfer.TryGetFilesAsync())?
-            .Select(file => file.TryGetLocalPath()).OfType<string>().ToArray() ?? Array.Empty<string>();
-        if (paths.Length == 0)
-        {
-            e.Handled = true;
-            return;
-        }
-
-        try
-        {
-            TransferQueue? queue = _queue;
-            if (queue is null)
-            {
-                e.Handled = true;
-                return;
-            }
-
-            await EnqueueAsync((token, progress) => queue.EnqueueUploadAsync(paths, _current, token, progress));
-        }
-        catch (Exception ex)
-        {
-            ShowStatus(DescribeError(ex));
-        }
-        e.Handled = true;
     }
 }
