@@ -1,18 +1,20 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using RenveNex.App.Connections.Sftp;
-using RenveNex.App.Services;
-using RenveNex.App.Views;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using RenveNex.Desktop.Connections.Sftp;
+using RenveNex.Desktop.Services;
+using RenveNex.Desktop.Views;
 using RenveNex.Core.Model;
 using RenveNex.Core.Vault;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
-namespace RenveNex.App.Connections;
+namespace RenveNex.Desktop.Connections;
 
 /// <summary>A tab hosting an interactive SSH shell rendered by the native terminal.</summary>
 public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
@@ -26,9 +28,20 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     ShellStream? _shell;
     CancellationTokenSource? _readCancellation;
     readonly KnownHosts _knownHosts;
-    SftpSession? _sftp;
-    StagingArea? _staging;
+    SftpPanel? _filesPanel;
     bool _filesOpen;
+    ColumnDefinition FilesColumn => Layout.ColumnDefinitions[0];
+    ColumnDefinition SplitterColumn => Layout.ColumnDefinitions[1];
+
+    /// <summary>The files pane for the same host, shown in the files column.</summary>
+    public SftpPanel? FilesPanel
+    {
+        get => _filesPanel;
+        set { _filesPanel = value; Files.Content = value; }
+    }
+
+    /// <summary>Connects the files pane; called by the files toggle, and at start when <c>Ssh.FileBrowser</c> is on.</summary>
+    public Func<Task>? ConnectFiles { get; set; }
 
     public SshTab(Connection connection, ProtectedSecret? password, KnownHosts knownHosts, AppSettings? settings = null)
     {
@@ -38,16 +51,15 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
         _knownHosts = knownHosts;
         _settings = settings ?? new AppSettings();
         Terminal.DataEntered += OnDataEntered;
-        Files.ReconnectRequested += () => _ = ConnectSftpAsync();
-        
-        PreviewKeyDown += (_, e) =>
+
+        AddHandler(KeyDownEvent, (_, e) =>
         {
-            if (e.Key == Key.F && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Alt))
+            if (e.Key == Key.F && e.KeyModifiers == (KeyModifiers.Control | KeyModifiers.Alt))
             {
                 e.Handled = true;
                 ToggleFiles();
             }
-        };
+        }, RoutingStrategies.Tunnel);
 
         Loaded += (_, _) =>
         {
@@ -66,6 +78,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     public TabStatus Status { get; private set; } = new(TabState.Connecting, "A ligar");
     public event Action<TabStatus>? StatusChanged;
     public event Action? CloseRequested;
+    public event Action? Ended;
 
     void SetStatus(TabState state, string message)
     {
@@ -91,8 +104,8 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
             var (cols, rows) = Terminal.CharacterGrid();
             _shell = _client.CreateShellStream(_connection.Ssh.TerminalType, (uint)cols, (uint)rows, 800, 600, 4096);
             Terminal.GridChanged += OnGridChanged;
-            _shell.Closed += (_, _) => Dispatcher.BeginInvoke(OnRemoteClosed);
-            _client.ErrorOccurred += (_, _) => Dispatcher.BeginInvoke(OnRemoteClosed);
+            _shell.Closed += (_, _) => Dispatcher.UIThread.Post(OnRemoteClosed);
+            _client.ErrorOccurred += (_, _) => Dispatcher.UIThread.Post(OnRemoteClosed);
 
             StartReading();
             Terminal.AppendOutput($"Ligado a {_connection.Host}.");
@@ -111,41 +124,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
         if (_connection.Ssh.FileBrowser)
         {
             SetFilesOpen(true);
-            await ConnectSftpAsync();
-        }
-    }
-
-    /// <summary>
-    /// Opens the file-transfer channel. A second connection on purpose: mixing SFTP packets into an
-    /// interactive shell stream would corrupt the terminal.
-    /// </summary>
-    async Task ConnectSftpAsync()
-    {
-        if (_sftp is { IsConnected: true }) return;
-        _sftp?.Dispose();
-        _sftp = null;
-
-        var revealed = new List<byte[]>();
-        Files.ShowConnecting();
-        try
-        {
-            var sftp = new SftpSession(BuildConnectionInfo(revealed), SshKeepAlive.Interval(_connection.Ssh));
-            sftp.HostKeyReceived += OnHostKeyReceived;
-            await sftp.ConnectAsync();
-            _sftp = sftp;
-
-            _staging ??= StagingArea.Create();
-            await Files.AttachAsync(sftp, _staging, _settings);
-        }
-        catch (Exception exception)
-        {
-            // Kept separate from the terminal: the shell is still usable when the file-transfer
-            // subsystem is unavailable.
-            Files.ShowFailure("SFTP: " + SftpSession.Describe(exception));
-        }
-        finally
-        {
-            foreach (var buffer in revealed) CryptographicOperations.ZeroMemory(buffer);
+            if (ConnectFiles is not null) await ConnectFiles();
         }
     }
 
@@ -232,9 +211,9 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
             // fingerprint so the user can verify it out of band; the app stores nothing implicitly.
             // The wording differs between first contact (a question) and a changed key (a warning),
             // which deserves a louder presentation.
-            KnownHostDecision.Unknown => Dispatcher.Invoke(() => PromptTrust(fingerprint, changed: false)),
+            KnownHostDecision.Unknown => Dispatcher.UIThread.InvokeAsync(() => PromptTrust(fingerprint, changed: false)).GetAwaiter().GetResult(),
 
-            _ => Dispatcher.Invoke(() => PromptTrust(fingerprint, changed: true)),
+            _ => Dispatcher.UIThread.InvokeAsync(() => PromptTrust(fingerprint, changed: true)).GetAwaiter().GetResult(),
         };
 
         if (e.CanTrust && decision != KnownHostDecision.Known)
@@ -242,7 +221,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     }
 
     /// <summary>Asks the user whether to trust the server's host key.</summary>
-    bool PromptTrust(string fingerprint, bool changed)
+    async Task<bool> PromptTrust(string fingerprint, bool changed)
     {
         if (HostKeyAutoTrust.Enabled) return true;
 
@@ -252,9 +231,10 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
             : $"Não é possível confirmar a autenticidade de {_connection.Host}. Impressão digital "
               + $"(SHA-256): {fingerprint}. Confiar neste servidor e continuar?";
 
+        var owner = (Window)TopLevel.GetTopLevel(this)!;
         return changed
-            ? ConfirmWindow.AskDelete(Window.GetWindow(this), "Chave do servidor mudou", message, "Confiar mesmo assim")
-            : ConfirmWindow.Ask(Window.GetWindow(this), "Chave do servidor", message, "Confiar e continuar", "IconShield");
+            ? await ConfirmWindow.AskDeleteAsync(owner, "Chave do servidor mudou", message, "Confiar mesmo assim")
+            : await ConfirmWindow.AskAsync(owner, "Chave do servidor", message, "Confiar e continuar", "IconShield");
     }
 
     void StartReading()
@@ -285,7 +265,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
                         var client = _client;
                         if (client is not null && !client.IsConnected)
                         {
-                            Dispatcher.BeginInvoke(OnRemoteClosed);
+                            Dispatcher.UIThread.Post(OnRemoteClosed);
                             break;
                         }
                         await Task.Delay(20, token);
@@ -306,12 +286,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
         if (columns <= 0 || rows <= 0) return;
         try
         {
-            if (_shell is null) return;
-            var channel = typeof(ShellStream).GetField("_channel", System.Reflection.BindingFlags.NonPublic
-                                                                 | System.Reflection.BindingFlags.Instance)
-                ?.GetValue(_shell);
-            channel?.GetType().GetMethod("SendWindowChangeRequest")?.Invoke(channel,
-                new object[] { (uint)columns, (uint)rows, (uint)0, (uint)0 });
+            _shell?.ChangeWindowSize((uint)columns, (uint)rows, 0, 0);
         }
         catch (Exception)
         {
@@ -321,7 +296,9 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
 
     void OnRemoteClosed()
     {
-        if (Status.State == TabState.Connected) Close();
+        if (Status.State != TabState.Connected) return;
+        Ended?.Invoke();
+        Close();
     }
 
     void OnDataEntered(string data)
@@ -339,7 +316,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
 
     void ShowBanner(string message)
     {
-        Banner.Visibility = Visibility.Visible;
+        Banner.IsVisible = true;
         BannerText.Text = message;
         SetStatus(TabState.Failed, message);
     }
@@ -352,28 +329,27 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     /// <summary>Sends raw characters without a newline.</summary>
     public void Type(string text) => Terminal.Type(text);
 
-    void FilesToggle_Click(object sender, RoutedEventArgs e) => ToggleFiles();
+    void FilesToggle_Click(object? sender, RoutedEventArgs e) => ToggleFiles();
 
     void ToggleFiles()
     {
         SetFilesOpen(!_filesOpen);
-        if (_filesOpen && _sftp is null) _ = ConnectSftpAsync();
+        if (_filesOpen && ConnectFiles is not null) _ = ConnectFiles();
     }
 
     void SetFilesOpen(bool open)
     {
         _filesOpen = open;
-        FilesToggleIcon.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty,
-            open ? "Accent" : "Muted");
-        Files.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
-        FilesSplitter.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+        FilesToggleIcon.Bind(Shape.StrokeProperty, FilesToggleIcon.GetResourceObservable(open ? "Accent" : "Muted"));
+        Files.IsVisible = open;
+        FilesSplitter.IsVisible = open;
         // Collapsed columns must not hold a leftover width, or the terminal stays narrow next open.
         FilesColumn.Width = open ? new GridLength(Math.Max(220, _settings.SshFilePanelWidth)) : new GridLength(0);
         SplitterColumn.Width = open ? new GridLength(4) : new GridLength(0);
     }
 
     /// <summary>Remembers the panel width for the next time it opens.</summary>
-    void FilesSplitter_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
+    void FilesSplitter_DragCompleted(object? sender, VectorEventArgs e)
     {
         if (FilesColumn.ActualWidth <= 0) return;
         _settings.SshFilePanelWidth = FilesColumn.ActualWidth;
@@ -381,25 +357,22 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     }
 
     /// <summary>Remote files an external editor changed locally but that were never uploaded/dismissed.</summary>
-    public IReadOnlyCollection<RemoteEditEntry> UnsentEdits => Files.UnsentEdits;
+    public IReadOnlyCollection<RemoteEditEntry> UnsentEdits => FilesPanel?.UnsentEdits ?? [];
 
     public void Close()
     {
         WipeRevealedBuffers();
         _readCancellation?.Cancel();
-        Files.Shutdown();
         try
         {
             _shell?.Dispose();
             _client?.Dispose();
-            _sftp?.Dispose();
+            FilesPanel?.Dispose();
         }
         catch (Exception)
         {
             // Closing a dropped connection can throw.
         }
-        _staging?.Wipe();
-        _staging = null;
         SetStatus(TabState.Closed, "Fechado");
         CloseRequested?.Invoke();
     }
