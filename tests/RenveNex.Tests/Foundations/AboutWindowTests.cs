@@ -13,6 +13,7 @@ public class AboutWindowTests
         var window = new AboutWindow();
         window.Show();
 
+        Assert.Equal("CYMENEX Connect", Ui.Find<TextBlock>(window, "ProductText").Text);
         Assert.Equal("Versão 1.0.0", Ui.Find<TextBlock>(window, "VersionText").Text);
         Assert.Equal(AppPaths.DataDirectory, Ui.Find<TextBlock>(window, "DataText").Text);
     }
