@@ -11,6 +11,7 @@ public class TelnetTabTests : TerminalTesting
 {
     static (Window, TelnetTab) Open(int port, string terminalType = "xterm-256color")
     {
+        FreshFont();
         var connection = new Connection { Name = "telnet", Protocol = ConnectionProtocol.Telnet, Host = TestServers.Host, Port = port };
         connection.Telnet.TerminalType = terminalType;
         var tab = new TelnetTab(connection);

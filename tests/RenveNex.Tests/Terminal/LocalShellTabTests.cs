@@ -10,9 +10,10 @@ namespace RenveNex.Tests.Terminal;
 
 public class LocalShellTabTests : TerminalTesting
 {
-    static (Window, LocalShellTab) Open(LocalShellTab? tab = null)
+    static (Window, LocalShellTab) Open(LocalShell? shell = null)
     {
-        tab ??= new LocalShellTab();
+        FreshFont();
+        var tab = shell is null ? new LocalShellTab() : new LocalShellTab(shell);
         var window = new Window { Width = 900, Height = 500, Content = tab };
         window.Show();
         WaitFor(() => tab.Status.State != TabState.Connecting, "estado");
@@ -76,7 +77,7 @@ public class LocalShellTabTests : TerminalTesting
     [AvaloniaFact]
     public void A_shell_that_cannot_start_shows_the_banner()
     {
-        var (_, tab) = Open(new LocalShellTab(new LocalShell("fantasma", "/nao/existe/fantasma", ["-l"])));
+        var (_, tab) = Open(new LocalShell("fantasma", "/nao/existe/fantasma", ["-l"]));
         Assert.Equal(TabState.Failed, tab.Status.State);
         Assert.True(tab.Banner.IsVisible);
         Assert.Equal("Não consegui abrir fantasma: /nao/existe/fantasma não existe.", tab.BannerText.Text);

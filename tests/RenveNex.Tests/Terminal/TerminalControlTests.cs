@@ -14,6 +14,7 @@ public class TerminalControlTests : TerminalTesting
 {
     static (Window Window, TerminalControl Terminal, List<string> Sent, List<(int, int)> Grids) Show()
     {
+        FreshFont();
         var terminal = new TerminalControl();
         var sent = new List<string>();
         var grids = new List<(int, int)>();

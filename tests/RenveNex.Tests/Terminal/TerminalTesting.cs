@@ -6,8 +6,9 @@ namespace RenveNex.Tests.Terminal;
 /// <summary>What the headless terminal tests share.</summary>
 public abstract class TerminalTesting
 {
-    // Each headless test has its own font manager; the terminal's shared font belongs to the last one.
-    protected TerminalTesting() => typeof(TerminalFont)
+    /// <summary>Each headless test has its own font manager; the terminal's shared font belongs to an earlier one.
+    /// Called on the UI thread before a test makes its terminal.</summary>
+    protected static void FreshFont() => typeof(TerminalFont)
         .GetField("_shared", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
 
     /// <summary>Runs the UI thread's work until the condition holds.</summary>
