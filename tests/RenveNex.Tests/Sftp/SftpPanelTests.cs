@@ -140,6 +140,7 @@ public class SftpPanelTests
         var editor = Path.Combine(scratch.Local, "editor.sh");
         File.WriteAllText(editor, "#!/bin/sh\nsleep 1; echo editado >> \"$1\"\n");
         File.SetUnixFileMode(editor, (UnixFileMode)0b111_101_101);
+        var browser = Environment.GetEnvironmentVariable("BROWSER");
         Environment.SetEnvironmentVariable("BROWSER", editor);
         var panel = await AttachedAsync(scratch);
         panel.Select("nota.txt");
@@ -151,6 +152,7 @@ public class SftpPanelTests
 
         Press(panel.EntryList, Key.Enter);
         var ask = await DialogAsync<ConfirmWindow>(panel);
+        Environment.SetEnvironmentVariable("BROWSER", browser);
         Assert.Contains("nota.txt", ask.MessageText.Text);
         ask.Close(true);
         await Until(() => File.ReadAllText(Path.Combine(scratch.Remote, "nota.txt")) == "antes\neditado\n");
