@@ -11,13 +11,14 @@ namespace RenveNex.Tests.Foundations;
 internal static class Ui
 {
     public static T Find<T>(Window window, string name) where T : Control
-        => window.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
+        => window.FindControl<T>(name) ?? throw new InvalidOperationException(name);
 
     public static Button ButtonWith(Window window, string text)
         => window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
 
     public static void Click(Window window, Control control)
     {
+        control.BringIntoView();
         Dispatcher.UIThread.RunJobs();
         var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(centre, MouseButton.Left);
