@@ -73,7 +73,7 @@ internal static class DaemonClient
     /// Existe o <i>arquivo</i> do serviço, e existe o <i>soquete</i> dele — os dois, separados.
     /// </summary>
     public static (bool Installed, bool Responding) DaemonState() =>
-        (File.Exists(ServiceProtocol.LaunchDaemonPath), File.Exists(ServiceProtocol.SocketPath));
+        (File.Exists(MacSystem.Plist), File.Exists(ServiceProtocol.MacSocket));
 
     /// <summary>Se o arquivo do serviço existe; fora do macOS, sempre falso.</summary>
     public static bool? DaemonExists() =>
@@ -110,10 +110,10 @@ internal static class DaemonClient
     /// </summary>
     private static async Task<Stream?> ConnectAsync(CancellationToken ct)
     {
-        var socketPath = ServiceProtocol.SocketPath;
+        var socketPath = ServiceProtocol.MacSocket;
         if (!OperatingSystem.IsMacOS() || !File.Exists(socketPath)) return null;
         var sock = MacSystem.OwnerOf(socketPath);
-        var ident = MacSystem.OwnerOf(ServiceProtocol.ConfigDir);
+        var ident = MacSystem.OwnerOf(ServiceProtocol.MacFolder);
         if (sock is not 0 || ident is not 0)
         {
             return null;

@@ -272,7 +272,7 @@ public partial class UpdateWindow : Window
     internal static Grid Note(string text, Geometry? tick)
     {
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        var icon = new Path
+        var icon = new Avalonia.Controls.Shapes.Path
         {
             Data = tick, Width = 12, Height = 12,
             Margin = new Thickness(0, 3, 10, 0), VerticalAlignment = VerticalAlignment.Top

@@ -265,7 +265,7 @@ public sealed class UpdateCoordinator
   /// How long to wait before the next check: <see cref="AfterFailure"/> after a failed
   /// one, <see cref="Interval"/> otherwise.
   /// </summary>
-  public static TimeSpan WaitAfter(CheckStatus? status) => status is CheckStatus.Failed ? AfterFailure : Interval;
+  public static TimeSpan WaitAfter(CheckStatus? status) => status is CheckStatus.NoConnection ? AfterFailure : Interval;
 
   private void Schedule(CheckStatus? status)
   {
@@ -327,7 +327,7 @@ public sealed class UpdateCoordinator
 
     // Nothing to offer, or an offer put off for later that is neither a failed
     // install nor required.
-    if (quietly.Status is not CheckStatus.Outdated
+    if (quietly.Status is not CheckStatus.Available
       || Available is not { } entry
       || (_postponed.Contains(entry.Version) && _failed != entry.Version && !IsMandatory(entry)))
     {
@@ -452,7 +452,7 @@ public sealed class UpdateCoordinator
     var result = await _updater.CheckAsync();
     var line = result.Status switch
     {
-      CheckStatus.Outdated => $"há a {result.Entry!.Version} ({_updater.Channel})",
+      CheckStatus.Available => $"há a {result.Entry!.Version} ({_updater.Channel})",
       CheckStatus.UpToDate => $"em dia na {CurrentVersion} ({_updater.Channel})",
       CheckStatus.Rejected => "versão oferecida recusada",
       _ => "sem ligação",
@@ -474,7 +474,7 @@ public sealed class UpdateCoordinator
   {
     switch (check.Status)
     {
-      case CheckStatus.Outdated:
+      case CheckStatus.Available:
         ShowAvailable(window, check.Entry!);
         break;
       case CheckStatus.UpToDate:
