@@ -130,7 +130,9 @@ internal sealed class DaemonInstallation
             foreach (var (pid, _) in _system.AppProcesses()) _system.Kill(pid);
 
             using var installer = _system.Start(_system.InstallCommand(prepared.Installer, Path.Combine(_folder, "instalacao.log")));
-            File.WriteAllText(PendingFile, ServiceProtocol.Line(new Pending(version, prepared.Session, installer.Id, installer.StartTime)));
+            // Um instalador que já acabou não deixa nada pendente (e já não tem hora de início).
+            try { File.WriteAllText(PendingFile, ServiceProtocol.Line(new Pending(version, prepared.Session, installer.Id, installer.StartTime))); }
+            catch (InvalidOperationException) when (installer.HasExited) { }
             await installer.WaitForExitAsync().ConfigureAwait(false);
             Finish(version, prepared.Session, installer.ExitCode);
         }
