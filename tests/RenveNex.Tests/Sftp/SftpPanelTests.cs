@@ -156,6 +156,6 @@ public class SftpPanelTests
         Assert.Contains("nota.txt", ask.MessageText.Text);
         ask.Close(true);
         await Until(() => File.ReadAllText(Path.Combine(scratch.Remote, "nota.txt")) == "antes\neditado\n");
-        Assert.Empty(panel.UnsentEdits);
+        await Until(() => panel.UnsentEdits.Count == 0);
     }
 }
