@@ -1,7 +1,8 @@
-namespace RenveNex.App.Connections.Web;
+namespace RenveNex.Desktop.Connections.Web;
 
 /// <summary>Where a page an extension asks to open ends up.</summary>
 public enum ExtensionOpenTarget {
+    None,
     Refused,
     Popup,
     QuickTab

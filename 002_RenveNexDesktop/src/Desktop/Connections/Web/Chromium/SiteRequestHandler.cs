@@ -146,10 +146,10 @@ public sealed class SiteRequestHandler(
 
     public static RequestKind KindOf(CefResourceType type) => type switch
     {
-        CefResourceType.MainFrame => RequestKind.MainFrame,
+        CefResourceType.MainFrame => RequestKind.Document,
         CefResourceType.ServiceWorker => RequestKind.ServiceWorker,
         CefResourceType.Prefetch => RequestKind.Prefetch,
-        _ => RequestKind.Other,
+        _ => RequestKind.SubResource,
     };
 
     /// Os cabeçalhos deste pedido, ou `null` quando não há nada a mudar.

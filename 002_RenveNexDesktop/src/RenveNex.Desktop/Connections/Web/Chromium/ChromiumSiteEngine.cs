@@ -28,7 +28,7 @@ public sealed class ChromiumSiteEngine : ISiteEngine, IDisposable
         _profile = new SiteProfile(options.Connection, ProfilePaths.Default());
 
         var requestHandler = new SiteRequestHandler(options.Options,
-            allowAutofillFor: () => true,
+            ignoreCertificateErrors: () => options.Connection.Web.IgnoreCertificateErrors,
             clearAll: options.ClearAll,
             navigateInstead: options.NavigateInstead);
 

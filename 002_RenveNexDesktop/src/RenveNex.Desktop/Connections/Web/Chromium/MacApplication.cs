@@ -3,7 +3,7 @@ using Avalonia.Platform;
 
 namespace RenveNex.Desktop.Connections.Web.Chromium;
 
-internal static class MacApplication
+internal static partial class MacApplication
 {
     private static bool _installed;
     private static bool _handlingSendEvent;
