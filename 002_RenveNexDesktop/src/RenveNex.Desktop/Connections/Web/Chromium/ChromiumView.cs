@@ -130,7 +130,7 @@ public sealed class ChromiumView : NativeControlHost
         readonly Loads _loads = new(owner);
         readonly Display _display = new(owner);
         readonly Keys _keys = new(owner);
-        readonly Focus _focus = new(owner);
+        readonly Focused _focus = new(owner);
 
         protected override CefLifeSpanHandler GetLifeSpanHandler() => _handlers;
         protected override CefLoadHandler GetLoadHandler() => _loads;
@@ -228,7 +228,7 @@ public sealed class ChromiumView : NativeControlHost
         }
     }
 
-    sealed class Focus(ChromiumView owner) : CefFocusHandler
+    sealed class Focused(ChromiumView owner) : CefFocusHandler
     {
         protected override void OnGotFocus(CefBrowser browser) => owner.PageFocused?.Invoke();
     }
