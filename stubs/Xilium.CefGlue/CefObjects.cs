@@ -29,7 +29,6 @@ public sealed class CefBrowserHost
     public CefRequestContext GetRequestContext() => throw CefRuntime.Missing();
     public nint GetWindowHandle() => throw CefRuntime.Missing();
     public void SetFocus(bool focus) => throw CefRuntime.Missing();
-    public void WasResized() => throw CefRuntime.Missing();
     public void ShowDevTools(CefWindowInfo windowInfo, CefClient client, CefBrowserSettings settings, CefPoint inspectElementAt)
         => throw CefRuntime.Missing();
     public bool SendDevToolsMessage(string message) => throw CefRuntime.Missing();
@@ -128,7 +127,6 @@ public sealed class CefCallback
 {
     private CefCallback() { }
     public void Continue() => throw CefRuntime.Missing();
-    public void Cancel() => throw CefRuntime.Missing();
 }
 
 public sealed class CefBeforeDownloadCallback : IDisposable
@@ -161,34 +159,22 @@ public sealed class CefKeyEvent
     public bool FocusOnEditableField { get; set; }
 }
 
-public enum CefKeyEventType { RawKeyDown, KeyDown, KeyUp, Char }
+public enum CefKeyEventType { RawKeyDown }
 
 [Flags]
-public enum CefEventFlags
-{
-    None = 0, CapsLockOn = 1 << 0, ShiftDown = 1 << 1, ControlDown = 1 << 2, AltDown = 1 << 3,
-    LeftMouseButton = 1 << 4, MiddleMouseButton = 1 << 5, RightMouseButton = 1 << 6, CommandDown = 1 << 7,
-}
+public enum CefEventFlags { None = 0, ShiftDown = 1 << 1, ControlDown = 1 << 2, AltDown = 1 << 3, CommandDown = 1 << 7 }
 
-public enum CefValueType { Invalid, Null, Bool, Int, Double, String, Binary, Dictionary, List }
+public enum CefValueType { Bool = 2 }
 
-public enum CefCookieSameSite { Unspecified, NoRestriction, LaxMode, StrictMode }
+public enum CefCookieSameSite { Unspecified }
 
-public enum CefReturnValue { Cancel, Continue, ContinueAsync }
+public enum CefReturnValue { Cancel, Continue }
 
-public enum CefUrlRequestStatus { Unknown, Success, IOPending, Canceled, Failed }
+public enum CefUrlRequestStatus { Success = 1 }
 
-public enum CefWindowOpenDisposition { Unknown, CurrentTab, SingletonTab, NewForegroundTab, NewBackgroundTab, NewPopup, NewWindow }
+public enum CefWindowOpenDisposition { Unknown }
 
-public enum CefResourceType
-{
-    MainFrame, SubFrame, Stylesheet, Script, Image, FontResource, SubResource, Object, Media, Worker,
-    SharedWorker, Prefetch, Favicon, Xhr, Ping, ServiceWorker, CspReport, PluginResource,
-}
+public enum CefResourceType { MainFrame = 0, Prefetch = 11, ServiceWorker = 15 }
 
-/// <summary>Chromium's net error codes (a few of them; the rest arrive as numbers).</summary>
-public enum CefErrorCode
-{
-    None = 0, Failed = -2, Aborted = -3, TimedOut = -7, ConnectionRefused = -102, NameNotResolved = -105,
-    CertCommonNameInvalid = -200, CertDateInvalid = -201, CertAuthorityInvalid = -202,
-}
+/// <summary>Chromium's net error codes: the one the program names; the rest arrive as numbers.</summary>
+public enum CefErrorCode { Aborted = -3 }

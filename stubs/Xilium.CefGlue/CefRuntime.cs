@@ -16,12 +16,12 @@ public static class CefRuntime
     public static void Shutdown(bool force) => throw Missing();
 }
 
-public sealed class CefMainArgs(string[] args)
+public sealed class CefMainArgs
 {
-    public string[] Args { get; } = args;
+    public CefMainArgs(string[] args) { }
 }
 
-public enum CefLogSeverity { Default, Verbose, Info, Warning, Error, Fatal, Disable = 99 }
+public enum CefLogSeverity { Warning = 4 }
 
 public sealed class CefSettings
 {
@@ -51,7 +51,7 @@ public sealed class CefRequestContextSettings
 public sealed class CefBrowserSettings;
 
 [Flags]
-public enum CefSchemeOptions { None = 0, Standard = 1, Local = 2, DisplayIsolated = 4, Secure = 8, CorsEnabled = 16 }
+public enum CefSchemeOptions { Standard = 1, Local = 2, Secure = 8 }
 
 public sealed class CefCommandLine
 {

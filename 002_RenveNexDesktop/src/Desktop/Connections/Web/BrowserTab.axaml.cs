@@ -39,7 +39,7 @@ namespace RenveNex.Desktop.Connections.Web
         {
         }
 
-        public BrowserTab(Connection connection, bool isQuickTab, string? initialUrl = null)
+        public BrowserTab(Connection connection, bool isQuickTab = false, string? initialUrl = null)
             : this(connection, isQuickTab, initialUrl, true)
         {
         }
