@@ -18,7 +18,7 @@ public sealed record TypedCredentials(
 public partial class ConnectionEditor : Window
 {
 #pragma warning disable AVLN1000 // Event handler must be public
-    private async void Pick(object? s, RoutedEventArgs e)
+    private async void BrowseKey_Click(object? s, RoutedEventArgs e)
     {
         // Início na pasta da chave atual; fallback para ~/.ssh
         IStorageFolder? startFolder = null;

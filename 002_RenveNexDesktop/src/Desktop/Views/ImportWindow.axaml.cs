@@ -43,6 +43,20 @@ public partial class ImportWindow : Window
     {
     }
 
+    public ImportWindow(VaultSession session, ImportSource source)
+    {
+        InitializeComponent();
+        _session = session;
+        _source = source;
+        if (source == ImportSource.PrilaFen)
+        {
+            Title = HeadingText.Text = "Importar da CYMENEX Connect";
+            LocationLabel.Text = "Ficheiro";
+        }
+        Reset();
+        DescribeLocation();
+    }
+
     public int Imported { get; private set; }
 
     /// <summary>Quantos snippets o cofre ganhou.</summary>
@@ -205,7 +219,7 @@ public partial class ImportWindow : Window
         {
             string message = ex.Failure switch
             {
-                TerminalsFailure.NotFound => "Não encontrei dados do Terminals nessa pasta.",
+                TerminalsFailure.DataNotFound => "Não encontrei dados do Terminals nessa pasta.",
                 TerminalsFailure.WrongPassword => "Palavra-passe mestra incorreta.",
                 _ => "Não consegui ler o Favorites.xml.",
             };
@@ -252,7 +266,7 @@ public partial class ImportWindow : Window
             // Na mão, porque uma senha errada não é igual a um ficheiro morto.
             failure = ex.Failure switch
             {
-                PrilaFenExportFailure.InvalidFile => "Esse ficheiro não é uma exportação da CYMENEX Connect.",
+                PrilaFenExportFailure.NotAnExport => "Esse ficheiro não é uma exportação da CYMENEX Connect.",
                 PrilaFenExportFailure.WrongPassword => "Palavra-passe incorreta.",
                 _ => ex.Message,
             };

@@ -18,9 +18,28 @@ public partial class SnippetEditor : Window
 
     public SnippetEditor() : this(new Snippet(), [], isNew: true) { }
 
+    public SnippetEditor(Snippet draft, IReadOnlyList<string> groups, bool isNew)
+    {
+        InitializeComponent();
+        TitleText.Text = isNew ? "Novo snippet" : "Editar snippet";
+        NameBox.Text = draft.Name;
+        GroupBox.Text = draft.Group;
+        CommandBox.Text = draft.Command;
+        foreach (var group in groups)
+        {
+            var chip = new Button { Content = group, Padding = new Avalonia.Thickness(9, 3), Margin = new Avalonia.Thickness(0, 0, 6, 6), FontSize = 11.5, Classes = { "ghost", "chip" } };
+            chip.Click += (_, _) => { GroupBox.Text = group; CommandBox.Focus(); };
+            GroupChips.Children.Add(chip);
+        }
+        GroupChips.IsVisible = groups.Count > 0;
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        Opened += (_, _) => (isNew && draft.Command.Length == 0 ? NameBox : CommandBox).Focus();
+        Result = draft;
+    }
+
     internal Snippet Result { get; }
 
-    public static async Task<Snippet?> EditAsync(Window owner, Snippet snippet, IEnumerable<Snippet> all, bool isNew)
+    public static async Task<Snippet?> EditAsync(Window owner, Snippet snippet, IEnumerable<Snippet> all, bool creating = false)
     {
         // Edita uma cópia: o Cancelar não pode sujar o original.
         var draft = new Snippet
@@ -30,7 +49,7 @@ public partial class SnippetEditor : Window
             Group = snippet.Group,
             Command = snippet.Command
         };
-        var editor = new SnippetEditor(draft, SnippetCatalog.GroupNames(all), isNew);
+        var editor = new SnippetEditor(draft, SnippetCatalog.GroupNames(all), creating);
         if (!await editor.ShowDialog<bool>(owner))
         {
             return null;

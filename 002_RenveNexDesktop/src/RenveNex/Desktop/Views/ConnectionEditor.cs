@@ -161,7 +161,7 @@ public partial class ConnectionEditor : Window
         if (int.TryParse(PortBox.Text, out var port) && ProtocolDefaults.IsWellKnown(port))
             PortBox.Text = ProtocolDefaults.Port(Chosen()).ToString(CultureInfo.InvariantCulture);
 
-        var web = Chosen() == ConnectionProtocol.Web;
+        var web = Chosen() == ConnectionProtocol.Http;
         var host = (HostBox.Text ?? "").Trim();
         // An empty web host gets its scheme seeded; switching to a non-web
         // protocol drops a bare seed again.
@@ -186,14 +186,14 @@ public partial class ConnectionEditor : Window
     private void SelectProtocol(ConnectionProtocol protocol)
     {
         var index = Array.IndexOf(Protocols,
-            protocol == ConnectionProtocol.Https ? ConnectionProtocol.Web : protocol);
+            protocol == ConnectionProtocol.Https ? ConnectionProtocol.Http : protocol);
         ProtocolBox.SelectedIndex = Math.Max(index, 0);
     }
 
     private void UpdateProtocolPanels()
     {
         var p = Chosen();
-        var web = p is ConnectionProtocol.Web or ConnectionProtocol.Https;
+        var web = p is ConnectionProtocol.Http or ConnectionProtocol.Https;
         RdpPanel.IsVisible = p == ConnectionProtocol.Rdp;
         SshPanel.IsVisible = p == ConnectionProtocol.Ssh;
         VncPanel.IsVisible = p == ConnectionProtocol.Vnc;
@@ -215,7 +215,7 @@ public partial class ConnectionEditor : Window
         {
             ConnectionProtocol.Ssh => "IconTerminal",
             ConnectionProtocol.Telnet => "IconTerminal",
-            ConnectionProtocol.Web => "IconGlobe",
+            ConnectionProtocol.Http => "IconGlobe",
             ConnectionProtocol.Https => "IconGlobe",
             ConnectionProtocol.Ftp => "IconTransfer",
             _ => "IconMonitor"
@@ -236,7 +236,7 @@ public partial class ConnectionEditor : Window
         if (_loading || TestBox == null) return;
         // Keep the test box following the host for as long as it has not been
         // typed in.
-        if (Chosen() == ConnectionProtocol.Web && !_testTyped)
+        if (Chosen() == ConnectionProtocol.Http && !_testTyped)
         {
             _fillingTest = true;
             TestBox.Text = WebAddress.HostNameOf(HostBox.Text ?? "");

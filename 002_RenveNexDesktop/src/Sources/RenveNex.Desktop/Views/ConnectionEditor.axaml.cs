@@ -8,8 +8,8 @@ public partial class ConnectionEditor : Window
 {
     static readonly ConnectionProtocol[] Protocols =
     {
-        ConnectionProtocol.Rdp, ConnectionProtocol.Ssh, ConnectionProtocol.Web,
-        ConnectionProtocol.Telnet, ConnectionProtocol.Vnc, ConnectionProtocol.Ftp,
+        ConnectionProtocol.Rdp, ConnectionProtocol.Ssh, ConnectionProtocol.Vnc,
+        ConnectionProtocol.Telnet, ConnectionProtocol.Http, ConnectionProtocol.Ftp,
     };
     string Pw(char[] chars) => PasswordBox.Text = new string(chars);
     string Key(char[] chars) => KeyPassphraseBox.Text = new string(chars);

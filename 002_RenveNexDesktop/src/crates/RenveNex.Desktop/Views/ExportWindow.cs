@@ -19,6 +19,16 @@ public partial class ExportWindow : Window
     public ExportWindow() : this(new VaultDocument()) { }
     public ExportWindow(VaultSession session) : this(session.Document) { }
 
+    public ExportWindow(VaultDocument document)
+    {
+        InitializeComponent();
+        _document = document;
+        SubtitleText.Text = Describe(document);
+        ChooseFile = AskWhereToSaveAsync;
+        Opened += Window_Opened;
+        Closing += Window_Closing;
+    }
+
     public string? ExportedTo { get; private set; }
     public int Exported { get; private set; }
 
