@@ -72,7 +72,7 @@ public partial class ConnectionEditor : Window
     }
 
     /// <summary>Text the user typed, as opposed to what was put there to show a secret back.</summary>
-    private void Password_Changed(object? sender, TextChangedEventArgs e)
+    private void Password_Changed(object? sender, TextChangingEventArgs e)
     {
         if (!_filling) _showingStored = false;
         if (PasswordHint is not null) UpdatePasswordHint();
@@ -116,7 +116,7 @@ public partial class ConnectionEditor : Window
         KeyPassphraseBox.Focus();
     }
 
-    private void KeyPassphrase_Changed(object? sender, TextChangedEventArgs e)
+    private void KeyPassphrase_Changed(object? sender, TextChangingEventArgs e)
     {
         if (!_keyFilling) _keyShowingStored = false;
     }
@@ -168,12 +168,13 @@ public partial class ConnectionEditor : Window
         _connection.Password?.UseChars(chars => plain = new string(chars));
         if (plain is not null)
         {
-            await ClipboardHelper.CopyTransientAsync(this, plain, _clipboardSeconds);
+            // The clipboard keeps what it is given and hands it out when pasted (X11): its own copy, not the one wiped here.
+            await ClipboardHelper.CopyTransientAsync(this, new string(plain.AsSpan()), _clipboardSeconds);
             TransientString.Wipe(plain);
         }
     }
 
-    private void Test_Changed(object? sender, TextChangedEventArgs e)
+    private void Test_Changed(object? sender, TextChangingEventArgs e)
     {
         if (!_loading && !_fillingTest) _testTyped = true;
         RefreshTest();
