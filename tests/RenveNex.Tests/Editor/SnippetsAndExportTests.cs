@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RenveNex.Core.Import;
@@ -52,7 +54,9 @@ public class SnippetsAndExportTests
 
         Click(editor, "Rede");
         editor.CommandBox.Text = "ip -br a";
-        Click(editor, "Guardar");
+        editor.CommandBox.Focus();
+        editor.KeyPress(Key.Return, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
 
         var saved = vault.Reopened().Snippets.Single(s => s.Command == "ip -br a");
         Assert.Equal(("ip -br a", "Rede"), (saved.Name, saved.Group));
