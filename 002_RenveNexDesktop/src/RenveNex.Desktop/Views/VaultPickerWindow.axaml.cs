@@ -26,6 +26,16 @@ public partial class VaultPickerWindow : Window
     {
     }
 
+    public VaultPickerWindow(Gestao360Session session)
+    {
+        InitializeComponent();
+        _session = session;
+        _pinBoxes = new TextBox[PinLength];
+        BuildPinCells();
+        Opened += Window_Opened;
+        Closed += Window_Closed;
+    }
+
     /// <summary>The password fetched from the vault, held protected.</summary>
     public ProtectedSecret? Password { get; private set; }
 
@@ -399,7 +409,7 @@ public partial class VaultPickerWindow : Window
         }
         catch (Gestao360Exception e)
         {
-            if (e.Failure == Gestao360Failure.SessionUnavailable && _transport is not null)
+            if (e.Failure == Gestao360Failure.SessionExpired && _transport is not null)
             {
                 // The session is gone; the cached transport can't be reused.
                 _transport.Dispose();
