@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using RenveNex.Core.Gestao360;
+using RenveNex.Core.Model;
 using RenveNex.Core.Vault;
 using RenveNex.Desktop.Services;
 using RenveNex.Desktop.Views;
@@ -10,11 +11,11 @@ using RenveNex.Tests.Foundations;
 
 namespace RenveNex.Tests.Gestao360;
 
-/// <summary>"Do cofre" as the connection editor calls it: Gestao360PasswordSource.PickAsync over its owner window.</summary>
+/// <summary>"Do cofre" in the connection editor: Gestao360PasswordSource.PickAsync opens the picker over it.</summary>
 public class VaultPickerTests
 {
     [AvaloniaFact]
-    public async Task Search_choose_and_pin_fill_the_records_password()
+    public async Task Search_choose_and_pin_fill_the_editor_from_the_record()
     {
         var session = new Gestao360Session(new PortableMachineProtector(),
             Path.Combine(Directory.CreateTempSubdirectory("renvenex-g360-").FullName, Gestao360Session.FileName),
@@ -22,11 +23,12 @@ public class VaultPickerTests
         await session.SignInAsync(TestServers.Gestao360User, TestServers.Gestao360Password, TestServers.Gestao360Pin);
         var source = new Gestao360PasswordSource(session);
         Assert.True(source.IsAvailable);
-        var owner = new Window();
-        owner.Show();
+        var connection = new Connection { Name = "Nova ligação" };
+        var editor = new ConnectionEditor(connection, new VaultDocument(), source);
+        editor.Show();
 
-        var picking = source.PickAsync(owner);
-        var picker = Assert.IsType<VaultPickerWindow>(Assert.Single(owner.OwnedWindows));
+        Ui.Click(editor, editor.VaultButton);
+        var picker = Assert.IsType<VaultPickerWindow>(Assert.Single(editor.OwnedWindows));
         var list = Ui.Find<ListBox>(picker, "List");
         var next = Ui.Find<Button>(picker, "NextButton");
         void Search(string text)
@@ -70,13 +72,12 @@ public class VaultPickerTests
         Assert.True(picker.PinBoxes.All(b => string.IsNullOrEmpty(b.Text)));
 
         EnterPin(TestServers.Gestao360Pin);
-        Ui.WaitUntil(() => picking.IsCompleted);
-        var picked = await picking;
-        Assert.NotNull(picked);
-        Assert.Equal("segredo-teste1", picked.PlainPassword);
-        picked.Password.UseChars(chars => Assert.Equal("segredo-teste1", new string(chars)));
-        Assert.Equal(("Servidor web", "root", "127.0.0.1", (int?)2222, "Clientes / Alfa · Servidor web"),
-            (picked.RecordTitle, picked.Username, picked.Host, picked.Port, picked.Origin));
-        owner.Close();
+        Ui.WaitUntil(() => editor.VaultOrigin.IsVisible);
+        Assert.False(picker.IsVisible);
+        Assert.Equal("segredo-teste1", editor.PasswordBox.Text);
+        connection.Password!.UseChars(chars => Assert.Equal("segredo-teste1", new string(chars)));
+        Assert.Equal(("Servidor web", "root", "127.0.0.1", "2222", "Vinda de Clientes / Alfa · Servidor web"),
+            (editor.NameBox.Text, editor.UserBox.Text, editor.HostBox.Text, editor.PortBox.Text, editor.VaultOriginText.Text));
+        editor.Close();
     }
 }
