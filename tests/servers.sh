@@ -122,8 +122,9 @@ start_ftp() {
 
 start_rdp() {
   running xrdp && return 0
-  sed -e 's|^port=.*|port=tcp://127.0.0.1:3389|' -e 's|^autorun=.*|autorun=Xvnc|' \
-    -e 's|^#\?autorun=.*|autorun=Xvnc|' /etc/xrdp/xrdp.ini > "$STATE/xrdp.ini"
+  # Only the first port= (the listener in [Globals]); the session sections keep theirs.
+  sed -e '0,/^port=/s|^port=.*|port=tcp://127.0.0.1:3389|' -e 's|^#\?autorun=.*|autorun=Xvnc|' \
+    /etc/xrdp/xrdp.ini > "$STATE/xrdp.ini"
   grep -q '^autorun=' "$STATE/xrdp.ini" || sed -i 's|^\[Globals\]|[Globals]\nautorun=Xvnc|' "$STATE/xrdp.ini"
   cp "$STATE/xrdp.ini" /etc/xrdp/xrdp.ini
   [ -f /etc/xrdp/key.pem ] || true
