@@ -64,7 +64,7 @@ public static class VncKeys
         Key.RightCtrl => 0xffe4,
         Key.Capital => 0xffe5,
         Key.LeftAlt => 0xffe9,
-        Key.RightAlt => macOS ? 0xffea : 0xff7e,
+        Key.RightAlt => macOS ? AltRight : ModeSwitch,
         Key.LWin => 0xffeb,
         Key.RWin => 0xffec,
         Key.Apps => 0xff67,

@@ -2,15 +2,20 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Threading;
 using RenveNex.Core.Model;
 using RenveNex.Core.Vault;
 
-namespace RenveNex.App.Connections.Vnc;
+namespace RenveNex.Desktop.Connections.Vnc;
 
 /// <summary>
 /// a single VNC connection drawn in its own tab. The screen is a <see cref="WriteableBitmap"/>
@@ -28,8 +33,11 @@ public partial class VncTab : UserControl, IConnectionTab
     private RfbClient? _client;
     private WriteableBitmap? _bitmap;
 
-    /// <summary>set when the next composition frame should redraw; updates are background traffic.</summary>
-    private bool _dirty;
+    /// <summary>set when a redraw is already posted; updates are background traffic.</summary>
+    private int _dirty;
+
+    /// <summary>keysyms sent for keys pressed with Ctrl or Alt held, so their release sends the same.</summary>
+    private readonly Dictionary<Key, uint> _chords = new();
 
     public VncTab(Connection connection, ProtectedSecret? password)
     {
@@ -37,32 +45,31 @@ public partial class VncTab : UserControl, IConnectionTab
         _connection = connection;
         _password   = password;
 
-        ViewOnlyTag.Visibility = connection.Vnc.ViewOnly ? Visibility.Visible : Visibility.Collapsed;
+        ViewOnlyTag.IsVisible = connection.Vnc.ViewOnly;
 
         if (connection.Vnc.ScaleToFit)
         {
+            // centred, an Avalonia Image measures to the uniform size and stays in the middle.
             Screen.Stretch             = Stretch.Uniform;
-            Screen.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-            Screen.VerticalAlignment   = System.Windows.VerticalAlignment.Stretch;
             Scroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             Scroller.VerticalScrollBarVisibility   = ScrollBarVisibility.Disabled;
         }
 
         Loaded += (_, _) =>
         {
-            if (!_started) { _started = true; ConnectAsync(); }
+            if (!_started) { _started = true; _ = ConnectAsync(); }
             Focus();
         };
 
         ContextMenu = BuildContextMenu();
 
-        MouseDown       += (sender, e) => { Focus(); SendPointer(sender, e); };
-        MouseUp         += SendPointer;
-        MouseMove       += SendPointer;
-        MouseWheel      += OnWheel;
-        PreviewKeyDown  += (_, e) => SendKey(e, down: true);
-        PreviewKeyUp    += (_, e) => SendKey(e, down: false);
-        PreviewTextInput += OnTextInput;
+        PointerPressed      += (sender, e) => { Focus(); SendPointer(sender, e); };
+        PointerReleased     += SendPointer;
+        PointerMoved        += SendPointer;
+        PointerWheelChanged += OnWheel;
+        AddHandler(KeyDownEvent,   (_, e) => SendKey(e, down: true),  RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent,     (_, e) => SendKey(e, down: false), RoutingStrategies.Tunnel);
+        AddHandler(TextInputEvent, OnTextInput, RoutingStrategies.Tunnel);
     }
 
     /// <summary>raised whenever this tab's state changes; the tool window keeps a
@@ -71,6 +78,9 @@ public partial class VncTab : UserControl, IConnectionTab
 
     /// <summary>ask the tool window to close this tab.</summary>
     public event Action? CloseRequested;
+
+    /// <summary>raised when the server ends the connection.</summary>
+    public event Action? Ended;
 
     private bool _started;
 
@@ -116,11 +126,10 @@ public partial class VncTab : UserControl, IConnectionTab
 
             _client = client;
 
-            _bitmap = new WriteableBitmap(client.Width, client.Height, 96, 96, PixelFormats.Bgr32, null);
+            _bitmap = NewBitmap(client.Width, client.Height);
             Screen.Source = _bitmap;
             SizeScreen(client.Width, client.Height);
-
-            CompositionTarget.Rendering += OnRendering;
+            Redraw();
 
             string name = client.DesktopName.Length > 0 ? " — " + client.DesktopName : "";
             SetStatus(TabState.Connected, $"Ligado a {_connection.Host}:{port}{name}");
@@ -143,41 +152,43 @@ public partial class VncTab : UserControl, IConnectionTab
 
     private void OnUpdated(int x, int y, int width, int height)
     {
-        // updates can arrive many times a frame; one repaint per frame is enough.
-        _dirty = true;
+        // updates can arrive many times a frame; one repaint per burst is enough.
+        if (Interlocked.Exchange(ref _dirty, 1) == 0)
+            Dispatcher.UIThread.Post(Redraw, DispatcherPriority.Render);
     }
 
-    private void OnRendering(object? sender, EventArgs e)
+    private void Redraw()
     {
-        if (!_dirty || _client is null || _bitmap is null) return;
-        _dirty = false;
+        Interlocked.Exchange(ref _dirty, 0);
+        if (_client is null || _bitmap is null) return;
 
-        byte[] framebuffer = _client.Framebuffer;
-        if (_bitmap.PixelWidth != _client.Width || _bitmap.PixelHeight != _client.Height)
+        RfbFramebuffer screen = _client.Screen;
+        if (_bitmap.PixelSize.Width != screen.Width || _bitmap.PixelSize.Height != screen.Height)
         {
-            _bitmap = new WriteableBitmap(_client.Width, _client.Height, 96, 96,
-                                          PixelFormats.Bgr32, null);
+            _bitmap = NewBitmap(screen.Width, screen.Height);
             Screen.Source = _bitmap;
-            SizeScreen(_client.Width, _client.Height);
+            SizeScreen(screen.Width, screen.Height);
         }
 
-        try
+        using (ILockedFramebuffer target = _bitmap.Lock())
         {
-            _bitmap.WritePixels(new Int32Rect(0, 0, _client.Width, _client.Height),
-                                framebuffer, _client.Width * 4, 0);
+            // a frame buffer resized meanwhile has the wrong shape; the update that follows will do.
+            if (!screen.CopyTo(target.Address, target.RowBytes, target.Size.Width, target.Size.Height,
+                               0, 0, screen.Width, screen.Height)) return;
         }
-        catch (Exception)
-        {
-            // a frame buffer that has not yet been updated has the wrong shape; the next frame will do.
-        }
+        Screen.InvalidateVisual();
     }
+
+    private static WriteableBitmap NewBitmap(int width, int height) =>
+        new(new PixelSize(width, height), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
 
     private void OnEnded(string? reason)
     {
-        Dispatcher.BeginInvoke(() =>
+        Dispatcher.UIThread.Post(() =>
         {
             if (reason is null) Close();
             else ShowBanner("Ligação terminada: " + reason);
+            Ended?.Invoke();
         });
     }
 
@@ -196,27 +207,27 @@ public partial class VncTab : UserControl, IConnectionTab
     }
 
     /// <summary>the screen-space position of the pointer in the remote frame, or null while there is none.</summary>
-    private (int X, int Y)? ToRemote(MouseEventArgs e)
+    private (int X, int Y)? ToRemote(PointerEventArgs e)
     {
-        if (_client is null || Screen.ActualWidth <= 0 || Screen.ActualHeight <= 0) return null;
+        if (_client is null || Screen.Bounds.Width <= 0 || Screen.Bounds.Height <= 0) return null;
 
         Point point = e.GetPosition(Screen);
-        int x = (int)(point.X / Screen.ActualWidth * _client.Width);
-        int y = (int)(point.Y / Screen.ActualHeight * _client.Height);
+        int x = (int)(point.X / Screen.Bounds.Width * _client.Width);
+        int y = (int)(point.Y / Screen.Bounds.Height * _client.Height);
         return (x, y);
     }
 
-    private void SendPointer(object? sender, MouseEventArgs e)
+    private void SendPointer(object? sender, PointerEventArgs e)
     {
         if (!CanSend || ToRemote(e) is not var (x, y)) return;
-        _client!.SendPointer(x, y, VncKeys.ButtonMask(e.LeftButton, e.MiddleButton, e.RightButton));
+        _client!.SendPointer(x, y, VncKeys.ButtonMask(e.GetCurrentPoint(Screen).Properties));
     }
 
-    private void OnWheel(object? sender, MouseWheelEventArgs e)
+    private void OnWheel(object? sender, PointerWheelEventArgs e)
     {
         if (!CanSend || ToRemote(e) is not var (x, y)) return;
 
-        int button = VncKeys.WheelButton(e.Delta);
+        int button = VncKeys.WheelButton(e.Delta.Y);
         _client!.SendPointer(x, y, button);       // press
         _client .SendPointer(x, y, 0);            // release
     }
@@ -225,25 +236,33 @@ public partial class VncTab : UserControl, IConnectionTab
     {
         if (!CanSend) return;
 
-        Key key = e.Key == Key.System ? e.SystemKey : e.Key;
-        if (VncKeys.FromKey(key) is not { } keysym) return;
+        Key key = e.Key;
+        uint? keysym = VncKeys.FromKey(key);
+        if (keysym is null)
+        {
+            // with Ctrl or Alt held no text comes: the key goes as what it means without the chord.
+            if (down && (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) != 0
+                && VncKeys.ForChord(key, e.KeySymbol) is { } chord)
+                _chords[key] = chord;
+            if (!_chords.TryGetValue(key, out uint held)) return;
+            if (!down) _chords.Remove(key);
+            keysym = held;
+        }
 
         e.Handled = true;
-        _client!.SendKey(keysym, down);
+        _client!.SendKey(keysym.Value, down);
     }
 
-    private void OnTextInput(object? sender, TextCompositionEventArgs e)
+    private void OnTextInput(object? sender, TextInputEventArgs e)
     {
-        if (!CanSend || e.Text.Length == 0) return;
+        if (!CanSend || string.IsNullOrEmpty(e.Text)) return;
         e.Handled = true;
 
         // text the keyboard alone would not reach — glyphs with no key of their own.
-        string text = e.Text;
-        for (int i = 0; i < text.Length; i++)
+        foreach (Rune rune in e.Text.EnumerateRunes())
         {
-            char c = text[i];
-            if (c < 32) continue;
-            uint keysym = VncKeys.FromChar(c);
+            if (!VncKeys.IsTypeable(rune)) continue;
+            uint keysym = VncKeys.FromRune(rune);
             _client!.SendKey(keysym, true);
             _client .SendKey(keysym, false);
         }
@@ -252,9 +271,9 @@ public partial class VncTab : UserControl, IConnectionTab
     private void OnRemoteCutText(string text)
     {
         // the remote machine's clipboard arrives on the read pump; the clipboard wants the UI thread.
-        Dispatcher.BeginInvoke(() =>
+        Dispatcher.UIThread.Post(async () =>
         {
-            try { Clipboard.SetText(text); }
+            try { if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard) await clipboard.SetTextAsync(text); }
             catch (Exception) { /* the clipboard is sometimes busy; the next copy takes again */ }
         });
     }
@@ -289,19 +308,20 @@ public partial class VncTab : UserControl, IConnectionTab
         _client .SendKey(control, false);
     }
 
-    private void SendClipboard()
+    private async void SendClipboard()
     {
         if (!CanSend) return;
         try
         {
-            if (Clipboard.ContainsText()) _client!.SendCutText(Clipboard.GetText());
+            if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard
+                && await clipboard.TryGetTextAsync() is { } text) _client?.SendCutText(text);
         }
         catch (Exception) { }
     }
 
     private void ShowBanner(string message)
     {
-        Banner.Visibility = Visibility.Visible;
+        Banner.IsVisible = true;
         BannerText.Text = message;
         SetStatus(TabState.Failed, message);
     }
@@ -309,7 +329,6 @@ public partial class VncTab : UserControl, IConnectionTab
     /// <inheritdoc />
     public void Close()
     {
-        CompositionTarget.Rendering -= OnRendering;
         _client?.Dispose();
         _client = null;
         SetStatus(TabState.Closed, "Fechado");
