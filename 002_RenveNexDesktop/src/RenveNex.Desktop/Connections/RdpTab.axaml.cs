@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RenveNex.Core;
@@ -653,7 +654,7 @@ public partial class RdpTab : UserControl, IConnectionTab
         StatusText.Text = title;
         DetailText.Text = detail;
         DetailText.IsVisible = detail.Length > 0;
-        if (TryFindResource(BrushFor(state), ActualThemeVariant, out object? brushResource)
+        if (this.TryFindResource(BrushFor(state), ActualThemeVariant, out object? brushResource)
             && brushResource is Avalonia.Media.IBrush brush)
             StatusDot.Fill = brush;
         Status = new TabStatus(state, title);
