@@ -272,6 +272,8 @@ public partial class RdpTab : UserControl, IConnectionTab
         StatusBar.IsVisible = fullScreen;
         SetState(TabState.Connected, "Ligado",
             fullScreen ? "O ambiente remoto abriu numa janela própria." : "");
+        // The client may have started before the tab had a size; its window takes the tab's now.
+        if (!_inProcess) Restart(_resize);
         if (_inProcess)
         {
             // The picture takes the keyboard as soon as the connection is
