@@ -4,6 +4,7 @@ using RenveNex.Desktop.Connections;
 
 namespace RenveNex.Tests.Rdp;
 
+[Collection("RDP")]
 public sealed class ExternalRdpTests
 {
     private static Connection Connection() => new()

@@ -7,6 +7,7 @@ namespace RenveNex.Tests.Rdp;
 /// under xvfb-run: tests/RdpWindow holds one RdpTab and answers commands (the headless platform has no
 /// native child window for FreeRDP to draw into).
 /// </summary>
+[Collection("RDP")] // ExternalRdpTests puts a stand-in client on PATH for a moment
 public sealed class RdpTabTests
 {
     // RdpTab joins the build once TabServices (main window) and TypedCredentials (connection editor) do.
@@ -60,6 +61,34 @@ public sealed class RdpTabTests
             throw new EndOfStreamException("the RDP window ended without " + prefix);
         }
 
+        /// <summary>Sends <paramref name="command"/> until its answer is <paramref name="expected"/>, or 10 s pass.</summary>
+        public async Task<string> Until(string command, string prefix, string expected)
+        {
+            string answer = "";
+            for (int i = 0; i < 20 && answer != expected; i++)
+            {
+                if (i > 0) await Task.Delay(500);
+                Send(command);
+                answer = await Next(prefix);
+            }
+            return answer;
+        }
+
+        /// <summary>The size of FreeRDP's window inside the tab and whether it shows more than one colour, once it is <paramref name="size"/> and drawn or 10 s pass.</summary>
+        public async Task<(string Size, bool Drawn)> Look(string size)
+        {
+            (string, bool) seen = default;
+            for (int i = 0; i < 20; i++)
+            {
+                await Task.Delay(500);
+                Send("look");
+                var child = (await Next("CHILD")).Split(' ');
+                seen = (child[0], child.Length > 1 && int.Parse(child[1]) > 1);
+                if (seen == (size, true)) break;
+            }
+            return seen;
+        }
+
         public void Dispose()
         {
             _process.StandardInput.Close();
@@ -74,16 +103,10 @@ public sealed class RdpTabTests
         using var window = new Window(TestServers.Rdp, TestServers.User, TestServers.Password);
         Assert.Equal("Connecting|A ligar…|127.0.0.1:3389|0", await window.Next("STATUS"));
         Assert.Equal("Connected|Ligado||0", await window.Next("STATUS"));
-        await Task.Delay(1500);
-        window.Send("look");
-        var child = (await window.Next("CHILD")).Split(' ');
-        Assert.Equal("1000x700", child[0]);                 // FreeRDP's window fills the tab...
-        Assert.True(int.Parse(child[1]) > 1);                // ...and shows the session, not a blank
+        Assert.Equal(("1000x700", true), await window.Look("1000x700"));   // FreeRDP's window fills the tab and shows the session
 
         window.Send("resize 800 600");
-        await Task.Delay(1500);
-        window.Send("look");
-        Assert.StartsWith("800x600 ", await window.Next("CHILD"));
+        Assert.Equal(("800x600", true), await window.Look("800x600"));
 
         window.Send("kill");
         Assert.StartsWith("Failed|Não foi possível ligar|", await window.Next("STATUS"));
@@ -92,8 +115,7 @@ public sealed class RdpTabTests
         Assert.StartsWith("Connected|", await window.Next("STATUS"));
 
         window.Send("close");
-        window.Send("clients");
-        Assert.Equal("0", await window.Next("CLIENTS"));
+        Assert.Equal("0", await window.Until("clients", "CLIENTS", "0"));
     }
 
     [Fact(Skip = Waiting)]
