@@ -53,6 +53,74 @@ public partial class MainWindow : Window
 
     public MainWindow() : this(DesignSession()) { }
 
+    public MainWindow(VaultSession session)
+    {
+        _session = session;
+        _knownHosts = KnownHosts.Default();
+        InitializeComponent();
+
+        // The two panes live inside SessionHost, with the splitter between them, so a change of
+        // layout never removes the sessions that are open.
+        _panes = new SessionPanes(SessionHost, Tabs, TabsAside, TabBar, TabBarAside, PaneSplitter)
+        {
+            LeftFraction = session.Settings.SessionSplitLeft,
+        };
+        _panes.Changed += UpdateSessionLabel;
+
+        // Listen for the lock before loading the tree.
+        _session.Locked += () => Dispatcher.UIThread.Post(OnLocked);
+
+        RestoreWindowSize();
+        Opened += (_, _) => RefreshTree();
+        AddHandler(PointerPressedEvent, OnActivityPointerPressed, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, Window_KeyDown, RoutingStrategies.Tunnel);
+        PropertyChanged += OnWindowPropertyChanged;
+        Closed += OnWindowClosed;
+        Closed += UnhookTheme;
+
+        Tree.AddHandler(PointerPressedEvent, Tree_PointerPressed, RoutingStrategies.Tunnel);
+        Tree.AddHandler(PointerReleasedEvent, Tree_PointerReleased, RoutingStrategies.Tunnel);
+        Tree.PointerMoved += Tree_PointerMoved;
+        Tree.Tapped += Tree_Tapped;
+        Tree.ContextRequested += Tree_ContextRequested;
+        Tree.AddHandler(DragDrop.DragOverEvent, Tree_DragOver);
+        Tree.AddHandler(DragDrop.DropEvent, Tree_Drop);
+        Tree.AddHandler(DragDrop.DragLeaveEvent, OnDragLeave);
+
+        SessionHost.AddHandler(PointerPressedEvent, SessionHost_PointerPressed, RoutingStrategies.Tunnel);
+        foreach (var strip in new[] { Tabs, TabsAside })
+        {
+            strip.AddHandler(PointerPressedEvent, Tabs_PointerPressed, RoutingStrategies.Tunnel);
+            strip.PointerMoved += Tabs_PointerMoved;
+            strip.PointerReleased += Tabs_PointerReleased;
+            strip.PointerCaptureLost += Tabs_PointerCaptureLost;
+        }
+
+        Chrome.SidebarPressed += OnToggleSidebar;
+        Chrome.MenuPressed += OpenAppMenu;
+        ThemeManager.Changed += OnThemeChanged;
+
+        Snippets.Attach(session, ActiveTerminal);
+        Snippets.CloseRequested += CloseSnippets;
+        SearchShortcutText.Text = Shortcuts.Label("K");
+
+        if (App.Updates is { } updates)
+        {
+            updates.Changed += ShowUpdate;
+            Closed += (_, _) => updates.Changed -= ShowUpdate;
+            ShowUpdate();
+        }
+
+        TabIcon = BuildTabIcon;
+        SessionAdded += OnTabAttached;
+        QuickTabOpener = OpenBlankQuickTab;
+        RefreshNewTab = SeedNewTab;
+        NewTabShortcutsCleared += ClearNewTab;
+        _vaults = CreateVaults();
+        VaultsOpener = ToggleVaults;
+        UpdateEmptyState();
+    }
+
     /// <summary>
     /// Number of sessions currently open in this window.
     /// </summary>
@@ -93,13 +161,13 @@ public partial class MainWindow : Window
         var session = new VaultSession(new VaultStore(Path.Combine(dir, "vault.mcv"), new PortableMachineProtector()),
             new AppSettings());
         session.Attach(RenveNex.Core.Vault.Vault.Create("design-time-master-password", new PortableMachineProtector(),
-            new Argon2Parameters(memoryCostKiB: 1024, timeCost: 1, parallelism: 1)));
+            new Argon2Parameters(MemoryKib: 1024, Iterations: 1, Parallelism: 1)));
         return session;
     }
 
     public event Action? ExitRequested;
     public event Action<bool>? LockStateChanged;
-    public IPasswordSource PasswordSource { get; set; } = PromptWindow.AskAsync;
+    public IPasswordSource? PasswordSource { get; set; }
 
     /// <summary>
     /// Re-reads the tree's data from the session.
@@ -363,44 +431,44 @@ public partial class MainWindow : Window
     public NativeMenu BuildNativeMenu()
     {
         var file = new NativeMenu();
-        file.Add(Item("Nova ligação", () => CreateConnection(SelectedGroup()), Key.N));
-        file.Add(Item("Nova pasta", () => CreateFolder(SelectedGroup()), Key.N, KeyModifiers.Shift));
+        file.Add(CreateMenuItem("Nova ligação", () => CreateConnection(SelectedGroup()), Key.N));
+        file.Add(CreateMenuItem("Nova pasta", () => CreateFolder(SelectedGroup()), Key.N, KeyModifiers.Shift));
 
-        var quickTab = Item("Tab rápida", OpenQuickTab, Key.T);
+        var quickTab = CreateMenuItem("Tab rápida", OpenQuickTab, Key.T);
         file.Add(quickTab);
 
         // Follows the visibility of the sidebar's console button.
-        var console = Item("Consola", OpenConsole, Key.T, KeyModifiers.Shift);
+        var console = CreateMenuItem("Consola", OpenConsole, Key.T, KeyModifiers.Shift);
         console.IsVisible = ConsoleButton.IsVisible;
         file.Add(console);
 
         file.Add(new NativeMenuItemSeparator());
 
         var import = new NativeMenu();
-        import.Add(Item("Terminals…", ImportTerminals));
-        import.Add(Item("FileZilla…", ImportFileZilla));
-        import.Add(Item("CYMENEX Connect…", ImportPrilaFen));
+        import.Add(CreateMenuItem("Terminals…", ImportTerminals));
+        import.Add(CreateMenuItem("FileZilla…", ImportFileZilla));
+        import.Add(CreateMenuItem("CYMENEX Connect…", ImportPrilaFen));
         file.Add(new NativeMenuItem("Importar") { Menu = import });
 
-        file.Add(Item("Exportar…", Export));
+        file.Add(CreateMenuItem("Exportar…", Export));
         file.Add(new NativeMenuItemSeparator());
-        file.Add(Item("Fechar sessão", CloseActiveTab, Key.W));
-        file.Add(Item("Fechar todas as sessões", CloseAllTabs, Key.W, KeyModifiers.Shift));
+        file.Add(CreateMenuItem("Fechar sessão", CloseActiveTab, Key.W));
+        file.Add(CreateMenuItem("Fechar todas as sessões", CloseAllTabs, Key.W, KeyModifiers.Shift));
 
         var view = new NativeMenu();
-        view.Add(Item("Mostrar ou ocultar a lista", ToggleSidebar, Key.B));
-        view.Add(Item("Procurar", FocusSearch, Key.K));
-        var snippets = Item("Snippets", ToggleSnippets, Key.S, KeyModifiers.Shift);
+        view.Add(CreateMenuItem("Mostrar ou ocultar a lista", ToggleSidebar, Key.B));
+        view.Add(CreateMenuItem("Procurar", FocusSearch, Key.K));
+        var snippets = CreateMenuItem("Snippets", ToggleSnippets, Key.S, KeyModifiers.Shift);
         snippets.ToggleType = MenuItemToggleType.CheckBox;
         view.Add(snippets);
         view.Add(new NativeMenuItemSeparator());
-        view.Add(Item("Alternar modo claro e escuro", ThemeManager.Toggle));
+        view.Add(CreateMenuItem("Alternar modo claro e escuro", ThemeManager.Toggle));
 
         var vault = new NativeMenu();
-        vault.Add(Item("Bloquear cofre", LockVault, Key.L));
+        vault.Add(CreateMenuItem("Bloquear cofre", LockVault, Key.L));
 
         var help = new NativeMenu();
-        help.Add(Item("Acerca do CYMENEX Connect", ShowAbout));
+        help.Add(CreateMenuItem("Acerca do CYMENEX Connect", ShowAbout));
 
         var menu = new NativeMenu();
         menu.Add(new NativeMenuItem("Ficheiro") { Menu = file });

@@ -28,7 +28,7 @@ public sealed class PendingTab : UserControl, IConnectionTab
 
     private static string Label(ConnectionProtocol protocol) => protocol switch
     {
-        ConnectionProtocol.HttpAuto or ConnectionProtocol.HttpBasic => "web",
+        ConnectionProtocol.Http or ConnectionProtocol.Https => "web",
         ConnectionProtocol.Ftp => "FTP",
         ConnectionProtocol.Vnc => "VNC",
         ConnectionProtocol.Telnet => "Telnet",

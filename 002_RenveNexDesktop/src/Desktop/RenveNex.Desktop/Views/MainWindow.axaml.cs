@@ -8,22 +8,18 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using RenveNex.Core;
-using RenveNex.Core.Dialogs;
-using RenveNex.Core.Services;
-using RenveNex.Core.Settings;
-using RenveNex.Desktop.ViewModels;
 
 namespace RenveNex.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>The tree's item template: one row, drawn for the node it is bound to.</summary>
+    private Control BuildTreeItem(SidebarNode node) => (Control)XamlClosure_10.Build_1(this);
+
     private partial class XamlClosure_10
     {
-        public static object Build_1(IServiceProvider b)
+        public static object Build_1(MainWindow root)
         {
-            var root = CreateContext(b).RootObject;
-
             var item = new Panel { Background = Brushes.Transparent };
 
             // Section header
