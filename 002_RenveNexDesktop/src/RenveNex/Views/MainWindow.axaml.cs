@@ -11,6 +11,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using RenveNex.Desktop.Controls;
 using System;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace RenveNex.Desktop.Views
 {
