@@ -26,6 +26,31 @@ public partial class LocalPanel : UserControl
     PointerPressedEventArgs? _press;
     IReadOnlyList<LocalEntry> _entries = null!;
 
+    public LocalPanel()
+    {
+        InitializeComponent();
+
+        UpKeys.Text = FileUi.BackKey;
+        RefreshKeys.Text = FileUi.RefreshKeys;
+        HeaderSubtitle.Text = Environment.UserName + " em " + Environment.MachineName;
+
+        Columns.OrderChanged += Columns_OrderChanged;
+
+        AddHandler(DragDrop.DropEvent, OnDrop);
+        AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        KeyDown += Panel_KeyDown;
+
+        EntryMenu.Opening += EntryMenu_Opening;
+        EntryList.AddHandler(PointerPressedEvent, EntryList_PointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+        EntryList.AddHandler(PointerMovedEvent, EntryList_PointerMoved, RoutingStrategies.Tunnel, handledEventsToo: true);
+        EntryList.AddHandler(PointerReleasedEvent, EntryList_PointerReleased, RoutingStrategies.Tunnel, handledEventsToo: true);
+        EntryList.KeyDown += EntryList_KeyDown;
+        EntryList.DoubleTapped += EntryList_DoubleTapped;
+
+        MarqueeSelection.Attach(EntryList, SelectionOverlay);
+        DeferredSelection.Attach(EntryList);
+    }
+
     public event Action<string[]>? UploadRequested;
 
     /// <summary>Remote paths dropped on this panel, and the folder to download them into.</summary>
@@ -665,4 +690,12 @@ public partial class LocalPanel : UserControl
     }
 
     void ClearStatus() => StatusStrip.IsVisible = false;
+}
+
+/// <summary>One file or folder on this computer, as the local list shows it.</summary>
+public sealed record LocalEntry(string Name, string FullPath, bool IsDirectory, long Size, DateTime Modified)
+{
+    public string SizeText => IsDirectory ? "" : TransferText.Size(Size);
+
+    public string ModifiedText => Modified == default ? "" : Modified.ToString("yyyy-MM-dd HH:mm");
 }

@@ -142,7 +142,7 @@ public sealed class FtpSessionLog
         text = WithoutLibraryNames(text);
         kind = severity switch
         {
-            FtpTraceLevel.Warning => LogKind.Warning,
+            FtpTraceLevel.Warn => LogKind.Warning,
             FtpTraceLevel.Error => LogKind.Error,
             _ => kind,
         };

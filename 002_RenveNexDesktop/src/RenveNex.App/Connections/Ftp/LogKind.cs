@@ -1,4 +1,4 @@
-namespace RenveNex.App.Connections.Ftp;
+namespace RenveNex.Desktop.Connections.Ftp;
 
 /// <summary>What kind of line a connection log holds.</summary>
 public enum LogKind {

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using FluentFTP;
 using FluentFTP.Client.BaseClient;
 using FluentFTP.Exceptions;
-using FluentFTP.GnuTLS;
 using FluentFTP.Streams;
 using RenveNex.Core.Model;
 using RenveNex.Core.Storage;
@@ -78,17 +77,8 @@ public sealed class FtpFileSystem : IRemoteFileSystem
             // The GnuTLS stream lets the data connection resume the control
             // connection's TLS session, which some servers demand before they
             // allow a transfer. Without the library the default stream is used.
-            string? gnuTls = GnuTlsLibrary.Prefix;
-            if (gnuTls != null)
-            {
-                config.CustomStream = typeof(GuardedGnuTlsStream);
-                config.CustomStreamConfig = new GnuConfig { LoadLibraryDllNamePrefix = gnuTls };
-                UsesGnuTls = true;
-            }
-            else
-            {
-                _missingGnuTls = true;
-            }
+            // FluentFTP.GnuTLS is not available to this build: always that path.
+            _missingGnuTls = true;
         }
 
         _port = connection.Port > 0
@@ -316,7 +306,7 @@ public sealed class FtpFileSystem : IRemoteFileSystem
 
                 _client.Config.ListingParser = parser;
                 FtpListItem[] found = await _client
-                    .GetListing(target, FtpListOption.Recursive, token)
+                    .GetListing(target, FtpListOption.ForceList, token)
                     .ConfigureAwait(false);
                 if (found.Length != 0)
                 {
@@ -330,7 +320,7 @@ public sealed class FtpFileSystem : IRemoteFileSystem
             }
 
             FtpListItem[] bare = await _client
-                .GetListing(target, FtpListOption.Recursive | FtpListOption.NoPath, token)
+                .GetListing(target, FtpListOption.ForceList | FtpListOption.NameList, token)
                 .ConfigureAwait(false);
             if (bare.Length != 0)
             {

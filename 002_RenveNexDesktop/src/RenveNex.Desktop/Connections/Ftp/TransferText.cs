@@ -30,7 +30,7 @@ public static class TransferText
 	{
 		if (item.RetryAt is { } at)
 			return $"nova tentativa às {at:HH:mm:ss}";
-		if (item.State == TransferState.Waiting)
+		if (item.State == TransferState.Pending)
 			return "em espera";
 		var estimated = item.Size == 0 ? "a transferir" : $"{item.Transferred * 100 / item.Size}%";
 		return item.Attempt > 1 ? $"{estimated} (tentativa {item.Attempt})" : estimated;

@@ -23,7 +23,7 @@ namespace RenveNex.Desktop.Connections.Ftp;
 /// </summary>
 public partial class FtpTab : UserControl, IConnectionTab
 {
-    public FtpTab() : this(new Connection { Name = "FTP", Protocol = ConnectionProtocol.FtpsExplicit, Host = "ftp.example.com", Port = 21 }, null, new AppSettings())
+    public FtpTab() : this(new Connection { Name = "FTP", Protocol = ConnectionProtocol.Ftp, Host = "ftp.example.com", Port = 21 }, null, new AppSettings())
     {
     }
 
@@ -91,7 +91,7 @@ public partial class FtpTab : UserControl, IConnectionTab
     }
 
     public string Title => _connection.Name;
-    public string Protocol => _connection.Ftp.Security == FtpSecurity.Plaintext ? "FTP" : "FTPS";
+    public string Protocol => _connection.Ftp.Security == FtpSecurity.None ? "FTP" : "FTPS";
 
     public event Action<TabStatus>? StatusChanged;
     public event Action? Ended { add { } remove { } }
@@ -143,7 +143,7 @@ public partial class FtpTab : UserControl, IConnectionTab
     {
         string security = connection.Ftp.Security switch
         {
-            FtpSecurity.Plaintext => "FTP sem cifra",
+            FtpSecurity.None => "FTP sem cifra",
             FtpSecurity.Implicit => "FTPS implícito",
             FtpSecurity.Explicit => "FTPS explícito",
             _ => "FTP/FTPS automático",
@@ -232,6 +232,10 @@ public partial class FtpTab : UserControl, IConnectionTab
         catch (Exception exception)
         {
             if (life.IsCancellationRequested) return;
+
+            // A refused login leaves the client saying it is connected: retire it so "Religar" tries again.
+            RetireClient(_client);
+            _client = null;
 
             string reason = FtpFileSystem.Describe(exception);
             _log.Append(LogKind.Error, "Falha na ligação: " + reason);
