@@ -10,8 +10,6 @@ namespace RenveNex.Tests.Rdp;
 [Collection("RDP")] // ExternalRdpTests puts a stand-in client on PATH for a moment
 public sealed class RdpTabTests
 {
-    // RdpTab joins the build once TabServices (main window) and TypedCredentials (connection editor) do.
-    private const string Waiting = "RdpTab is out of the build until TabServices and TypedCredentials are in";
 
     private static readonly Lazy<string> Harness = new(() =>
     {
@@ -97,7 +95,7 @@ public sealed class RdpTabTests
         }
     }
 
-    [Fact(Skip = Waiting)]
+    [Fact]
     public async Task Connects_draws_inside_the_tab_follows_its_size_starts_again_and_ends_with_it()
     {
         using var window = new Window(TestServers.Rdp, TestServers.User, TestServers.Password);
@@ -118,7 +116,7 @@ public sealed class RdpTabTests
         Assert.Equal("0", await window.Until("clients", "CLIENTS", "0"));
     }
 
-    [Fact(Skip = Waiting)]
+    [Fact]
     public async Task Missing_password_user_server_or_client_each_say_so()
     {
         async Task<string> Failure(int port, string user, string password, string? path = null)
