@@ -4,19 +4,18 @@ namespace RenveNex.Tests.Rdp;
 
 /// <summary>
 /// The RDP tab against xrdp on 127.0.0.1 (tests/servers.sh) with the freerdp3 client, in a real X11 window
-/// under xvfb-run: tests/RdpWindow holds one RdpTab and answers commands (the headless platform has no
+/// on an Xvfb of the tests' own: tests/RdpWindow holds one RdpTab and answers commands (the headless platform has no
 /// native child window for FreeRDP to draw into).
 /// </summary>
 [Collection("RDP")] // ExternalRdpTests puts a stand-in client on PATH for a moment
 public sealed class RdpTabTests
 {
-
     private static readonly Lazy<string> Harness = new(() =>
     {
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "tests", "RdpWindow"))) root = Path.GetDirectoryName(root)!;
         var output = Path.Combine(Path.GetTempPath(), "renvenex-rdpwindow");
-        using var build = Process.Start("dotnet", ["build", Path.Combine(root, "tests", "RdpWindow"), "-nologo", "-v", "q", "-o", output])!;
+        using var build = Process.Start(Dotnet, ["build", Path.Combine(root, "tests", "RdpWindow"), "-nologo", "-v", "q", "-o", output])!;
         build.WaitForExit();
         Assert.Equal(0, build.ExitCode);
         return Path.Combine(output, "RdpWindow.dll");
