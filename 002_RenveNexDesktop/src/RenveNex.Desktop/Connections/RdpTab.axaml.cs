@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RenveNex.Core;
@@ -271,6 +272,8 @@ public partial class RdpTab : UserControl, IConnectionTab
         StatusBar.IsVisible = fullScreen;
         SetState(TabState.Connected, "Ligado",
             fullScreen ? "O ambiente remoto abriu numa janela própria." : "");
+        // The client may have started before the tab had a size; its window takes the tab's now.
+        if (!_inProcess) Restart(_resize);
         if (_inProcess)
         {
             // The picture takes the keyboard as soon as the connection is
@@ -653,7 +656,7 @@ public partial class RdpTab : UserControl, IConnectionTab
         StatusText.Text = title;
         DetailText.Text = detail;
         DetailText.IsVisible = detail.Length > 0;
-        if (TryFindResource(BrushFor(state), ActualThemeVariant, out object? brushResource)
+        if (this.TryFindResource(BrushFor(state), ActualThemeVariant, out object? brushResource)
             && brushResource is Avalonia.Media.IBrush brush)
             StatusDot.Fill = brush;
         Status = new TabStatus(state, title);
