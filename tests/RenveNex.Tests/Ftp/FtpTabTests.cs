@@ -1,0 +1,178 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Input.Raw;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using RenveNex.Core.Model;
+using RenveNex.Desktop.Connections;
+using RenveNex.Core.Storage;
+using RenveNex.Desktop.Connections.Ftp;
+using RenveNex.Desktop.Connections.Sftp;
+using RenveNex.Desktop.Views;
+using static RenveNex.Tests.Ftp.FtpHost;
+
+namespace RenveNex.Tests.Ftp;
+
+public class FtpTabTests
+{
+    [AvaloniaFact]
+    public async Task Job1_plain_connect_logs_in_portuguese_lists_home_and_religar_retries_a_refused_login()
+    {
+        using var scratch = new FtpScratch();
+        var (window, tab) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None));
+        await Connected(tab);
+        Assert.Equal("Ligado a 127.0.0.1:2121", tab.Status.Message);
+        Assert.Equal("/home/tester", tab.RemoteSide.CurrentDirectory);
+        Assert.Contains(scratch.Name, Remote(tab));
+
+        var texts = () => window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+        await Until(() => texts().Contains("Comando:") && texts().Contains("Resposta:"));
+        Assert.Contains(texts(), t => Regex.IsMatch(t, @"^\d\d:\d\d:\d\d$"));
+        Assert.Contains(tab.SessionLog.Lines, l => l.Kind == LogKind.Command && l.Text.StartsWith("USER "));
+
+        var (_, refused) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, "errada"));
+        await Connected(refused);
+        Assert.Equal("Falha na ligação: O servidor recusou as credenciais.", refused.Status.Message);
+        Click(refused.ContextMenu!.Items.OfType<MenuItem>().Single(i => Equals(i.Header, "Religar")));
+        await Until(() => refused.SessionLog.Lines.Count(l => l.Text.StartsWith("Falha na ligação")) == 2);
+        Assert.Equal(2, refused.SessionLog.Lines.Count(l => l.Text.StartsWith("A ligar: ")));
+        tab.Close();
+        refused.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Job2_explicit_ftps_asks_about_an_unknown_certificate_and_trusting_it_remembers_and_lists()
+    {
+        File.Delete(AppPaths.KnownCertificatesFile);
+        using var scratch = new FtpScratch();
+        var (window, tab) = Open(Vsftpd(TestServers.Ftps, FtpSecurity.Explicit));
+        var ask = await DialogAsync<ConfirmWindow>(window);
+        Assert.Equal("Certificado por confirmar", ask.TitleText.Text);
+        ask.Close(true);
+        await Connected(tab);
+        Assert.Equal("Ligado a 127.0.0.1:2122", tab.Status.Message);
+        Assert.Contains(scratch.Name, Remote(tab));
+        var snakeoil = X509Certificate2.CreateFromPem(File.ReadAllText("/etc/ssl/certs/ssl-cert-snakeoil.pem"));
+        Assert.Contains(snakeoil.GetCertHashString(HashAlgorithmName.SHA256), File.ReadAllText(AppPaths.KnownCertificatesFile));
+        tab.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Job3_local_pane_places_navigate_new_folder_rename_copy_path_and_delete_to_the_trash()
+    {
+        using var scratch = new FtpScratch();
+        File.WriteAllText(Path.Combine(scratch.Local, "a.txt"), "a");
+        var (window, tab) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, local: scratch.Local));
+        var local = tab.LocalSide;
+        await Connected(tab);
+        Click(local.UploadButton);
+        Assert.Equal("Escolha primeiro o que quer enviar.", local.StatusMessage);
+
+        local.PathBox.Text = "Este computador";
+        Press(local.PathBox, Key.Enter);
+        Assert.Equal("", local.CurrentDirectory);
+        Assert.Contains(local.Entries, e => e.Name == "Sistema de ficheiros (/)" && e.FullPath == "/");
+        local.PathBox.Text = scratch.Local;
+        Press(local.PathBox, Key.Enter);
+        Assert.Equal(scratch.Local, local.CurrentDirectory);
+
+        Menu(local.EntryMenu, "Nova pasta");
+        var prompt = await DialogAsync<PromptWindow>(window);
+        prompt.InputBox.Text = "nova";
+        prompt.Close(true);
+        await Until(() => local.Entries.Any(e => e.Name == "nova"));
+        local.Select("nova");
+        Menu(local.EntryMenu, "Mudar o nome");
+        prompt = await DialogAsync<PromptWindow>(window);
+        Assert.Equal("nova", prompt.InputBox.Text);
+        prompt.InputBox.Text = "pasta";
+        prompt.Close(true);
+        await Until(() => Directory.Exists(Path.Combine(scratch.Local, "pasta")));
+        local.Select("pasta");
+        Press(local.EntryList, Key.Enter);
+        Assert.Equal(Path.Combine(scratch.Local, "pasta"), local.CurrentDirectory);
+        Press(local.EntryList, Key.Back);
+        Assert.Equal(scratch.Local, local.CurrentDirectory);
+
+        local.Select("a.txt");
+        Menu(local.EntryMenu, "Copiar caminho");
+        await Task.Delay(200);
+        Assert.Equal(Path.Combine(scratch.Local, "a.txt"), await window.Clipboard!.TryGetTextAsync());
+        Press(local.EntryList, Key.Delete);
+        var ask = await DialogAsync<ConfirmWindow>(window);
+        Assert.Equal($"Enviar {Path.Combine(scratch.Local, "a.txt")} para o lixo?", ask.MessageText.Text);
+        ask.Close(true);
+        await Until(() => !local.Entries.Any(e => e.Name == "a.txt"));
+        Assert.False(File.Exists(Path.Combine(scratch.Local, "a.txt")));
+        tab.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Job4_upload_by_button_download_by_drag_counts_requeues_a_failure_exports_and_clears()
+    {
+        using var scratch = new FtpScratch();
+        File.WriteAllText(Path.Combine(scratch.Local, "sobe.txt"), "para cima");
+        File.WriteAllText(Path.Combine(scratch.Remote, "desce.txt"), "para baixo");
+        var locked = Directory.CreateDirectory(Path.Combine(scratch.Remote, "fechada")).FullName;
+        var (window, tab) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, remote: locked, local: scratch.Local));
+        await Connected(tab);
+        var transfers = tab.Transfers;
+
+        tab.LocalSide.Select("sobe.txt");
+        Click(tab.LocalSide.UploadButton);
+        await Until(() => Equals(transfers.FailedTab.Content, "Falhadas (1)"));
+        File.SetUnixFileMode(locked, (UnixFileMode)0x1FF);
+        transfers.SelectedList = 1;
+        transfers.Rows.RaiseEvent(new ContextRequestedEventArgs());
+        Menu(transfers.RowsMenu, "Pôr de novo na fila");
+        transfers.RowsMenu.Close();
+        await Until(() => File.Exists(Path.Combine(locked, "sobe.txt")));
+        await Until(() => Equals(transfers.FailedTab.Content, "Falhadas (0)") && Equals(transfers.CompletedTab.Content, "Concluídas (1)"));
+
+        var dragged = new DataTransferItem();
+        dragged.Set(SftpPanel.RemoteClipboardFormat, scratch.Remote + "/desce.txt");
+        var data = new DataTransfer();
+        data.Add(dragged);
+        var at = tab.LocalSide.TranslatePoint(new Point(100, 200), window)!.Value;
+        window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
+        window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
+        await Until(() => File.Exists(Path.Combine(scratch.Local, "desce.txt")) && Equals(transfers.CompletedTab.Content, "Concluídas (2)"));
+        Assert.Equal("para baixo", File.ReadAllText(Path.Combine(scratch.Local, "desce.txt")));
+        Assert.Equal("Em fila (0)", transfers.QueuedTab.Content);
+
+        var csv = TransferCsv.Format(tab.History.Completed).Split("\r\n");
+        Assert.Equal(TransferCsv.Header, csv[0]);
+        Assert.Contains(csv, line => line.Contains(";Envio;" + Path.Combine(scratch.Local, "sobe.txt") + ";" + locked + "/sobe.txt;9;"));
+        transfers.SelectedList = 2;
+        transfers.Rows.RaiseEvent(new ContextRequestedEventArgs());
+        Menu(transfers.RowsMenu, "Limpar lista");
+        transfers.RowsMenu.Close();
+        await Until(() => Equals(transfers.CompletedTab.Content, "Concluídas (0)"));
+        tab.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Job5_deleting_a_remote_folder_tree_finishes()
+    {
+        using var scratch = new FtpScratch();
+        var tree = Path.Combine(scratch.Remote, "arvore");
+        foreach (var folder in new[] { tree, tree + "/vazia", tree + "/cheia" })
+            File.SetUnixFileMode(Directory.CreateDirectory(folder).FullName, (UnixFileMode)0x1FF);
+        File.WriteAllText(tree + "/cheia/f.txt", "f");
+        var (window, tab) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, remote: scratch.Remote));
+        await Connected(tab);
+
+        tab.RemoteSide.Select("arvore");
+        Press(tab.RemoteSide.EntryList, Key.Delete);
+        (await DialogAsync<ConfirmWindow>(window)).Close(true);
+        await Until(() => !Directory.Exists(tree));
+        await Until(() => !Remote(tab).Contains("arvore"));
+        tab.Close();
+    }
+}
