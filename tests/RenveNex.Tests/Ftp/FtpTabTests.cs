@@ -31,10 +31,14 @@ public class FtpTabTests
         Assert.Equal("/home/tester", tab.RemoteSide.CurrentDirectory);
         Assert.Contains(scratch.Name, Remote(tab));
 
-        var texts = () => window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
-        await Until(() => texts().Contains("Comando:") && texts().Contains("Resposta:"));
-        Assert.Contains(texts(), t => Regex.IsMatch(t, @"^\d\d:\d\d:\d\d$"));
-        Assert.Contains(tab.SessionLog.Lines, l => l.Kind == LogKind.Command && l.Text.StartsWith("USER "));
+        Assert.Contains(tab.SessionLog.Lines, l => l.Kind == LogKind.Response && l.Text.StartsWith("230 "));
+        await Until(() => tab.Log.Shown.Any(l => l.Text.StartsWith("USER ")));
+        var user = tab.Log.Shown.First(l => l.Text.StartsWith("USER "));
+        tab.Log.Lines.ScrollIntoView(user);
+        await Until(() => tab.Log.Lines.ContainerFromItem(user) is not null);
+        var row = tab.Log.Lines.ContainerFromItem(user)!.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray();
+        Assert.Matches(@"^\d\d:\d\d:\d\d$", row[0]);
+        Assert.Equal(["Comando:", "USER ***"], row[1..]);
 
         var (_, refused) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, "errada"));
         await Connected(refused);
@@ -102,8 +106,7 @@ public class FtpTabTests
 
         local.Select("a.txt");
         Menu(local.EntryMenu, "Copiar caminho");
-        await Task.Delay(200);
-        Assert.Equal(Path.Combine(scratch.Local, "a.txt"), await window.Clipboard!.TryGetTextAsync());
+        await Until(() => window.Clipboard!.TryGetTextAsync().Result == Path.Combine(scratch.Local, "a.txt"));
         Press(local.EntryList, Key.Delete);
         var ask = await DialogAsync<ConfirmWindow>(window);
         Assert.Equal($"Enviar {Path.Combine(scratch.Local, "a.txt")} para o lixo?", ask.MessageText.Text);
