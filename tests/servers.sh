@@ -14,7 +14,7 @@ USER_NAME=tester
 USER_PASSWORD=segredo-teste1
 VNC_PASSWORD=segredo1
 PACKAGES=(openssh-server inetutils-telnetd inetutils-inetd tigervnc-standalone-server tigervnc-tools
-  x11-apps xterm vsftpd ssl-cert xrdp xvfb xauth xdg-utils libgtk-3-0)
+  x11-apps xterm vsftpd ssl-cert xrdp xvfb xauth xdg-utils libgtk-3-0 libglib2.0-bin)
 
 install() {
   local missing=()
