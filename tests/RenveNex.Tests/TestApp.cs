@@ -4,6 +4,8 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(RenveNex.Tests.TestApp))]
+// The tests share the loopback servers, the clipboard and environment variables: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RenveNex.Tests;
 

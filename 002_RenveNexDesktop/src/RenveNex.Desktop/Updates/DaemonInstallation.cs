@@ -132,7 +132,7 @@ internal sealed class DaemonInstallation
             using var installer = _system.Start(_system.InstallCommand(prepared.Installer, Path.Combine(_folder, "instalacao.log")));
             // Um instalador que já acabou não deixa nada pendente (e já não tem hora de início).
             try { File.WriteAllText(PendingFile, ServiceProtocol.Line(new Pending(version, prepared.Session, installer.Id, installer.StartTime))); }
-            catch (InvalidOperationException) when (installer.HasExited) { }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException or Win32Exception && installer.HasExited) { }
             await installer.WaitForExitAsync().ConfigureAwait(false);
             Finish(version, prepared.Session, installer.ExitCode);
         }
