@@ -72,6 +72,10 @@ start_telnet() {
 
 start_vnc() {
   running xvnc && return 0
+  # A display left behind by a killed server keeps its lock file.
+  if [ -f /tmp/.X21-lock ] && ! kill -0 "$(tr -d ' ' < /tmp/.X21-lock)" 2>/dev/null; then
+    rm -f /tmp/.X21-lock /tmp/.X11-unix/X21
+  fi
   printf '%s\n' "$VNC_PASSWORD" | tigervncpasswd -f > "$STATE/vncpasswd"
   Xvnc :21 -rfbport 5921 -localhost -SecurityTypes VncAuth -rfbauth "$STATE/vncpasswd" \
     -geometry 800x600 -depth 24 >"$STATE/xvnc.log" 2>&1 &
