@@ -371,7 +371,7 @@ public partial class MainWindow : Window
         connection.Password?.UseChars(chars => plain = new string(chars));
         if (plain is null)
             return;
-        await ClipboardHelper.CopyTransientAsync(this, plain, _session.Settings.ClipboardClearSeconds);
+        await ClipboardHelper.CopyTransientAsync(this, new string(plain.AsSpan()), _session.Settings.ClipboardClearSeconds);
         TransientString.Wipe(plain);
     }
 
