@@ -18,6 +18,21 @@ namespace RenveNex.Tests.MainWindow;
 
 public class MainWindowTests
 {
+    /// <summary>
+    /// The developer's extension (MCRD_LOAD_EXTENSION), an unpacked folder with a popup page. The program
+    /// reads the variable once per process, so it is set before any test runs.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void LoadExtension()
+    {
+        if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MCRD_LOAD_EXTENSION"))) return;
+        var folder = Directory.CreateTempSubdirectory("renvenex-extension-").FullName;
+        File.WriteAllText(Path.Combine(folder, "manifest.json"),
+            """{ "manifest_version": 3, "name": "Cofres", "version": "1.0", "action": { "default_popup": "popup.html" } }""");
+        File.WriteAllText(Path.Combine(folder, "popup.html"), "<p>Cofres</p>");
+        Environment.SetEnvironmentVariable("MCRD_LOAD_EXTENSION", folder);
+    }
+
     /// <summary>The vault locked again, then unlocked through the unlock window into the main window, as App does.</summary>
     private static Shell Start(TestVault vault)
     {
@@ -47,17 +62,37 @@ public class MainWindowTests
     {
         ContextMenu? opened = null;
         using var watch = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu);
-        var item = Ui.Find<TreeView>(shell, "Tree").GetVisualDescendants().OfType<TreeViewItem>()
-            .First(i => (i.DataContext as SidebarNode)?.Name == name);
-        var centre = item.TranslatePoint(new Point(40, 10), shell)!.Value;
+        var centre = ItemFor(shell, name).TranslatePoint(new Point(40, 10), shell)!.Value;
         shell.MouseDown(centre, MouseButton.Right);
         shell.MouseUp(centre, MouseButton.Right);
         Dispatcher.UIThread.RunJobs();
         return opened ?? throw new InvalidOperationException("Sem menu para " + name);
     }
 
+    /// <summary>An entry's title; an entry with a shortcut holds it beside the title in a panel.</summary>
+    private static string? TitleOf(MenuItem item) =>
+        item.Header as string ?? (item.Header as Panel)?.Children.OfType<TextBlock>().First().Text;
+
     private static MenuItem ItemOf(ContextMenu menu, string header) =>
-        menu.GetLogicalDescendants().OfType<MenuItem>().First(m => Equals(m.Header, header));
+        menu.GetLogicalDescendants().OfType<MenuItem>().First(m => TitleOf(m) == header);
+
+    private static ContextMenu AppMenu(Shell shell)
+    {
+        ContextMenu? opened = null;
+        using var watch = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu);
+        Ui.Click(shell, shell.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "MenuButton"));
+        return opened ?? throw new InvalidOperationException("O menu não abriu.");
+    }
+
+    /// <summary>The message of the notice the window shows, closing it.</summary>
+    private static string Notice(Shell shell)
+    {
+        var notice = Dialog<ConfirmWindow>(shell);
+        var text = Ui.Find<TextBlock>(notice, "MessageText").Text!;
+        TestVault.Click(notice, "ConfirmButton");
+        Ui.WaitUntil(() => !shell.OwnedWindows.Contains(notice));
+        return text;
+    }
 
     private static void Pick(ContextMenu menu, string header)
     {
@@ -72,6 +107,19 @@ public class MainWindowTests
         Ui.WaitUntil(() => shell.OwnedWindows.OfType<T>().Any());
         return shell.OwnedWindows.OfType<T>().Single();
     }
+
+    /// <summary>Answers the prompt the window has open.</summary>
+    private static void Answer(Shell shell, string text)
+    {
+        var prompt = Dialog<PromptWindow>(shell);
+        Ui.Find<TextBox>(prompt, "InputBox").Text = text;
+        TestVault.Click(prompt, "OK");
+        Ui.WaitUntil(() => !shell.OwnedWindows.Contains(prompt));
+    }
+
+    private static TreeViewItem ItemFor(Shell shell, string name) =>
+        Ui.Find<TreeView>(shell, "Tree").GetVisualDescendants().OfType<TreeViewItem>()
+            .First(i => (i.DataContext as SidebarNode)?.Name == name);
 
     private static List<SidebarNode> Rows(Shell shell) => Ui.Find<TreeView>(shell, "Tree").ItemsSource!.OfType<SidebarNode>().ToList();
 
@@ -169,5 +217,123 @@ public class MainWindowTests
         TestVault.Click(confirm, "ConfirmButton");
         Ui.WaitUntil(() => vault.Reopened().Connections.Count == 1);
         Assert.Equal("base", vault.Reopened().Connections.Single().Name);
+    }
+
+    [AvaloniaFact]
+    public void Folders_are_made_named_and_deleted_and_connections_dragged_into_them()
+    {
+        using var vault = new TestVault();
+        vault.Session.Document.Connections.Add(new Connection { Name = "solta" });
+        var shell = Start(vault);
+        var groups = vault.Session.Document.Groups;
+
+        var newFolder = shell.GetLogicalDescendants().OfType<Button>().Single(b => Equals(ToolTip.GetTip(b), "Nova pasta"));
+        Ui.Click(shell, newFolder);
+        Answer(shell, "  ");
+        Assert.Empty(groups);
+        Ui.Click(shell, newFolder);
+        Answer(shell, "Servidores");
+        Assert.Equal("Servidores", Assert.Single(groups).Name);
+
+        var format = (DataFormat<Connection[]>)typeof(Shell).GetField("ConnectionsFormat",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        var dragged = new DataTransfer();
+        dragged.Add(DataTransferItem.Create(format, vault.Session.Document.Connections.ToArray()));
+        var folder = ItemFor(shell, "Servidores");
+        var over = folder.TranslatePoint(new Point(40, 10), shell)!.Value;
+        shell.DragDrop(over, Avalonia.Input.Raw.RawDragEventType.DragEnter, dragged, DragDropEffects.Move);
+        shell.DragDrop(over, Avalonia.Input.Raw.RawDragEventType.Drop, dragged, DragDropEffects.Move);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(groups[0].Id, vault.Reopened().Connections.Single().GroupId);
+
+        Pick(MenuOf(shell, "Servidores"), "Mudar o nome…");
+        Answer(shell, "Rede");
+        Assert.Equal("Rede", vault.Reopened().Groups.Single().Name);
+
+        Pick(MenuOf(shell, "Rede"), "Eliminar pasta");
+        TestVault.Click(Dialog<ConfirmWindow>(shell), "ConfirmButton");
+        Ui.WaitUntil(() => vault.Reopened().Groups.Count == 0);
+        Assert.Null(vault.Reopened().Connections.Single().GroupId);
+        Assert.Equal(["SEM PASTA"], Rows(shell).Select(r => r.Name));
+    }
+
+    [AvaloniaFact]
+    public void App_menu_reaches_settings_export_help_and_locks_the_vault()
+    {
+        using var vault = new TestVault();
+        var shell = Start(vault);
+        typeof(RenveNex.Desktop.App).GetMethod("StartUpdates", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(new RenveNex.Desktop.App(), [vault.Session.Settings, Array.Empty<string>()]);
+        Assert.Contains(File.ReadLines(RenveNex.Core.Storage.AppPaths.UpdateLogFile),
+            line => System.Text.RegularExpressions.Regex.IsMatch(line, @"app: aberta na \d+\.\d+\.\d+ \(pela pessoa\)$"));
+
+        var menu = AppMenu(shell);
+        Assert.Equal(["Tab rápida", "Consola", "Definições", "Importar", "Exportar…", "Ajuda", "Bloquear cofre"],
+            menu.Items.OfType<MenuItem>().Select(TitleOf));
+        Assert.Equal(["Terminals…", "FileZilla…", "CYMENEX Connect…"], ItemOf(menu, "Importar").Items.OfType<MenuItem>().Select(TitleOf));
+        Pick(menu, "Verificar atualizações");
+        Assert.Equal("Esta cópia da CYMENEX Connect não recebe atualizações automáticas.", Notice(shell));
+        Pick(AppMenu(shell), "Exportar…");
+        Assert.Equal("O cofre ainda não tem ligações para exportar.", Notice(shell));
+        Pick(AppMenu(shell), "Definições");
+        Dialog<SettingsWindow>(shell).Close();
+        Pick(AppMenu(shell), "Acerca do CYMENEX Connect");
+        Dialog<AboutWindow>(shell).Close();
+        var extension = Ui.Find<Button>(shell, "VaultsButton");
+        Assert.Equal("Cofres", ToolTip.GetTip(extension));
+        Ui.Click(shell, extension);
+        Assert.Equal("O Chromium só está disponível no macOS.", Notice(shell));
+
+        Pick(AppMenu(shell), "Tab rápida");
+        Assert.Equal(1, shell.OpenSessionCount);
+
+        UnlockWindow? unlock = null;
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<UnlockWindow>((window, _) => unlock = window);
+        shell.KeyPress(Key.L, RawInputModifiers.Control, PhysicalKey.L, "l");
+        Ui.WaitUntil(() => unlock is not null);
+        Assert.False(shell.IsVisible);
+        Ui.Type(unlock!, Ui.Find<TextBox>(unlock!, "PasswordBox"), TestVault.Password);
+        Ui.Click(unlock!, Ui.Find<Button>(unlock!, "PrimaryButton"));
+        Ui.WaitUntil(() => shell.IsVisible);
+
+        var exited = false;
+        shell.ExitRequested += () => exited = true;
+        unlock = null;
+        Pick(AppMenu(shell), "Bloquear cofre");
+        Ui.WaitUntil(() => unlock is not null);
+        unlock!.Close();
+        Assert.True(exited);
+    }
+
+    [AvaloniaFact]
+    public void FileZilla_import_brings_the_sites_into_the_ftp_folder_once()
+    {
+        using var vault = new TestVault();
+        var shell = Start(vault);
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", vault.Folder);
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(vault.Folder, "filezilla"));
+            File.WriteAllText(Path.Combine(vault.Folder, "filezilla", "sitemanager.xml"), """
+                <FileZilla3><Servers><Server><Name>vsftpd</Name><Host>127.0.0.1</Host><Port>2121</Port><Protocol>0</Protocol>
+                <User>tester</User><Pass encoding="base64">c2VncmVkby10ZXN0ZTE=</Pass></Server></Servers></FileZilla3>
+                """);
+
+            Pick(AppMenu(shell), "FileZilla…");
+            Assert.Equal("1 de 1 sites importados para a pasta \"FTP\".", Notice(shell));
+            var folder = Assert.Single(Rows(shell)).Children.Single();
+            Assert.Equal(("FTP", 1), (folder.Name, folder.ChildCount));
+            var site = vault.Reopened().Connections.Single();
+            Assert.Equal((ConnectionProtocol.Ftp, "127.0.0.1", 2121), (site.Protocol, site.Host, site.Port));
+
+            Pick(AppMenu(shell), "FileZilla…");
+            Assert.Equal("Não havia nada de novo para importar.", Notice(shell));
+            Assert.Single(vault.Reopened().Connections);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        }
     }
 }
