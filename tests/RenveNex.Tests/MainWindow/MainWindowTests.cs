@@ -277,6 +277,10 @@ public class MainWindowTests
         Assert.Equal("O cofre ainda não tem ligações para exportar.", Notice(shell));
         Pick(AppMenu(shell), "Definições");
         Dialog<SettingsWindow>(shell).Close();
+        Pick(AppMenu(shell), "Terminals…");
+        Dialog<ImportWindow>(shell).Close();
+        Pick(AppMenu(shell), "CYMENEX Connect…");
+        Dialog<ImportWindow>(shell).Close();
         Pick(AppMenu(shell), "Acerca do CYMENEX Connect");
         Dialog<AboutWindow>(shell).Close();
         var extension = Ui.Find<Button>(shell, "VaultsButton");
@@ -316,20 +320,28 @@ public class MainWindowTests
         {
             Directory.CreateDirectory(Path.Combine(vault.Folder, "filezilla"));
             File.WriteAllText(Path.Combine(vault.Folder, "filezilla", "sitemanager.xml"), """
-                <FileZilla3><Servers><Server><Name>vsftpd</Name><Host>127.0.0.1</Host><Port>2121</Port><Protocol>0</Protocol>
-                <User>tester</User><Pass encoding="base64">c2VncmVkby10ZXN0ZTE=</Pass></Server></Servers></FileZilla3>
+                <FileZilla3><Servers>
+                <Server><Name>vsftpd</Name><Host>127.0.0.1</Host><Port>2121</Port><Protocol>0</Protocol>
+                <User>tester</User><Pass encoding="base64">c2VncmVkby10ZXN0ZTE=</Pass></Server>
+                <Folder>Clientes<Server><Name>seguro</Name><Host>127.0.0.1</Host><Port>2122</Port><Protocol>4</Protocol>
+                <User>tester</User><Pass encoding="crypt">AAAA</Pass></Server></Folder>
+                <Server><Name>balde</Name><Host>s3.local</Host><Protocol>7</Protocol></Server>
+                </Servers></FileZilla3>
                 """);
 
             Pick(AppMenu(shell), "FileZilla…");
-            Assert.Equal("1 de 1 sites importados para a pasta \"FTP\".", Notice(shell));
+            Assert.Equal("2 de 3 sites importados para a pasta \"FTP\". 1 usam protocolos que ainda não falamos (S3, WebDAV e afins) e ficaram de fora." +
+                " 1 têm a palavra-passe protegida pela palavra-passe mestra do FileZilla e vieram sem ela.", Notice(shell));
             var folder = Assert.Single(Rows(shell)).Children.Single();
-            Assert.Equal(("FTP", 1), (folder.Name, folder.ChildCount));
-            var site = vault.Reopened().Connections.Single();
-            Assert.Equal((ConnectionProtocol.Ftp, "127.0.0.1", 2121), (site.Protocol, site.Host, site.Port));
+            Assert.Equal(("FTP", 2), (folder.Name, folder.ChildCount));
+            Assert.Equal(["Clientes", "vsftpd"], folder.Children.Select(r => r.Name));
+            var sites = vault.Reopened().Connections;
+            Assert.Equal((ConnectionProtocol.Ftp, "127.0.0.1", 2121, folder.Group!.Id), (sites[0].Protocol, sites[0].Host, sites[0].Port, sites[0].GroupId!.Value));
+            Assert.Equal((FtpSecurity.Explicit, folder.Children[0].Group!.Id), (sites[1].Ftp.Security, sites[1].GroupId!.Value));
 
             Pick(AppMenu(shell), "FileZilla…");
-            Assert.Equal("Não havia nada de novo para importar.", Notice(shell));
-            Assert.Single(vault.Reopened().Connections);
+            Assert.StartsWith("Não havia nada de novo para importar. 1 usam", Notice(shell));
+            Assert.Equal(2, vault.Reopened().Connections.Count);
         }
         finally
         {
