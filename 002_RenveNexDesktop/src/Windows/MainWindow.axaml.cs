@@ -112,6 +112,7 @@ public partial class MainWindow : Window
         }
 
         TabIcon = BuildTabIcon;
+        KeepsFailedTabs = content => content is Connections.Web.BrowserTab; // a page that failed may still be retried
         SessionAdded += OnTabAttached;
         QuickTabOpener = OpenBlankQuickTab;
         RefreshNewTab = SeedNewTab;
