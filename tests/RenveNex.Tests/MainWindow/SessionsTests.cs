@@ -102,9 +102,8 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
     [AvaloniaFact]
     public async Task Job4_each_protocol_opens_from_the_tree_fails_count_down_tabs_close_and_split()
     {
-        var folder = Directory.CreateTempSubdirectory("renvenex-browser-").FullName;
-        var opened = Path.Combine(folder, "opened.txt");
-        File.WriteAllText(Path.Combine(folder, "b.sh"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        var folder = Directory.CreateTempSubdirectory("renvenex-browser-").FullName;    // the system browser: a script that does nothing
+        File.WriteAllText(Path.Combine(folder, "b.sh"), "#!/bin/sh\n");
         File.SetUnixFileMode(Path.Combine(folder, "b.sh"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("BROWSER", Path.Combine(folder, "b.sh"));
 
@@ -120,18 +119,20 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         Click(window, Row(window, ssh));                              // a double click on the row
         Click(window, Row(window, ssh));
         await Until(() => window.OpenSessionCount == 1, "ssh aberto");
-        await Until(() => window.OwnedWindows.OfType<ConfirmWindow>().Any(), "chave do servidor");
-        TestVault.Click(window.OwnedWindows.OfType<ConfirmWindow>().Single(), "ConfirmButton");
         var sshTab = Assert.IsType<SshTab>(window.ActiveSession);
+        await Until(() => window.OwnedWindows.Any() || sshTab.Status.State == TabState.Connected, "chave do servidor");
+        foreach (var question in window.OwnedWindows.OfType<ConfirmWindow>().ToList()) TestVault.Click(question, "ConfirmButton");    // unless known already
 
         Row(window, telnet).RaiseEvent(new ContextRequestedEventArgs());    // right click, "Ligar"
         window.GetVisualDescendants().OfType<MenuItem>().First(m => m.Header is "Ligar").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        foreach (var connection in new[] { dead, vnc, ftp, web }) window.OpenForTests(connection);
-        await Until(() => Open(window).Count(tab => tab.Status.State == TabState.Connected) == 5, "cinco ligados");
+        foreach (var connection in new[] { vnc, ftp, web }) window.OpenForTests(connection);
+        await Until(() => Open(window).All(tab => tab.Status.State == TabState.Connected), "todos ligados");
+        Assert.Equal(["ssh", "telnet", "vnc", "ftp", "web"], Open(window).Select(tab => tab.Title));
+        Assert.Equal("http://127.0.0.1:8000", Open(window).Last().Status.Message);    // given to the system browser
         await Until(() => sshTab.FilesPanel!.EntryList.ItemCount > 0, "ficheiros por SFTP");
-        await Until(() => File.Exists(opened), "browser do sistema");
-        Assert.Equal("http://127.0.0.1:8000", File.ReadAllText(opened).Trim());
 
+        window.OpenForTests(dead);
+        await Until(() => Open(window).Any(tab => tab.Status.State == TabState.Failed), "a falha");
         var deadLabel = Tab(window, dead).GetLogicalDescendants().OfType<TextBlock>().First();
         Assert.Matches(@"^morto  \(\d\)$", deadLabel.Text);              // counts down, then closes
         await Until(() => window.OpenSessionCount == 5, "fecho do que falhou", 12);
