@@ -75,13 +75,17 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Drag(Window window, Control control, Point by)
+    /// <summary>Presses on the control, moves through the offsets from there, and lets go at the last.</summary>
+    private static void Drag(Window window, Control control, params Point[] path)
     {
         var from = Drawn(window, control);
         window.MouseDown(from, MouseButton.Left);
-        window.MouseMove(from + new Point(8, 0), RawInputModifiers.LeftMouseButton);
-        window.MouseMove(from + by, RawInputModifiers.LeftMouseButton);
-        window.MouseUp(from + by, MouseButton.Left);
+        foreach (var by in path.Prepend(new Point(8, 0)))
+        {
+            window.MouseMove(from + by, RawInputModifiers.LeftMouseButton);
+            Drawn(window, control);                                  // laid out between moves, as on screen
+        }
+        window.MouseUp(from + path[^1], MouseButton.Left);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
 
@@ -132,8 +136,8 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         await Until(() => sshTab.FilesPanel!.EntryList.ItemCount > 0, "ficheiros por SFTP");
 
         window.OpenForTests(dead);
-        await Until(() => Open(window).Any(tab => tab.Status.State == TabState.Failed), "a falha");
         var deadLabel = Tab(window, dead).GetLogicalDescendants().OfType<TextBlock>().First();
+        await Until(() => deadLabel.Text != "morto", "a falha");
         Assert.Matches(@"^morto  \(\d\)$", deadLabel.Text);              // counts down, then closes
         await Until(() => window.OpenSessionCount == 5, "fecho do que falhou", 12);
 
@@ -154,6 +158,8 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         Assert.InRange(left, 0.15, 0.4);
 
         Menu(window, Tab(window, telnet), "Juntar ao painel da esquerda").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.False(splitter.IsVisible);
+        Drag(window, Tab(window, telnet), new Point(400, 300), new Point(-150, 300));    // over the right half and back: one gesture
         Assert.False(splitter.IsVisible);
         Drag(window, Tab(window, telnet), new Point(400, 300));      // dragged onto the right half it splits again, as it was
         Assert.True(splitter.IsVisible);

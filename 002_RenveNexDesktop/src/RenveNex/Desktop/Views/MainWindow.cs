@@ -529,6 +529,7 @@ public partial class MainWindow : Window
 
     private void Tabs_PointerCaptureLost(object? sender, PointerCaptureLostEventArgs e)
     {
+        if (_tabDragging && e.Pointer.Captured == _dragStrip) return; // handed to the other half's strip mid-drag
         EndTabDrag();
     }
 
