@@ -1,11 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Platform;
+using Avalonia.Threading;
 
 namespace RenveNex.Desktop.Connections;
 
 /// <summary>
 /// A native child window inside the tab for an external client to draw into (on Linux, an X11
-/// window FreeRDP is given with /parent-window). <see cref="Ready"/> says when it exists.
+/// window FreeRDP is given with /parent-window). <see cref="Ready"/> says when it exists and the tab has been laid out.
 /// </summary>
 public class RdpSurface : NativeControlHost
 {
@@ -18,7 +19,8 @@ public class RdpSurface : NativeControlHost
     {
         var control = base.CreateNativeControlCore(parent);
         Handle = control.Handle;
-        Ready?.Invoke(Handle);
+        // The window is made before the first layout; the client is started with the tab's size, so wait for it.
+        Dispatcher.UIThread.Post(() => { if (Handle == control.Handle) Ready?.Invoke(Handle); }, DispatcherPriority.Loaded);
         return control;
     }
 
