@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using System.Runtime.CompilerServices;
 
 namespace RenveNex.Tests.Foundations;
 
@@ -34,14 +35,21 @@ internal static class Ui
     }
 
     /// <summary>Runs the dispatcher until <paramref name="done"/> holds (vault key derivation runs on the pool).</summary>
-    public static void WaitUntil(Func<bool> done, int seconds = 30)
+    public static void WaitUntil(Func<bool> done, int seconds = 30, string what = "o estado esperado")
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("A janela não chegou ao estado esperado.");
+            if (DateTime.UtcNow > end) throw new TimeoutException("Sem " + what);
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(10);
         }
+    }
+
+    /// <summary>Waits on the dispatcher's own loop, where its timers run too, until <paramref name="done"/> holds.</summary>
+    public static async Task Until(Func<bool> done, int seconds, [CallerArgumentExpression(nameof(done))] string what = "")
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(50))
+            if (DateTime.UtcNow > end) throw new TimeoutException("Sem " + what);
     }
 }

@@ -1,12 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using System.Runtime.CompilerServices;
 using RenveNex.Core.Model;
 using RenveNex.Core.Vault;
 using RenveNex.Desktop.Connections;
 using RenveNex.Desktop.Connections.Ftp;
 using RenveNex.Desktop.Connections.Sftp;
 using RenveNex.Desktop.Services;
+using RenveNex.Tests.Foundations;
 
 namespace RenveNex.Tests.Ftp;
 
@@ -48,15 +50,7 @@ internal static class FtpHost
         return (window, tab);
     }
 
-    public static async Task Until(Func<bool> done, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException();
-            await Task.Delay(50);
-        }
-    }
+    public static Task Until(Func<bool> done, int seconds = 30, [CallerArgumentExpression(nameof(done))] string what = "") => Ui.Until(done, seconds, what);
 
     public static Task Connected(FtpTab tab) => Until(() => tab.Status.State is TabState.Connected or TabState.Failed);
 

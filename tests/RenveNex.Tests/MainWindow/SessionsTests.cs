@@ -14,6 +14,7 @@ using RenveNex.Desktop.Connections.Local;
 using RenveNex.Desktop.Connections.Telnet;
 using RenveNex.Desktop.Views;
 using RenveNex.Tests.Editor;
+using RenveNex.Tests.Foundations;
 using RenveNex.Tests.Terminal;
 using Window = RenveNex.Desktop.Views.MainWindow;
 
@@ -96,12 +97,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         return tab.ContextMenu!.Items.OfType<MenuItem>().Single(item => item.Header as string == header);
     }
 
-    /// <summary>Waits on the dispatcher's own loop, where its timers run too.</summary>
-    private static async Task Until(Func<bool> done, string what, int seconds = 20)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(50))
-            if (DateTime.UtcNow > end) throw new TimeoutException("Sem " + what);
-    }
+    private static Task Until(Func<bool> done, string what, int seconds = 20) => Ui.Until(done, seconds, what);
 
     [AvaloniaFact]
     public async Task Job4_each_protocol_opens_from_the_tree_fails_count_down_tabs_close_and_split()

@@ -1,21 +1,16 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using System.Runtime.CompilerServices;
 using RenveNex.Desktop.Connections.Sftp;
 using RenveNex.Desktop.Services;
+using RenveNex.Tests.Foundations;
 
 namespace RenveNex.Tests.Sftp;
 
 /// <summary>Hosts an <see cref="SftpPanel"/> in a headless window and drives it as a user would.</summary>
 internal static class PanelHost
 {
-    static PanelHost()
-    {
-        // The panel saves settings and stages files under the data folder: never the user's own.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MCRD_DATA_DIR")))
-            Environment.SetEnvironmentVariable("MCRD_DATA_DIR", Directory.CreateTempSubdirectory("renvenex-data-").FullName);
-    }
-
     public static Window Show(Control content)
     {
         var window = new Window { Content = content, Width = 900, Height = 700 };
@@ -33,15 +28,7 @@ internal static class PanelHost
         return panel;
     }
 
-    public static async Task Until(Func<bool> done, int seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException();
-            await Task.Delay(50);
-        }
-    }
+    public static Task Until(Func<bool> done, int seconds = 20, [CallerArgumentExpression(nameof(done))] string what = "") => Ui.Until(done, seconds, what);
 
     public static string[] Names(SftpPanel panel) => panel.EntryList.Items.OfType<RemoteEntry>().Select(entry => entry.Name).ToArray();
 

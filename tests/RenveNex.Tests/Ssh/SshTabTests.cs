@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -12,17 +11,17 @@ using RenveNex.Desktop.Connections.Sftp;
 using RenveNex.Desktop.Services;
 using RenveNex.Desktop.Views;
 using RenveNex.Tests.Foundations;
+using RenveNex.Tests.Terminal;
 
 namespace RenveNex.Tests.Ssh;
 
 /// <summary>The SSH tab against the loopback sshd, each test with its own known-hosts file.</summary>
-public class SshTabTests : IDisposable
+public class SshTabTests : TerminalTesting, IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("ssh-tab-").FullName;
     string KnownHostsFile => Path.Combine(_dir, "known_hosts.json");
 
-    // Each headless test has its own font manager; the terminal's shared font belongs to the last one.
-    public SshTabTests() => typeof(TerminalFont).GetField("_shared", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+    public SshTabTests() => FreshFont();
 
     public void Dispose() => Directory.Delete(_dir, true);
 

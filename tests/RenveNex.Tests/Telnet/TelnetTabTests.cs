@@ -15,10 +15,7 @@ public class TelnetTabTests : TerminalTesting
         var connection = new Connection { Name = "telnet", Protocol = ConnectionProtocol.Telnet, Host = TestServers.Host, Port = port };
         connection.Telnet.TerminalType = terminalType;
         var tab = new TelnetTab(connection);
-        var window = new Window { Width = 900, Height = 500, Content = tab };
-        window.Show();
-        WaitFor(() => tab.Status.State != TabState.Connecting, "estado");
-        return (window, tab);
+        return (Show(tab), tab);
     }
 
     [AvaloniaFact]

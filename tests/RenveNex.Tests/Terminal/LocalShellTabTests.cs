@@ -14,10 +14,7 @@ public class LocalShellTabTests : TerminalTesting
     {
         FreshFont();
         var tab = shell is null ? new LocalShellTab() : new LocalShellTab(shell);
-        var window = new Window { Width = 900, Height = 500, Content = tab };
-        window.Show();
-        WaitFor(() => tab.Status.State != TabState.Connecting, "estado");
-        return (window, tab);
+        return (Show(tab), tab);
     }
 
     static void Menu(LocalShellTab tab, string header) => tab.Terminal.ContextMenu!.Items.OfType<MenuItem>()

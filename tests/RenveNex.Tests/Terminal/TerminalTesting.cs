@@ -1,5 +1,6 @@
-using Avalonia.Threading;
+using Avalonia.Controls;
 using RenveNex.Desktop.Connections;
+using RenveNex.Tests.Foundations;
 
 namespace RenveNex.Tests.Terminal;
 
@@ -11,17 +12,17 @@ public abstract class TerminalTesting
     protected static void FreshFont() => typeof(TerminalFont)
         .GetField("_shared", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
 
-    /// <summary>Runs the UI thread's work until the condition holds.</summary>
-    protected static void WaitFor(Func<bool> done, string what, int seconds = 15)
+    /// <summary>Shows the tab in a window, which starts it, and waits until it has connected or failed.</summary>
+    protected static Window Show<T>(T tab) where T : Control, IConnectionTab
     {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException("Sem " + what);
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
+        var window = new Window { Width = 900, Height = 500, Content = tab };
+        window.Show();
+        WaitFor(() => tab.Status.State != TabState.Connecting, "estado");
+        return window;
     }
+
+    /// <summary>Runs the UI thread's work until the condition holds.</summary>
+    protected static void WaitFor(Func<bool> done, string what, int seconds = 15) => Ui.WaitUntil(done, seconds, what);
 
     /// <summary>The control's emulated screen, to look at colours.</summary>
     internal static TerminalScreen ScreenOf(TerminalControl terminal) => (TerminalScreen)typeof(TerminalControl)

@@ -31,11 +31,8 @@ public sealed class VncTabTests
         return (tab, window);
     }
 
-    private static async Task Until(Func<bool> condition, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
-    {
-        for (int i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition(), $"still false at line {line}");
-    }
+    private static Task Until(Func<bool> condition, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(condition))] string what = "")
+        => Foundations.Ui.Until(condition, 10, what);
 
     [AvaloniaFact]
     public async Task Opens_with_the_saved_password_draws_the_desktop_scaled_and_sends_mouse_and_keys()
