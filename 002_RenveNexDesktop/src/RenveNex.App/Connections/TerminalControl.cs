@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using RenveNex.Desktop.Services;
 
 namespace RenveNex.Desktop.Connections;
 
@@ -361,11 +362,7 @@ public sealed class TerminalControl : Control
     IClipboard? Clipboard => TopLevel.GetTopLevel(this)?.Clipboard;
 
     /// Copies the whole buffer (scrollback plus the live screen).
-    async void CopyEverything()
-    {
-        try { if (Clipboard is { } clipboard) await clipboard.SetTextAsync(_screen.Render()); }
-        catch (Exception) { /* clipboard can be briefly unavailable; non-fatal */ }
-    }
+    async void CopyEverything() => await ClipboardHelper.CopyAsync(this, _screen.Render());
 
     void ClearScreen()
     {
@@ -377,8 +374,7 @@ public sealed class TerminalControl : Control
     {
         var text = SelectedText();
         if (string.IsNullOrEmpty(text)) return;
-        try { if (Clipboard is { } clipboard) await clipboard.SetTextAsync(text); }
-        catch (Exception) { /* clipboard can be briefly unavailable; non-fatal */ }
+        await ClipboardHelper.CopyAsync(this, text);
     }
 
     async void Paste()

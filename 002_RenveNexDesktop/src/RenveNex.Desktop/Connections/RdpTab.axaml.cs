@@ -272,8 +272,6 @@ public partial class RdpTab : UserControl, IConnectionTab
         StatusBar.IsVisible = fullScreen;
         SetState(TabState.Connected, "Ligado",
             fullScreen ? "O ambiente remoto abriu numa janela própria." : "");
-        // The client may have started before the tab had a size; its window takes the tab's now.
-        if (!_inProcess) Restart(_resize);
         if (_inProcess)
         {
             // The picture takes the keyboard as soon as the connection is
@@ -281,6 +279,8 @@ public partial class RdpTab : UserControl, IConnectionTab
             Dispatcher.UIThread.Post(() => View.Focus(), DispatcherPriority.Input);
             StartClipboard();
         }
+        // The tab may have changed size while the client was starting; its window takes the tab's now.
+        else Restart(_resize);
     }
 
     void OnSessionEnded(RdpBridgeState state)

@@ -271,11 +271,7 @@ public partial class VncTab : UserControl, IConnectionTab
     private void OnRemoteCutText(string text)
     {
         // the remote machine's clipboard arrives on the read pump; the clipboard wants the UI thread.
-        Dispatcher.UIThread.Post(async () =>
-        {
-            try { if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard) await clipboard.SetTextAsync(text); }
-            catch (Exception) { /* the clipboard is sometimes busy; the next copy takes again */ }
-        });
+        Dispatcher.UIThread.Post(async () => await Services.ClipboardHelper.CopyAsync(this, text));
     }
 
     private ContextMenu BuildContextMenu()

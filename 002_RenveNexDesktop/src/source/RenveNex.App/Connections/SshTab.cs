@@ -28,7 +28,6 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     ShellStream? _shell;
     CancellationTokenSource? _readCancellation;
     readonly KnownHosts _knownHosts;
-    SftpPanel? _filesPanel;
     bool _filesOpen;
     ColumnDefinition FilesColumn => Layout.ColumnDefinitions[0];
     ColumnDefinition SplitterColumn => Layout.ColumnDefinitions[1];
@@ -36,8 +35,8 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
     /// <summary>The files pane for the same host, shown in the files column.</summary>
     public SftpPanel? FilesPanel
     {
-        get => _filesPanel;
-        set { _filesPanel = value; Files.Content = value; }
+        get => Files.Content as SftpPanel;
+        set => Files.Content = value;
     }
 
     /// <summary>Connects the files pane; called by the files toggle, and at start when <c>Ssh.FileBrowser</c> is on.</summary>
