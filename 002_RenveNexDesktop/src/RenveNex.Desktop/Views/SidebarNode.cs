@@ -139,13 +139,7 @@ public sealed class SidebarNode : INotifyPropertyChanged
         {
             Connection = connection,
             Tag = "connection",
-            Icon = Resource(connection.Protocol switch
-            {
-                ConnectionProtocol.Ssh or ConnectionProtocol.Telnet => "IconTerminal",
-                ConnectionProtocol.Http or ConnectionProtocol.Https => "IconGlobe",
-                ConnectionProtocol.Ftp => "IconTransfer",
-                _ => "IconMonitor",
-            }) as Geometry,
+            Icon = Resource(IconKey(connection.Protocol)) as Geometry,
             HasFolder = folderPath.Length > 0,
             FolderPath = folderPath.Length > 0 ? folderPath + " · " + kind : kind,
             Protocol = opened is { } when ? ShortAge(when) : label,
@@ -165,6 +159,15 @@ public sealed class SidebarNode : INotifyPropertyChanged
         ConnectionProtocol.Https => "HTTPS",
         ConnectionProtocol.Ftp => "FTP",
         _ => "RDP",
+    };
+
+    /// <summary>The resource key of the protocol's icon, in the tree and in the editor's header.</summary>
+    public static string IconKey(ConnectionProtocol protocol) => protocol switch
+    {
+        ConnectionProtocol.Ssh or ConnectionProtocol.Telnet => "IconTerminal",
+        ConnectionProtocol.Http or ConnectionProtocol.Https => "IconGlobe",
+        ConnectionProtocol.Ftp => "IconTransfer",
+        _ => "IconMonitor",
     };
 
     private static string DescribeAge(DateTimeOffset moment)

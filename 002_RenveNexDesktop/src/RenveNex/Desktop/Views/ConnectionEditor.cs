@@ -211,15 +211,7 @@ public partial class ConnectionEditor : Window
         // RDP / SSH / telnet take a username; a VNC password is a bare
         // secret. Ignored for a web connection, which never sends one.
         UserBox.IsEnabled = p != ConnectionProtocol.Vnc && !web;
-        var icon = p switch
-        {
-            ConnectionProtocol.Ssh => "IconTerminal",
-            ConnectionProtocol.Telnet => "IconTerminal",
-            ConnectionProtocol.Http => "IconGlobe",
-            ConnectionProtocol.Https => "IconGlobe",
-            ConnectionProtocol.Ftp => "IconTransfer",
-            _ => "IconMonitor"
-        };
+        var icon = SidebarNode.IconKey(p);
         if (this.TryFindResource(icon, ActualThemeVariant, out var icRes)
             && icRes is Geometry icGeo)
             HeaderIcon.Data = icGeo;
