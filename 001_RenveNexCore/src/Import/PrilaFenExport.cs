@@ -48,7 +48,7 @@ public static partial class PrilaFenExport
     /// <summary>
     /// Sem DTD nem resolvedor: um ficheiro alheio não leva o leitor a ir buscar entidades externas.
     /// </summary>
-    private static readonly XmlReaderSettings SafeReading = new()
+    internal static readonly XmlReaderSettings SafeReading = new()
     {
         DtdProcessing = DtdProcessing.Prohibit,
         XmlResolver = null,

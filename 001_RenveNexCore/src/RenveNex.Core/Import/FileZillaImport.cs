@@ -35,8 +35,6 @@ public sealed class FileZillaSite
 /// <summary>Lê o sitemanager.xml do FileZilla.</summary>
 public static class FileZillaImport
 {
-    private static readonly XmlReaderSettings SafeReading = new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-
     /// <summary>%APPDATA%\FileZilla no Windows, ~/.config/filezilla nos outros.</summary>
     public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -45,7 +43,7 @@ public static class FileZillaImport
 
     public static IReadOnlyList<FileZillaSite> Read(string path)
     {
-        using var reader = XmlReader.Create(path, SafeReading);
+        using var reader = XmlReader.Create(path, PrilaFenExport.SafeReading);
         var servers = XDocument.Load(reader).Root?.Element("Servers")
             ?? throw new InvalidDataException("Não é um gestor de sites do FileZilla.");
 

@@ -41,8 +41,6 @@ public static class PrilaFenImport
         int count = 0;
         foreach (var connection in connections.ToList())
         {
-            if (IsDuplicate(doc, export, connection, target)) continue;
-
             var parent = target;
             foreach (var name in PathOf(export, connection.GroupId))
             {
@@ -54,6 +52,8 @@ public static class PrilaFenImport
                 }
                 parent = group.Id;
             }
+            // Um duplicado só o é numa pasta que já existia: numa criada agora não há ligações.
+            if (doc.Connections.Any(c => c.GroupId == parent && Same(c, connection))) continue;
 
             // Outro código: a mesma exportação pode entrar duas vezes, em pastas diferentes.
             connection.Id = Guid.NewGuid();

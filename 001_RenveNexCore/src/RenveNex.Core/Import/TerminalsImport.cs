@@ -51,8 +51,6 @@ public static class TerminalsImport
     private const int Iterations = 2121;
     private const int KeyLength = 32;
 
-    private static readonly XmlReaderSettings SafeReading = new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-
     public static bool LooksLikeDataDirectory(string folder) =>
         folder.Length > 0 && File.Exists(Path.Combine(folder, FavoritesFile));
 
@@ -85,7 +83,7 @@ public static class TerminalsImport
         XElement root;
         try
         {
-            using var reader = XmlReader.Create(Path.Combine(folder, FavoritesFile), SafeReading);
+            using var reader = XmlReader.Create(Path.Combine(folder, FavoritesFile), PrilaFenExport.SafeReading);
             root = XDocument.Load(reader).Root ?? throw new XmlException("vazio");
         }
         catch (Exception exception) when (exception is XmlException or IOException or UnauthorizedAccessException)
@@ -179,7 +177,7 @@ public static class TerminalsImport
         if (!File.Exists(path)) return "";
         try
         {
-            using var reader = XmlReader.Create(path, SafeReading);
+            using var reader = XmlReader.Create(path, PrilaFenExport.SafeReading);
             return XDocument.Load(reader).Descendants().Attributes("terminalsPassword")
                 .Select(a => a.Value.Trim()).FirstOrDefault(v => v.Length > 0) ?? "";
         }
