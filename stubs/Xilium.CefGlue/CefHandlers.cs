@@ -112,21 +112,13 @@ public abstract class CefUrlRequestClient
     protected abstract void OnDownloadData(CefUrlRequest request, Stream data);
 }
 
-public abstract class CefCookieVisitor : IDisposable
+public abstract class CefCookieVisitor
 {
     protected abstract bool Visit(CefCookie cookie, int count, int total, out bool delete);
     protected virtual void Dispose(bool disposing) { }
-    public void Dispose()
-    {
-        Dispose(true);
-        GC.SuppressFinalize(this);
-    }
 }
 
-public abstract class CefSetCookieCallback
-{
-    protected abstract void OnComplete(bool success);
-}
+public abstract class CefSetCookieCallback;
 
 public abstract class CefCompletionCallback
 {

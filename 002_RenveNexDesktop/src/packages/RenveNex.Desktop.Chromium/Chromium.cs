@@ -260,7 +260,7 @@ public static class WebAddress
     public static string Normalise(string typed)
     {
         var trimmed = typed.Trim();
-        return trimmed.Length == 0 || HasScheme(trimmed) || trimmed.Contains("://") ? trimmed : DefaultScheme + trimmed;
+        return trimmed.Length == 0 || trimmed.Contains("://") ? trimmed : DefaultScheme + trimmed;
     }
 
     public static string HostNameOf(string address) =>
