@@ -17,7 +17,7 @@ PACKAGES=(openssh-server inetutils-telnetd inetutils-inetd tigervnc-standalone-s
   x11-apps xterm vsftpd ssl-cert xrdp xvfb xauth xdg-utils libgtk-3-0 libglib2.0-bin)
 
 install() {
-  local missing=()
+  local missing=() freerdp=""
   for p in "${PACKAGES[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
   if ! dpkg -s freerdp3-x11 >/dev/null 2>&1; then
     if ! grep -rqs bookworm-backports /etc/apt/sources.list /etc/apt/sources.list.d; then
@@ -26,17 +26,15 @@ install() {
       printf 'Types: deb\nURIs: %s\nSuites: bookworm-backports\nComponents: main\nSigned-By: /usr/share/keyrings/debian-archive-keyring.gpg\n' \
         "$uri" > /etc/apt/sources.list.d/backports.sources
     fi
-    missing+=(freerdp3-x11)
+    freerdp=freerdp3-x11
   fi
-  if [ ${#missing[@]} -gt 0 ]; then
+  if [ ${#missing[@]} -gt 0 ] || [ -n "$freerdp" ]; then
     export DEBIAN_FRONTEND=noninteractive
     # Another apt may be running (a hand install): wait for its lock.
     local apt=(apt-get -o DPkg::Lock::Timeout=600)
     "${apt[@]}" update -qq
-    "${apt[@]}" install -y -qq --no-install-recommends "${missing[@]/freerdp3-x11/}" >/dev/null
-    if [[ " ${missing[*]} " == *" freerdp3-x11 "* ]]; then
-      "${apt[@]}" install -y -qq --no-install-recommends -t bookworm-backports freerdp3-x11 >/dev/null
-    fi
+    [ ${#missing[@]} -eq 0 ] || "${apt[@]}" install -y -qq --no-install-recommends "${missing[@]}" >/dev/null
+    [ -z "$freerdp" ] || "${apt[@]}" install -y -qq --no-install-recommends -t bookworm-backports "$freerdp" >/dev/null
   fi
   id "$USER_NAME" >/dev/null 2>&1 || useradd -m -s /bin/bash "$USER_NAME"
   echo "$USER_NAME:$USER_PASSWORD" | chpasswd
@@ -131,7 +129,6 @@ start_rdp() {
     /etc/xrdp/xrdp.ini > "$STATE/xrdp.ini"
   grep -q '^autorun=' "$STATE/xrdp.ini" || sed -i 's|^\[Globals\]|[Globals]\nautorun=Xvnc|' "$STATE/xrdp.ini"
   cp "$STATE/xrdp.ini" /etc/xrdp/xrdp.ini
-  [ -f /etc/xrdp/key.pem ] || true
   /usr/sbin/xrdp-sesman -n >"$STATE/sesman.log" 2>&1 &
   echo $! > "$STATE/sesman.pid"
   /usr/sbin/xrdp -n >"$STATE/xrdp.log" 2>&1 &
