@@ -57,6 +57,7 @@ public class FtpTabTests
         var (window, tab) = Open(Vsftpd(TestServers.Ftps, FtpSecurity.Explicit));
         var ask = await DialogAsync<ConfirmWindow>(window);
         Assert.Equal("Certificado por confirmar", ask.TitleText.Text);
+        Assert.Matches(@"\nMotivo: \S", ask.MessageText.Text);
         ask.Close(true);
         await Connected(tab);
         Assert.Equal("Ligado a 127.0.0.1:2122", tab.Status.Message);
@@ -116,13 +117,15 @@ public class FtpTabTests
     }
 
     [AvaloniaFact]
-    public async Task Job4_upload_by_button_download_by_drag_counts_requeues_a_failure_exports_and_clears()
+    public async Task Job4_in_active_mode_upload_by_button_download_by_drag_counts_requeues_a_failure_exports_and_clears()
     {
         using var scratch = new FtpScratch();
         File.WriteAllText(Path.Combine(scratch.Local, "sobe.txt"), "para cima");
         File.WriteAllText(Path.Combine(scratch.Remote, "desce.txt"), "para baixo");
         var locked = Directory.CreateDirectory(Path.Combine(scratch.Remote, "fechada")).FullName;
-        var (window, tab) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, remote: locked, local: scratch.Local));
+        var active = Vsftpd(TestServers.Ftp, FtpSecurity.None, remote: locked, local: scratch.Local);
+        active.Ftp.DataMode = FtpDataMode.Active;
+        var (window, tab) = Open(active);
         await Connected(tab);
         var transfers = tab.Transfers;
 
@@ -146,6 +149,7 @@ public class FtpTabTests
         window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
         await Until(() => File.Exists(Path.Combine(scratch.Local, "desce.txt")) && Equals(transfers.CompletedTab.Content, "Concluídas (2)"));
         Assert.Equal("para baixo", File.ReadAllText(Path.Combine(scratch.Local, "desce.txt")));
+        Assert.Contains(tab.SessionLog.Lines, l => l.Kind == LogKind.Command && (l.Text.StartsWith("PORT ") || l.Text.StartsWith("EPRT ")));
         Assert.Equal("Em fila (0)", transfers.QueuedTab.Content);
 
         var csv = TransferCsv.Format(tab.History.Completed).Split("\r\n");

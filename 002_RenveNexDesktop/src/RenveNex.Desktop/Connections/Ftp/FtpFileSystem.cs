@@ -62,7 +62,7 @@ public sealed class FtpFileSystem : IRemoteFileSystem
             },
             DataConnectionType = ftp.DataMode == FtpDataMode.Passive
                 ? FtpDataConnectionType.AutoPassive
-                : FtpDataConnectionType.PASV,
+                : FtpDataConnectionType.AutoActive,
             ValidateAnyCertificate = ftp.IgnoreCertificateErrors,
             DownloadDataType = ftp.TransferMode == FtpTransferMode.Ascii
                 ? FtpDataType.ASCII : FtpDataType.Binary,
@@ -167,7 +167,7 @@ public sealed class FtpFileSystem : IRemoteFileSystem
             certificate.Issuer,
             Format(fingerprint),
             certificate.NotAfter,
-            e.PolicyErrorMessage ?? e.PolicyErrors.ToString(),
+            string.IsNullOrEmpty(e.PolicyErrorMessage) ? e.PolicyErrors.ToString() : e.PolicyErrorMessage,
             decision == KnownHostDecision.Changed);
 
         if (!ConfirmCertificate(question))
