@@ -107,7 +107,7 @@ public partial class SshTab : UserControl, IConnectionTab, ITerminalSession
             _client.ErrorOccurred += (_, _) => Dispatcher.UIThread.Post(OnRemoteClosed);
 
             StartReading();
-            Terminal.AppendOutput($"Ligado a {_connection.Host}.");
+            Terminal.AppendOutput($"Ligado a {_connection.Host}.\r\n");
             SetStatus(TabState.Connected, $"Ligado a {_connection.Host}:{_connection.Port} como {_connection.Username}");
         }
         catch (Exception exception)
