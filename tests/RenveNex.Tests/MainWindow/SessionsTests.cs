@@ -11,6 +11,7 @@ using RenveNex.Core.Model;
 using RenveNex.Core.Vault;
 using RenveNex.Desktop.Connections;
 using RenveNex.Desktop.Connections.Local;
+using RenveNex.Desktop.Connections.Sftp;
 using RenveNex.Desktop.Connections.Telnet;
 using RenveNex.Desktop.Views;
 using RenveNex.Tests.Editor;
@@ -24,8 +25,13 @@ namespace RenveNex.Tests.MainWindow;
 public sealed class SessionsTests : TerminalTesting, IDisposable
 {
     private readonly TestVault _vault = new();
+    private readonly string _marker = Path.Combine("/home/tester", $"sessions-{Guid.NewGuid():N}.txt");    // a fresh home holds only hidden files
 
-    public void Dispose() => _vault.Dispose();
+    public void Dispose()
+    {
+        _vault.Dispose();
+        File.Delete(_marker);
+    }
 
     private Window Show()
     {
@@ -107,6 +113,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         File.SetUnixFileMode(Path.Combine(folder, "b.sh"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("BROWSER", Path.Combine(folder, "b.sh"));
 
+        File.WriteAllText(_marker, "");
         var ssh = Add("ssh", ConnectionProtocol.Ssh, TestServers.Ssh);
         ssh.Ssh.FileBrowser = true;
         var telnet = Add("telnet", ConnectionProtocol.Telnet, TestServers.Telnet);
@@ -129,7 +136,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         await Until(() => Open(window).All(tab => tab.Status.State == TabState.Connected), "todos ligados");
         Assert.Equal(["ssh", "telnet", "vnc", "ftp", "web"], Open(window).Select(tab => tab.Title));
         Assert.Equal("http://127.0.0.1:8000", Open(window).Last().Status.Message);    // given to the system browser
-        await Until(() => sshTab.FilesPanel!.EntryList.ItemCount > 0, "ficheiros por SFTP");
+        await Until(() => sshTab.FilesPanel!.EntryList.Items.OfType<RemoteEntry>().Any(e => e.FullPath == _marker), "ficheiros por SFTP");
 
         window.OpenForTests(dead);
         var deadLabel = Tab(window, dead).GetLogicalDescendants().OfType<TextBlock>().First();
