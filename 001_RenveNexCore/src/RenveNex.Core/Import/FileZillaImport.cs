@@ -1,4 +1,3 @@
-using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using RenveNex.Core.Model;
@@ -102,9 +101,6 @@ public static class FileZillaImport
             {
                 var pass = element.Element("Pass");
                 var encoding = (string?)pass?.Attribute("encoding");
-                string password = pass is null || encoding == "crypt" ? ""
-                    : encoding == "base64" ? Encoding.UTF8.GetString(Convert.FromBase64String(pass.Value.Trim()))
-                    : pass.Value;
 
                 sites.Add(new FileZillaSite
                 {
@@ -114,7 +110,9 @@ public static class FileZillaImport
                     Port = int.TryParse((string?)element.Element("Port"), out var port) ? port : 0,
                     Protocol = int.TryParse((string?)element.Element("Protocol"), out var protocol) ? protocol : 0,
                     Username = (string?)element.Element("User") ?? "",
-                    Password = ProtectedSecret.FromChars(password),
+                    Password = pass is null || encoding == "crypt" ? null
+                        : encoding == "base64" ? ProtectedSecret.FromUtf8(Convert.FromBase64String(pass.Value.Trim()))
+                        : ProtectedSecret.FromChars(pass.Value),
                     KeyFile = ((string?)element.Element("Keyfile") ?? "").Trim(),
                     PasswordUnreadable = encoding == "crypt",
                 });

@@ -55,8 +55,7 @@ public sealed class Updater
                     + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture) + ".");
             signed = ServiceProtocol.Read<SignedRelease>(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
         }
-        catch (Exception exception) when (exception is HttpRequestException or IOException
-                                              or OperationCanceledException && !ct.IsCancellationRequested)
+        catch (Exception exception) when (Unreachable(exception, ct))
         {
             return new(CheckStatus.NoConnection, null, null);
         }
@@ -90,8 +89,7 @@ public sealed class Updater
             var signature = await _http.GetStringAsync(new Uri(address.AbsoluteUri + ".sig"), ct).ConfigureAwait(false);
             return ReleaseHistoryDocument.Verified(text, signature.Trim(), Channel, _keys);
         }
-        catch (Exception exception) when (exception is HttpRequestException or IOException
-                                              or OperationCanceledException && !ct.IsCancellationRequested)
+        catch (Exception exception) when (Unreachable(exception, ct))
         {
             return null;
         }
@@ -127,8 +125,7 @@ public sealed class Updater
             File.Move(partial, path, overwrite: true);
             return path;
         }
-        catch (Exception exception) when (exception is HttpRequestException or IOException
-                                              or OperationCanceledException && !ct.IsCancellationRequested)
+        catch (Exception exception) when (Unreachable(exception, ct))
         {
             UpdateLog.Write("atualizações: a descarga falhou — " + UpdateLog.Describe(exception));
             throw new UpdateException("Não foi possível descarregar a atualização.");
@@ -148,4 +145,8 @@ public sealed class Updater
         var hash = await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false);
         return Convert.ToHexStringLower(hash) == entry.Sha256;
     }
+
+    /// <summary>A rede falhou ou o pedido expirou, sem ter sido o chamador a cancelar.</summary>
+    private static bool Unreachable(Exception exception, CancellationToken ct)
+        => exception is HttpRequestException or IOException or OperationCanceledException && !ct.IsCancellationRequested;
 }
