@@ -13,7 +13,6 @@ public sealed class DaemonTests
     {
         public List<string> Installed { get; } = [];
         public List<(int Session, IReadOnlyList<string> Arguments)> Reopened { get; } = [];
-        public DateTimeOffset Now => DateTimeOffset.UtcNow;
         public string Platform => Platforms.MacArm64;
         public ProcessStartInfo InstallCommand(string installer, string log)
         {

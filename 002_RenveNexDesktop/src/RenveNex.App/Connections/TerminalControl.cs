@@ -44,7 +44,7 @@ public sealed class TerminalControl : Control
         _scrollBar = new ScrollBar { Orientation = Orientation.Vertical, AllowAutoHide = false, SmallChange = 1 };
         _scrollBar.Scroll += (_, e) =>
         {
-            _scrollOffset = Math.Clamp(_screen.ScrollbackCount - (int)Math.Round(e.NewValue), 0, _screen.ScrollbackCount);
+            _scrollOffset = _screen.ScrollbackCount - (int)Math.Round(e.NewValue);    // Redraw keeps it within the history
             Redraw();
         };
         VisualChildren.Add(_overlay);
@@ -269,7 +269,7 @@ public sealed class TerminalControl : Control
     protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
     {
         base.OnPointerWheelChanged(e);
-        _scrollOffset = Math.Clamp(_scrollOffset + (int)Math.Round(e.Delta.Y * 3), 0, _screen.ScrollbackCount);
+        _scrollOffset += (int)Math.Round(e.Delta.Y * 3);
         Redraw();
         e.Handled = true;
     }

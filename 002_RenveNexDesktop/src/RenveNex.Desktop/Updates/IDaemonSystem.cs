@@ -8,7 +8,6 @@ namespace RenveNex.Desktop.Updates;
 /// </summary>
 internal interface IDaemonSystem
 {
-    DateTimeOffset Now { get; }
     string Platform { get; }
 
     /// <summary>O instalador do pacote, com a saída em <paramref name="log"/>.</summary>

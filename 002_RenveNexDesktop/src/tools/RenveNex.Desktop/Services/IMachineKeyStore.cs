@@ -6,6 +6,4 @@ public interface IMachineKeyStore
     byte[]? Read();
 
     byte[] ReadOrCreate();
-
-    void Delete();
 }
