@@ -42,7 +42,7 @@ public class FtpTabTests
         var (_, refused) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None, "errada"));
         await Connected(refused);
         Assert.Equal("Falha na ligação: O servidor recusou as credenciais.", refused.Status.Message);
-        Click(refused.ContextMenu!.Items.OfType<MenuItem>().Single(i => Equals(i.Header, "Religar")));
+        Menu(refused.ContextMenu!, "Religar");
         await Until(() => refused.SessionLog.Lines.Count(l => l.Text.StartsWith("Falha na ligação")) == 2);
         Assert.Equal(2, refused.SessionLog.Lines.Count(l => l.Text.StartsWith("A ligar: ")));
         tab.Close();

@@ -92,12 +92,9 @@ public class SshTabTests : TerminalTesting, IDisposable
         tab.Close();
 
         var (again, second) = Open(Sshd());
-        var ended = false;
-        second.Ended += () => ended = true;
         Ui.WaitUntil(() => second.Status.State == TabState.Connected);
         Assert.Empty(again.OwnedWindows);
-        second.Type("exit\r");
-        Ui.WaitUntil(() => ended && second.Status.State == TabState.Closed);
+        Exit(second, 30);
     }
 
     [AvaloniaFact]

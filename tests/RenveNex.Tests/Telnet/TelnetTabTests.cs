@@ -37,11 +37,7 @@ public class TelnetTabTests : TerminalTesting
         tab.Type("stty size\r");
         WaitFor(() => tab.ReadTerminalText().Contains($"\n{rows} {tab.Terminal.CharacterGrid().Columns}\n"), "novo tamanho no servidor");
 
-        var ended = false;
-        tab.Ended += () => ended = true;
-        tab.Type("exit\r");
-        WaitFor(() => ended, "fim");
-        Assert.Equal(TabState.Closed, tab.Status.State);
+        Exit(tab);
     }
 
     [AvaloniaFact]

@@ -64,11 +64,7 @@ public class LocalShellTabTests : TerminalTesting
     public void Exit_ends_the_tab_as_closed()
     {
         var (_, tab) = Open();
-        var ended = false;
-        tab.Ended += () => ended = true;
-        tab.Type("exit\r");
-        WaitFor(() => ended, "fim");
-        Assert.Equal(TabState.Closed, tab.Status.State);
+        Exit(tab);
     }
 
     [AvaloniaFact]

@@ -21,6 +21,16 @@ public abstract class TerminalTesting
         return window;
     }
 
+    /// <summary>Types <c>exit</c> in the session and waits for the tab to end as closed.</summary>
+    protected static void Exit<T>(T tab, int seconds = 15) where T : IConnectionTab, ITerminalSession
+    {
+        var ended = false;
+        tab.Ended += () => ended = true;
+        tab.Type("exit\r");
+        WaitFor(() => ended, "fim", seconds);
+        Assert.Equal(TabState.Closed, tab.Status.State);
+    }
+
     /// <summary>Runs the UI thread's work until the condition holds.</summary>
     protected static void WaitFor(Func<bool> done, string what, int seconds = 15) => Ui.WaitUntil(done, seconds, what);
 

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using RenveNex.Desktop.Connections.Vnc;
+using RenveNex.Tests.Foundations;
 
 namespace RenveNex.Tests.Vnc;
 
@@ -160,7 +161,7 @@ public sealed class RfbRulesTests
         await wire!.WriteAsync(update.ToArray(), Token);
 
         byte[] Pixel(int x, int y) => client.Framebuffer.AsSpan((y * 32 + x) * 4, 4).ToArray();
-        for (int i = 0; i < 100 && updates.Count == 0; i++) await Task.Delay(20, Token);
+        await Ui.Until(() => updates.Count > 0, 2);
         Assert.Equal([(0, 0, 32, 16)], updates);
         Assert.Equal([40, 50, 60, 255], Pixel(1, 0));
         Assert.Equal([40, 50, 60, 255], Pixel(1, 8));
