@@ -237,6 +237,11 @@ public static partial class PrilaFenExport
                 throw new PrilaFenExportException(
                     PrilaFenExportFailure.WrongPassword, "Palavra-passe incorreta.", exception);
             }
+            catch (FormatException exception)
+            {
+                throw new PrilaFenExportException(PrilaFenExportFailure.Corrupted,
+                    "O ficheiro foi alterado ou está danificado.", exception);
+            }
 
             try
             {
