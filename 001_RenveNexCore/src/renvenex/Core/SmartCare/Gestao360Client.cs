@@ -135,7 +135,7 @@ public sealed class Gestao360Client : IDisposable
         if (!transport.IsEstablished)
             throw new Gestao360Exception(Gestao360Failure.SessionExpired, "A sessão de transporte não está estabelecida.");
 
-        using var response = await SendAsync(HttpMethod.Post, $"/V1/Cofres/RecordSecret/{recordId}",
+        using var response = await SendOnceAsync(HttpMethod.Post, $"/V1/Cofres/RecordSecret/{recordId}",
             new { sessionId = transport.SessionId, hash = pin }, authenticated: true, token);
 
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
