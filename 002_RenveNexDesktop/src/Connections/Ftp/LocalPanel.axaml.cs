@@ -540,6 +540,7 @@ public partial class LocalPanel : UserControl
     public void CopyIn(IEnumerable<string> paths)
     {
         int copied = 0;
+        string? failure = null;
 
         foreach (var path in paths)
         {
@@ -560,12 +561,16 @@ public partial class LocalPanel : UserControl
             }
             catch (Exception exception)
             {
-                ShowStatus(Describe(exception));
+                failure = Describe(exception);
+                ShowStatus(failure);
             }
         }
 
         if (copied > 0)
             Refresh();
+
+        if (failure is not null)
+            ShowStatus(failure);
     }
 
     static void CopyTree(string from, string to)
