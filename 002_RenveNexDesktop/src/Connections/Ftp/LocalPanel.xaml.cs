@@ -498,6 +498,7 @@ public partial class LocalPanel
 
         e.Handled = true;
         var copied = 0;
+        string? failure = null;
 
         foreach (var source in sources)
         {
@@ -526,13 +527,19 @@ public partial class LocalPanel
             }
             catch (System.Exception exception)
             {
-                ShowStatus(Describe(exception));
+                failure = Describe(exception);
+                ShowStatus(failure);
             }
         }
 
         if (copied > 0)
         {
             Refresh();
+
+            if (failure is not null)
+            {
+                ShowStatus(failure);
+            }
         }
     }
 
