@@ -211,7 +211,9 @@ public partial class RdpTab : System.Windows.Controls.UserControl, IConnectionTa
             // UpdateSessionDisplaySettings resizes and rescales the live session in place; the static
             // DesktopWidth/DesktopHeight set in Configure are only the *initial* size.
             _host.Control.UpdateSessionDisplaySettings(
-                (uint)width, (uint)height, (uint)width, (uint)height, 0u, 1u, 1u);
+                (uint)width, (uint)height,
+                (uint)Math.Round(ActualWidth * 25.4 / 96.0), (uint)Math.Round(ActualHeight * 25.4 / 96.0),
+                0u, 100u, 100u);
         }
         catch (Exception)
         {
@@ -355,7 +357,6 @@ public partial class RdpTab : System.Windows.Controls.UserControl, IConnectionTa
             // real reason - polling only stands in for a sink that never bound at all.
             if (connected == 0 && !_eventsBound && !_finished)
             {
-                _finished = true;
                 _stateTimer?.Stop();
                 Dispatcher.BeginInvoke(new Action(() => OnRemoteEnded(0)));
             }
