@@ -82,22 +82,41 @@ public sealed class RfbClient : IDisposable
     private async Task HandshakeAsync(string password, bool shared, CancellationToken token)
     {
         var version = await ReadExactlyAsync(12, token).ConfigureAwait(false);
-        if (!System.Text.Encoding.ASCII.GetString(version).StartsWith("RFB ", StringComparison.Ordinal))
+        var greeting = System.Text.Encoding.ASCII.GetString(version);
+        if (!greeting.StartsWith("RFB ", StringComparison.Ordinal))
             throw new IOException("A máquina respondeu, mas não fala VNC.");
-        await WriteAsync("RFB 003.008\n"u8.ToArray(), token).ConfigureAwait(false);
+        int minor = !int.TryParse(greeting.AsSpan(4, 3), out var major) || major > 3
+            || !int.TryParse(greeting.AsSpan(8, 3), out var serverMinor) || serverMinor >= 8
+            ? 8 : serverMinor == 7 ? 7 : 3;
+        await WriteAsync(System.Text.Encoding.ASCII.GetBytes($"RFB 003.00{minor}\n"), token).ConfigureAwait(false);
 
-        var securityCount = (await ReadExactlyAsync(1, token).ConfigureAwait(false))[0];
-        if (securityCount == 0)
-            throw new IOException(await ReadFailureAsync(token).ConfigureAwait(false)); // a refusal says why
+        byte[] offered;
+        if (minor == 3)
+        {
+            // 3.3: the server picks the security type itself.
+            var chosen = BinaryPrimitives.ReadUInt32BigEndian(await ReadExactlyAsync(4, token).ConfigureAwait(false));
+            if (chosen == 0)
+                throw new IOException(await ReadFailureAsync(token).ConfigureAwait(false));
+            offered = [(byte)Math.Min(chosen, 255u)];
+        }
+        else
+        {
+            var securityCount = (await ReadExactlyAsync(1, token).ConfigureAwait(false))[0];
+            if (securityCount == 0)
+                throw new IOException(await ReadFailureAsync(token).ConfigureAwait(false)); // a refusal says why
 
-        var offered = await ReadExactlyAsync(securityCount, token).ConfigureAwait(false);
+            offered = await ReadExactlyAsync(securityCount, token).ConfigureAwait(false);
+        }
+
+        bool verdictFollows = true;
         if (Array.IndexOf(offered, (byte)1) >= 0)          // none
         {
-            await WriteAsync([1], token).ConfigureAwait(false);
+            if (minor != 3) await WriteAsync([1], token).ConfigureAwait(false);
+            verdictFollows = minor >= 8; // before 3.8 no result follows "none"
         }
         else if (Array.IndexOf(offered, (byte)2) >= 0)     // VNC authentication
         {
-            await WriteAsync([2], token).ConfigureAwait(false);
+            if (minor != 3) await WriteAsync([2], token).ConfigureAwait(false);
             await AnswerChallengeAsync(password, token).ConfigureAwait(false);
         }
         else
@@ -106,9 +125,14 @@ public sealed class RfbClient : IDisposable
                 string.Join(", ", offered) + ").");
         }
 
-        uint verdict = BinaryPrimitives.ReadUInt32BigEndian(await ReadExactlyAsync(4, token).ConfigureAwait(false));
-        if (verdict != 0)
-            throw new IOException(await ReadFailureAsync(token).ConfigureAwait(false));
+        if (verdictFollows)
+        {
+            uint verdict = BinaryPrimitives.ReadUInt32BigEndian(await ReadExactlyAsync(4, token).ConfigureAwait(false));
+            if (verdict != 0)
+                throw new IOException(minor >= 8
+                    ? await ReadFailureAsync(token).ConfigureAwait(false)
+                    : "O servidor recusou a ligação sem dizer porquê.");
+        }
 
         await WriteAsync([shared ? (byte)1 : (byte)0], token).ConfigureAwait(false); // let other viewers stay connected
         await ReadServerInitAsync(token).ConfigureAwait(false);
