@@ -267,7 +267,7 @@ public sealed class TerminalScreen
 
     private void Csi(char c)
     {
-        if (c is >= '0' and <= '9' or ';' or '?' or ':')
+        if (c is >= '0' and <= '?')
         {
             _parameters.Append(c);
             return;
@@ -278,7 +278,9 @@ public sealed class TerminalScreen
             return;
         }
 
-        Dispatch(c);
+        // Sequences led by a '<', '=' or '>' private marker are parsed but have no effect here.
+        if (_parameters.Length == 0 || _parameters[0] is not ('<' or '=' or '>'))
+            Dispatch(c);
         _state = ParseState.Ground;
         _parameters.Clear();
         _intermediate = '\0';

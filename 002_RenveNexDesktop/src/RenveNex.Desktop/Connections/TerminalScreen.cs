@@ -327,7 +327,7 @@ public sealed class TerminalScreen
             case 'C': _cursorColumn = Math.Min(_cursorColumn + Parameter(0, 1), _columns - 1); break;
             case 'D': _cursorColumn = Math.Max(Math.Min(_cursorColumn, _columns - 1) - Parameter(0, 1), 0); break;
             case 'E':
-                _cursorRow = Math.Min(_cursorRow + Parameter(0, 1), _rows - 1);
+                _cursorRow = Math.Min(_cursorRow + Math.Min(Parameter(0, 1), _rows), _rows - 1);
                 _cursorColumn = 0;
                 break;
             case 'F':
