@@ -351,8 +351,15 @@ public sealed class RfbClient : IDisposable
     private async Task ReadCutTextAsync(CancellationToken token)
     {
         var header = await ReadExactlyAsync(7, token).ConfigureAwait(false);
-        var length = (int)Math.Min(BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(3, 4)), 1 << 20);
+        var total = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(3, 4));
+        var length = (int)Math.Min(total, 1 << 20);
         var text = await ReadExactlyAsync(length, token).ConfigureAwait(false);
+        for (var rest = total - (uint)length; rest > 0;)
+        {
+            var skip = (int)Math.Min(rest, 1 << 16);
+            await ReadExactlyAsync(skip, token).ConfigureAwait(false);
+            rest -= (uint)skip;
+        }
         RemoteCutText?.Invoke(Encoding.Latin1.GetString(text));
     }
 
