@@ -323,8 +323,8 @@ public sealed class TerminalScreen
         switch (final)
         {
             case 'A': _cursorRow = Math.Max(_cursorRow - Parameter(0, 1), 0); break;
-            case 'B': _cursorRow = Math.Min(_cursorRow + Parameter(0, 1), _rows - 1); break;
-            case 'C': _cursorColumn = Math.Min(_cursorColumn + Parameter(0, 1), _columns - 1); break;
+            case 'B': _cursorRow = Math.Min(_cursorRow + Math.Min(Parameter(0, 1), _rows), _rows - 1); break;
+            case 'C': _cursorColumn = Math.Min(_cursorColumn + Math.Min(Parameter(0, 1), _columns), _columns - 1); break;
             case 'D': _cursorColumn = Math.Max(Math.Min(_cursorColumn, _columns - 1) - Parameter(0, 1), 0); break;
             case 'E':
                 _cursorRow = Math.Min(_cursorRow + Math.Min(Parameter(0, 1), _rows), _rows - 1);
