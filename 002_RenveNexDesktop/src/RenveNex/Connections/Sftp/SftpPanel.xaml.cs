@@ -880,10 +880,18 @@ public partial class SftpPanel : System.Windows.Controls.UserControl
         if (_staging is null || _queue is null || _fileSystem is null) return;
 
         var entries = new List<RemoteEntry>();
-        foreach (var path in remotePaths)
+        try
         {
-            var entry = await _fileSystem.StatAsync(path, CancellationToken.None);
-            if (entry is not null) entries.Add(entry);
+            foreach (var path in remotePaths)
+            {
+                var entry = await _fileSystem.StatAsync(path, CancellationToken.None);
+                if (entry is not null) entries.Add(entry);
+            }
+        }
+        catch (Exception ex)
+        {
+            ShowStatus(DescribeError(ex), canRetry: false);
+            return;
         }
 
         if (entries.Count == 0)
