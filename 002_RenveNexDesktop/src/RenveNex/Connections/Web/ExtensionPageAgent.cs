@@ -78,6 +78,11 @@ public sealed class ExtensionPageAgent : IDisposable
             if (_devTools is not { } devTools) return new FillOutcome(false, false, FillFailed).ToJson();
 
             var world = await CreateWorldAsync(devTools);
+            // The page may have moved while the world was being made, so it is checked again.
+            var now = CurrentUrl;
+            if (SiteAddress.HostOf(now) is not { } nowHost || nowHost != host
+                || (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(now)))
+                return new FillOutcome(false, false, "A página mudou de endereço. Volte a abrir o popup.").ToJson();
             var expression = $"JSON.stringify(({source})("
                            + $"{JsonSerializer.Serialize(username)}, {JsonSerializer.Serialize(password)}))";
             var reply = await devTools.Runtime
