@@ -67,6 +67,14 @@ internal static class PipeServer
                 await Task.Delay(TimeSpan.FromSeconds(5), stop).ContinueWith(_ => { }, TaskScheduler.Default).ConfigureAwait(false);
                 continue;
             }
+            catch (IOException ex)
+            {
+                UpdateLog.Write("serviço: não foi possível receber pedidos (" + ex.Message + ")");
+                pipe?.Dispose();
+                slots.Release();
+                await Task.Delay(TimeSpan.FromSeconds(5), stop).ContinueWith(_ => { }, TaskScheduler.Default).ConfigureAwait(false);
+                continue;
+            }
 
             var connected = pipe!;
             // From here the client is known, so the slot is released when it is done with,
