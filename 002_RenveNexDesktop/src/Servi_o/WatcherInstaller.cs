@@ -37,7 +37,7 @@ ping -n 2 127.0.0.1 >nul
 goto wait
 :close
 rem Two minutes and still open: closed by force, so the installer never meets its files in use.
-taskkill /f /t /pid %RENVENEX_PID% >nul 2>&1
+taskkill /f /pid %RENVENEX_PID% >nul 2>&1
 ping -n 3 127.0.0.1 >nul
 :install
 start """" /b /wait ""%RENVENEX_MSIEXEC%"" /i ""%RENVENEX_INSTALLER%"" /passive /norestart INSTALLFOLDER=""%RENVENEX_FOLDER%"" /l*v ""%RENVENEX_LOG%""
