@@ -173,6 +173,7 @@ public sealed record UnpackedExtension(
 
     public static unsafe string RealPath(string path)
     {
+        if (OperatingSystem.IsWindows()) return path;
         var resolved = realpath(path, 0);
         if (resolved == 0) return path;
         try { return Marshal.PtrToStringUTF8(resolved) ?? path; }
