@@ -185,8 +185,16 @@ public partial class SftpPanel : UserControl, IDisposable
     {
         if (_staging == null || _queue is not { } queue || _fileSystem == null) return;
         var entries = new List<RemoteEntry>();
-        foreach (var path in remotePaths)
-            if (await _fileSystem.StatAsync(path) is { } entry) entries.Add(entry);
+        try
+        {
+            foreach (var path in remotePaths)
+                if (await _fileSystem.StatAsync(path) is { } entry) entries.Add(entry);
+        }
+        catch (Exception ex)
+        {
+            ShowStatus(DescribeError(ex), false);
+            return;
+        }
         if (entries.Count == 0)
         {
             ShowStatus("O que estava copiado já não existe no servidor.", false);
