@@ -66,6 +66,11 @@ public sealed class ExtensionPageAgent : IExtensionPage, IDisposable
             var session = _devTools;
             if (session is null || session.IsDisposed) return new FillOutcome(false, false, FillFailed).ToJson();
             var world = await CreateWorldAsync(session);
+            // The page may have moved while the world was being made, so it is checked again.
+            var now = CurrentUrl;
+            if (SiteAddress.HostOf(now) != host || (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(now)))
+                return new FillOutcome(false, false,
+                    "A página mudou de endereço. Volte a abrir o popup.").ToJson();
             var expression = $"JSON.stringify(({source})({JsonSerializer.Serialize(username)}, {JsonSerializer.Serialize(password)}))";
             var response = await session.CallAsync("Runtime.evaluate", new
             {
