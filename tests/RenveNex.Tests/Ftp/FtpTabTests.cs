@@ -113,6 +113,15 @@ public class FtpTabTests
         ask.Close(true);
         await Until(() => !local.Entries.Any(e => e.Name == "a.txt"));
         Assert.False(File.Exists(Path.Combine(scratch.Local, "a.txt")));
+
+        // Of two dropped, the folder holding a broken link fails and the file is copied: the failure stays shown.
+        var dropped = Directory.CreateTempSubdirectory("ftp-drop-").FullName;
+        File.CreateSymbolicLink(Directory.CreateDirectory(Path.Combine(dropped, "partida")).FullName + "/ligação", "/nada");
+        File.WriteAllText(Path.Combine(dropped, "b.txt"), "b");
+        local.CopyIn([Path.Combine(dropped, "partida"), Path.Combine(dropped, "b.txt")]);
+        Assert.Contains(local.Entries, e => e.Name == "b.txt");
+        Assert.NotNull(local.StatusMessage);
+        Directory.Delete(dropped, true);
         tab.Close();
     }
 

@@ -53,6 +53,16 @@ public class Gestao360ClientTests
         var error = await Assert.ThrowsAsync<Gestao360Exception>(() => client.RecordPasswordAsync(transport, 101, "000000"));
         Assert.Equal(Gestao360Failure.WrongPin, error.Failure);
         Assert.Equal("PIN incorrecto.", error.Message);
+
+        // With a device bound, the wrong PIN's 401 is not taken for an expired token: it is sent once, and
+        // four mistakes in a row still leave the right PIN its turn before the lock at five.
+        await client.RegisterDeviceAsync(TestServers.Gestao360Pin);
+        var renewed = 0;
+        client.TokenRenewed += () => renewed++;
+        for (var i = 0; i < 4; i++)
+            await Assert.ThrowsAsync<Gestao360Exception>(() => client.RecordPasswordAsync(transport, 101, "000000"));
+        Assert.Equal(0, renewed);
+        Assert.Equal("segredo-teste1", await client.RecordPasswordAsync(transport, 101, TestServers.Gestao360Pin));
     }
 
     [Fact]

@@ -130,6 +130,11 @@ public class SftpPanelTests
         Assert.Equal("daqui", File.ReadAllText(Path.Combine(scratch.Local, "r (2).txt")));
         await Until(() => panel.QueueStrip.IsVisible && panel.QueueSummary.Text == "2 de 2 concluídos");
         Assert.All(panel.QueueItems.Items.OfType<QueueLine>(), line => Assert.Equal("concluído", line.Status));
+
+        // Pasting copied rows once the connection is gone says so in the status strip.
+        scratch.Session.Dispose();
+        await panel.PasteRemoteAsync([scratch.Remote + "/r.txt"]);
+        Assert.True(panel.StatusStrip.IsVisible);
     }
 
     [AvaloniaFact]

@@ -26,6 +26,11 @@ public class TerminalScreenTests
         screen.Write("\x1b[?1h\x1b[?25l");
         Assert.True(screen.ApplicationCursorKeys);
         Assert.False(screen.CursorVisible);
+        // The largest count a program can send stops at the edge as any other does.
+        screen.Write("\x1b[2;2H\x1b[2147483647B\x1b[2147483647C");
+        Assert.Equal((4, 19), (screen.CursorRow, screen.CursorColumn));
+        screen.Write("\x1b[1;2H\x1b[2147483647E");
+        Assert.Equal((4, 0), (screen.CursorRow, screen.CursorColumn));
     }
 
     [Fact]

@@ -92,6 +92,26 @@ public sealed class RfbRulesTests
         Assert.Equal("Authentication failure", error?.Message);
     }
 
+    [Fact(Timeout = 10_000)]
+    public async Task A_version_3_3_server_chooses_the_security_itself_and_is_answered_in_3_3()
+    {
+        var (client, server, error) = await Connect(async stream =>
+        {
+            await stream.WriteAsync("RFB 003.003\n"u8.ToArray(), Token);
+            Assert.Equal("RFB 003.003\n", System.Text.Encoding.ASCII.GetString(await Read(stream, 12)));
+            await stream.WriteAsync(new byte[] { 0, 0, 0, 2 }, Token);     // VNC authentication, no list to choose from
+            await stream.WriteAsync(new byte[16], Token);
+            await Read(stream, 16);
+            await stream.WriteAsync(new byte[] { 0, 0, 0, 0 }, Token);
+            await Read(stream, 1);
+            await stream.WriteAsync(ServerInit, Token);
+        });
+        await server;
+        Assert.Null(error);
+        Assert.Equal(("t", 32, 16), (client.DesktopName, client.Width, client.Height));
+        client.Dispose();
+    }
+
     [Fact]
     public async Task Without_authentication_it_asks_for_its_pixel_format_and_encodings_and_decodes_them()
     {
