@@ -404,11 +404,11 @@ public partial class RdpTab : System.Windows.Controls.UserControl, IConnectionTa
     {
         try
         {
-            var method = _host!.Control.GetType().InvokeMember(
+            var description = _host!.Control.GetType().InvokeMember(
                 "GetErrorDescription",
                 System.Reflection.BindingFlags.InvokeMethod, null, _host.Control,
                 new object[] { 3u, (uint)extendedReason });
-            var text = method as string ?? "";
+            var text = description as string ?? "";
             // Collapse line breaks and runs of whitespace into single spaces.
             return string.Join(" ", text.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries));
         }

@@ -113,10 +113,10 @@ public static class HelloUnlock
             CryptographicOperations.ZeroMemory(wrapping);
         }
 
-        var sealed32 = protector.Protect(blob);
+        var sealedBlob = protector.Protect(blob);
         CryptographicOperations.ZeroMemory(blob);
         Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.HelloFile)!);
-        File.WriteAllBytes(AppPaths.HelloFile, sealed32);
+        File.WriteAllBytes(AppPaths.HelloFile, sealedBlob);
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace RenveNex.App.Updates;
 /// <param name="Session">A sessão a avisar — a do pedido, não a do utilizador.</param>
 /// <param name="Log">
 /// O ficheiro de registo da instalação, e só se chegar no registo do resultado;
-/// <see langword="null"/> se o resultado desceu sem ele (CIH7B).
+/// <see langword="null"/> se o resultado desceu sem ele.
 /// </param>
 internal sealed record PendingRequest(
     string? Version,

@@ -4,7 +4,7 @@ using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using RenveNex.Core.Updates;
-using Win32E = System.ComponentModel.Win32Exception;
+using System.ComponentModel;
 
 namespace RenveNex.App.Updates;
 
@@ -59,7 +59,7 @@ internal static class PipeServer
                 slots.Release();
                 return;
             }
-            catch (Win32E ex)
+            catch (Win32Exception ex)
             {
                 UpdateLog.Write("serviço: não foi possível receber pedidos (" + UpdateLog.Describe(ex) + ")");
                 pipe?.Dispose();
@@ -104,7 +104,7 @@ internal static class PipeServer
                 pid = Win32Service.ClientProcess(pipe.SafePipeHandle);
                 session = Win32Service.ProcessSession(pid);
             }
-            catch (Win32E ex)
+            catch (Win32Exception ex)
             {
                 // The connection may already be gone.
                 UpdateLog.Write("serviço: ligação sem cliente — " + UpdateLog.Describe(ex));

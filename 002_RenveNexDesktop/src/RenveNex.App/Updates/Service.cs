@@ -38,7 +38,7 @@ public static class LaunchSource
         Launcher.Service => "pelo serviço, no fim de uma instalação",
         Launcher.Script => "pelo script de instalação, no fim de uma instalação",
         // O serviço deixa a cópia nova com o termo, para passar a instalação à
-        // anterior (CII6P). Tem de distinguir-se da pessoa — CII7b.
+        // anterior. Tem de distinguir-se da pessoa.
         Launcher.Restart => "pela cópia anterior, para passar à versão instalada",
         _ => "pela pessoa",
     };
@@ -53,9 +53,9 @@ internal static class ServiceClient
     /// </summary>
     /// <remarks>
     /// A própria instalação tem de passar por cima disto. O instalador para o
-    /// serviço (CIH7E, que retirou a mensagem que o dizia), e o pipe deixa de o
+    /// serviço, e o pipe deixa de o
     /// ter; a tolerância da consulta a falhas não distingue «a instalar» de «não
-    /// há serviço» (CIHBG). Um prazo curto faz a instalação falhar por uma razão
+    /// há serviço». Um prazo curto faz a instalação falhar por uma razão
     /// que não a desta — o alerta «não consegui contactar o serviço» aparece a
     /// quem não errou em nada. Dar o tempo de uma instalação é o inverso do
     /// engano: faz-se a instalação de que se precisou.
@@ -127,7 +127,7 @@ internal static class ServiceClient
 
     /// <summary>
     /// Existe o serviço, sem o ligar — e <see langword="null"/> se não se pôde
-    /// consultar, para quem chama escolher o que tolerar (CIHBM).
+    /// consultar, para quem chama escolher o que tolerar.
     /// </summary>
     public static bool? ServiceExists()
         => ServiceState() is { } state ? state.cadastrado : null;

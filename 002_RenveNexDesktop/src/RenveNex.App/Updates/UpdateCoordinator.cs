@@ -97,10 +97,10 @@ public sealed class UpdateCoordinator
         // A feed of our own from the configuration, but only over https or on this computer.
         var custom = Uri.TryCreate(settings.UpdateFeed, UriKind.Absolute, out var parsed)
             && (parsed.Scheme == Uri.UriSchemeHttps || parsed.IsLoopback);
-        var base_ = custom ? parsed! : UpdateFeed.PublicBase;
+        var feedBase = custom ? parsed! : UpdateFeed.PublicBase;
 
-        var updater = new Updater(http, base_, platform, channel, version, AppPaths.UpdatesDirectory);
-        UpdateLog.Write($"atualizações: canal {channel}, de {base_.AbsoluteUri}");
+        var updater = new Updater(http, feedBase, platform, channel, version, AppPaths.UpdatesDirectory);
+        UpdateLog.Write($"atualizações: canal {channel}, de {feedBase.AbsoluteUri}");
         return new UpdateCoordinator(updater, settings, close, openSessions);
     }
 
@@ -134,8 +134,8 @@ public sealed class UpdateCoordinator
         if (pending is not null)
         {
             // A pending version still newer than this copy means the installation did not finish.
-            var installed = ReleaseCheck.ParseVersion(pending);
-            if (installed is not null && installed > _updater.Installed)
+            var pendingVersion = ReleaseCheck.ParseVersion(pending);
+            if (pendingVersion is not null && pendingVersion > _updater.Installed)
             {
                 _failed = pending;
                 UpdateLog.Write($"atualizações: a instalação da {pending} não terminou");

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
-using Win32E = System.ComponentModel.Win32Exception;
+using System.ComponentModel;
 
 namespace RenveNex.App.Updates;
 
@@ -42,7 +42,7 @@ internal sealed class WindowsServiceSystem : IServiceSystem
                 string? path;
                 try { path = process.MainModule?.FileName; }
                 // A process whose image cannot be read is taken to be ours.
-                catch (Exception ex) when (ex is Win32E or InvalidOperationException) { path = image; }
+                catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { path = image; }
                 if (path != null && string.Equals(path, image, StringComparison.OrdinalIgnoreCase))
                     found.Add((process.Id, process.SessionId));
             }
@@ -54,7 +54,7 @@ internal sealed class WindowsServiceSystem : IServiceSystem
     {
         // Tree, because a child that is still answering would make the installer meet files in use.
         try { using var process = Process.GetProcessById(pid); process.Kill(entireProcessTree: true); }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32E)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)
         { /* already gone */ }
     }
 
@@ -69,7 +69,7 @@ internal sealed class WindowsServiceSystem : IServiceSystem
             using var process = Process.GetProcessById(pid);
             return !process.HasExited && process.StartTime == started;
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32E)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)
         {
             return false;
         }

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
     // The window opens at 1920×1080. On a screen that cannot show all of that,
     // the first line of the tab strip sits under the title bar and loses its
-    // clicks, so a maximised window is kept within the work area (issue #25).
+    // clicks, so a maximised window is kept within the work area.
     /// <summary>Sizes the first run is opened at — the designed layout.</summary>
     private const double DefaultWidth = 1920;
 
@@ -51,17 +51,17 @@ public partial class MainWindow : Window
     private const int AutoCloseSeconds = 8;
 
     /// <summary>The <see cref="VaultsPopup">WebExtensions popup</see> this window shows under its
-    /// own Vaults button — null when no extension is unpacked (issue #28).</summary>
+    /// own Vaults button — null when no extension is unpacked.</summary>
     private readonly Connections.Web.ExtensionPopover? _vaults;
     private Point _dragStart;
     private TreeViewItem? _dragItem;
     private TreeViewItem? _dropHighlight;
 
-    // Selecting the rows of the tree like a file explorer (issue #8).
+    // Selecting the rows of the tree like a file explorer.
     private TreeViewItem? _anchor;
     private TreeViewItem? _pendingCollapse;
 
-    // Moving a session between the two panes by dragging it out of the tab strip (issue #5).
+    // Moving a session between the two panes by dragging it out of the tab strip.
     private TabItem? _dragTab;
     private TabControl? _dragStrip;
     private Point _dragFrom;
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         _session = session;
 
         // Starting every profile at once means asking for the same login over and over —
-        // these screens can ask for that themselves, and may always click No (issue #13).
+        // these screens can ask for that themselves, and may always click No.
         Connections.Web.GoogleConsentKeeper.Use(session.Settings);
 
         // The two panes live inside SessionHost, which also holds the splitter and
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         _panes.Changed += UpdateSessionLabel;
 
         // Listen for the lock before loading the tree, which already registers
-        // tab activity (issue #12).
+        // tab activity.
         _session.Locked += OnLocked;
 
         RestoreWindowSize();
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Brings the window forward again — from the tray icon, or after the
-    /// session was locked while nothing was on screen (issue #63).</summary>
+    /// session was locked while nothing was on screen.</summary>
     private void ShowFromTray()
     {
         if (!_session.IsUnlocked)
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
 
     public int OpenSessionCount => _panes.Count;
 
-    /// <summary>Puts an update on the tray, in the menu and on the button (issue #57).</summary>
+    /// <summary>Puts an update on the tray, in the menu and on the button.</summary>
     private void ShowUpdate()
     {
         string? latest = App.Updates?.Available?.Version;
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
         // A previous version maximised the window on every start and still
         // remembered those screen-sized bounds — so opening sent the window
         // looking for a 1920×1080 monitor it was almost certainly not on, and
-        // it opened half off-screen or behind the others (issue #25). Saved
+        // it opened half off-screen or behind the others. Saved
         // bounds of that kind are taken as the old default and ignored.
         if (settings.WindowWidth >= work.Width - 2 && settings.WindowHeight >= work.Height - 2 && !settings.WindowMaximised)
         {
@@ -314,11 +314,11 @@ public partial class MainWindow : Window
 
     /// <summary>Keeps the app's own Ctrl+B, Ctrl+L and Ctrl+W from acting while
     /// keyboard focus is inside a session — there they are shortcuts the
-    /// program inside uses, which the app has no business to take (issue #66).</summary>
+    /// program inside uses, which the app has no business to take.</summary>
     private void ReleaseShortcutsToSession(object sender, KeyEventArgs e)
     {
         // Ctrl+L in a browser session puts the caret in its address bar, as it
-        // does in any browser (issue #50).
+        // does in any browser.
         if ((Keyboard.Modifiers & ModifierKeys.Control) != 0 &&
             (Keyboard.Modifiers & ModifierKeys.Alt) == 0 &&
             e.Key == Key.L && _panes.Active is { Tag: Connections.Web.BrowserTab active } && active.IsKeyboardFocusWithin)
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
     #region Sidebar and Snippets — turned on and off
 
     /// <summary>The sidebar's shortcut — shows it when it is hidden, hides it
-    /// again when it is shown (issue #36).</summary>
+    /// again when it is shown.</summary>
     private void Sidebar_Click(object sender, RoutedEventArgs e) => ToggleSidebar();
 
     private void ToggleSidebar()
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
 
     private void UpdateSessionLabel()
     {
-        // Which sessions are open has changed — move the snippets' target (issue #24).
+        // Which sessions are open has changed — move the snippets' target.
         UpdateSnippets();
 
         if (_panes.Active is not { Tag: Connections.IConnectionTab active })
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The three working sections of the sidebar come before the tree (issue #58).
+        // The three working sections of the sidebar come before the tree.
         IReadOnlyList<Connection> recent = ConnectionTree.Recent(_session.Document, 5);
         if (recent.Count > 0)
         {
@@ -569,7 +569,7 @@ public partial class MainWindow : Window
     /// ×-buttons on the session tabs.</summary>
     private static void AddSectionAction(TreeViewItem section, string label, string tooltip, Action action)
     {
-        // The heading's text moves into a grid, with the action beside it (issue #76).
+        // The heading's text moves into a grid, with the action beside it.
         var title = (TextBlock)section.Header;
 
         var row = new Grid { Margin = new Thickness(0, 0, 18, 0) };
@@ -633,7 +633,7 @@ public partial class MainWindow : Window
         grid.Children.Add(label);
 
         // A pill with the count of what is inside — connections anywhere in the
-        // folder, not only in the folder itself (issue #8, comment 4976237295).
+        // folder, not only in the folder itself.
         var number = new TextBlock
         {
             Text = count.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -679,7 +679,7 @@ public partial class MainWindow : Window
 
     /// <summary>The path of the folders a connection is in, as it is shown on the
     /// protocol icon's tooltip — including the folders themselves, which have no
-    /// other place to show it (issue #8, comment 4990518598).</summary>
+    /// other place to show it.</summary>
     private string GroupPath(Guid? groupId)
     {
         var segments = new List<string>();
@@ -696,8 +696,7 @@ public partial class MainWindow : Window
         return string.Join(" › ", segments);
     }
 
-    /// <summary>Lights the folder path of a selected connection up, and only that one
-    /// (issue #8, comment 4975013737).</summary>
+    /// <summary>Lights the folder path of a selected connection up, and only that one.</summary>
     private static void LightFolder(TreeViewItem folder, bool on)
     {
         if (on) folder.SetResourceReference(Control.BorderBrushProperty, "TreeGuideLit");
@@ -721,8 +720,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Remembers whether a section of the sidebar is collapsed, so a
-    /// list that was closed stays closed — and a rebuild does not reopen them
-    /// (issue #58).</summary>
+    /// list that was closed stays closed — and a rebuild does not reopen them.</summary>
     private void TrackSection(TreeViewItem item, string key)
     {
         item.IsExpanded = !_collapsedSections.Contains(key);
@@ -763,7 +761,7 @@ public partial class MainWindow : Window
     };
 
     /// <param name="showLastOpened">Shows, at the right of the row, when the connection
-    /// was last opened (issue #22, comment 5051675860).</param>
+    /// was last opened.</param>
     private TreeViewItem NewConnectionItem(Connection connection, bool showLastOpened = false, bool showPath = false)
     {
         string icon = ProtocolIcon(connection.Protocol);
@@ -806,41 +804,40 @@ public partial class MainWindow : Window
         }.WithResource(TextBlock.ForegroundProperty, "Text");
 
         // "Protocol + host" is what the client shows next to a connection
-        // (issue #8, comment 4975013737) — but not when the name already says the
+        // — but not when the name already says the
         // host: then the protocol is shown instead of the host written twice,
         // and the tooltip still says both.
         string? host = connection.Host?.Trim();
-        string kind = string.IsNullOrEmpty(host) || string.Equals(host, connection.Name?.Trim(), StringComparison.OrdinalIgnoreCase)
+        string subtitleText = string.IsNullOrEmpty(host) || string.Equals(host, connection.Name?.Trim(), StringComparison.OrdinalIgnoreCase)
             ? label
             : host;
 
         // In search and in the working sections the row names the folder it lives
         // in, in a lighter colour — with no thread line to tell its folder apart
-        // from the tree itself (issue #8, comment 4976237295).
+        // from the tree itself.
         var sub = new DockPanel
         {
             Margin = new Thickness(0, 2, 0, 0),
         };
         if ((showLastOpened || showPath) && GroupPath(connection.GroupId) is { Length: > 0 } path)
         {
-            // The folder it lives in, with the same folder mark the tree uses
-            // (issue #8, comment 4976696335).
+            // The folder it lives in, with the same folder mark the tree uses.
             Path mark = MakeIcon("IconFolder", "TreeMuted", 11);
             mark.StrokeThickness = 2;
             mark.Margin = new Thickness(0, 0, 4, 0);
             mark.VerticalAlignment = VerticalAlignment.Center;
             sub.Children.Add(mark);
 
-            kind = path + " · " + kind;
+            subtitleText = path + " · " + subtitleText;
         }
 
-        var host1 = new TextBlock
+        var subtitle = new TextBlock
         {
-            Text = kind, FontSize = 11,
+            Text = subtitleText, FontSize = 11,
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
         }.WithResource(TextBlock.ForegroundProperty, "TreeMuted");
-        sub.Children.Add(host1);
+        sub.Children.Add(subtitle);
         texts.Children.Add(name);
         texts.Children.Add(sub);
         Grid.SetColumn(texts, 1);
@@ -858,7 +855,7 @@ public partial class MainWindow : Window
         {
             // As a path, through the same resource as everywhere else a star is
             // drawn — the old text glyph relied on a font to have a shape for it
-            // and drew nothing where it had none (issue #58).
+            // and drew nothing where it had none.
             var star = new System.Windows.Shapes.Path
             {
                 Data = (Geometry)FindResource("IconStarFilled"),
@@ -897,8 +894,7 @@ public partial class MainWindow : Window
             : $"{connection.Name}\n{label} · {connection.Host}:{connection.Port}";
 
         // Several connections can be selected, and their menu follows the
-        // selection — so the menu is rebuilt every time it opens (issue #8,
-        // comment 4976237300).
+        // selection — so the menu is rebuilt every time it opens.
         var menu = new ContextMenu();
         FillConnectionMenu(menu, new[] { connection });
         item.ContextMenuOpening += (_, _) => FillConnectionMenu(menu, ConnectionMenuTargets(item)!);
@@ -917,7 +913,7 @@ public partial class MainWindow : Window
 
         // Right-clicking one of several selected rows acts on the rows that are
         // selected — it only goes on to be that one row alone when that is what
-        // it is (issue #8, comment 4976237300).
+        // it is.
         if (targets.Count == 1)
         {
             SelectOnly(row);
@@ -927,8 +923,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Fills a connection's context menu — one connection for the whole
-    /// of the usual menu, several at once for the menu of a selection
-    /// (issue #8, comment 4976237300).</summary>
+    /// of the usual menu, several at once for the menu of a selection.</summary>
     private void FillConnectionMenu(ContextMenu menu, IReadOnlyList<Connection>? targets)
     {
         menu.Items.Clear();
@@ -948,7 +943,7 @@ public partial class MainWindow : Window
         else
         {
             // Only what makes sense for several rows at once — opening them all,
-            // and marking or unmarking them as favourites (issue #8, comment 4976237300).
+            // and marking or unmarking them as favourites.
             menu.Items.Add(MenuItem("Ligar a todas", "IconPlay",
                 () => { foreach (Connection target in targets!) OpenConnection(target); }));
             menu.Items.Add(new Separator());
@@ -964,7 +959,7 @@ public partial class MainWindow : Window
     private MenuItem FavouriteMenuItem(IReadOnlyList<Connection> targets)
     {
         // One switch for all of them: when they all are favourites it removes
-        // them all, otherwise it marks them all (issue #58).
+        // them all, otherwise it marks them all.
         bool remove = targets.All(connection => connection.Favourite);
         return MenuItem(remove ? "Remover dos favoritos" : "Adicionar aos favoritos", "IconStar", () =>
         {
@@ -975,7 +970,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>How long ago, long form — "há 5 min", "há 5 dias" — for the
-    /// tooltips; the rows themselves use <see cref="ShortAge"/> (issue #22).</summary>
+    /// tooltips; the rows themselves use <see cref="ShortAge"/>.</summary>
     private static string DescribeAge(DateTimeOffset moment)
     {
         TimeSpan age = DateTimeOffset.UtcNow - moment;
@@ -988,7 +983,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>How long ago, in a few characters — "3 min", "5 dias", "26 abr" —
-    /// so the column does not take the whole row (issue #22, comment 5051677216).</summary>
+    /// so the column does not take the whole row.</summary>
     private static string ShortAge(DateTimeOffset moment)
     {
         TimeSpan age = DateTimeOffset.UtcNow - moment;
@@ -1014,7 +1009,7 @@ public partial class MainWindow : Window
     private void UpdateLiveDots()
     {
         // What is open *and connected* — a tab with no host to talk to does
-        // not count (issue #22, comment 5117315170).
+        // not count.
         var open = _tabConnections
             .Where(pair => pair.Key.Tag is Connections.IConnectionTab { Status.State: Connections.TabState.Connected })
             .Select(pair => pair.Value)
@@ -1148,7 +1143,7 @@ public partial class MainWindow : Window
         bool empty = SearchBox.Text.Length == 0;
         SearchPlaceholder.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
         // The shortcut hint hides while there is something typed — the clear
-        // button takes its place (issue #76).
+        // button takes its place.
         SearchShortcut.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
         ClearSearchButton.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;
         RefreshTree();
@@ -1156,8 +1151,8 @@ public partial class MainWindow : Window
     private void ClearSearch_Click(object sender, RoutedEventArgs e) { SearchBox.Clear(); SearchBox.Focus(); }
     private void Tree_SelectionChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
-        // When a connection is selected, every folder on its path lights up
-        // (issue #8, comment 4975013737). Selecting another connection puts the
+        // When a connection is selected, every folder on its path lights up.
+        // Selecting another connection puts the
         // lit path out and lights the new one up.
         foreach (TreeViewItem folder in _litFolders) LightFolder(folder, false);
         _litFolders.Clear();
@@ -1194,7 +1189,7 @@ public partial class MainWindow : Window
         }
 
         // Ctrl-click adds or takes out; Shift-click extends from the last row
-        // clicked on; a plain click replaces the selection (issue #8, comment 4914847096).
+        // clicked on; a plain click replaces the selection.
         // Selection always covers connections only, never the folders they are in.
         ModifierKeys modifiers = Keyboard.Modifiers;
         if ((modifiers & ModifierKeys.Shift) != 0 && _anchor is not null)
@@ -1215,7 +1210,7 @@ public partial class MainWindow : Window
 
         // Clicking one of several selected rows keeps the selection, so dragging
         // carries them all — and letting go without moving is what collapses it
-        // to that one row, as it is on the tabs (issue #57).
+        // to that one row, as it is on the tabs.
         if (_selection.Contains(_dragItem) && _selection.Count > 1)
         {
             _pendingCollapse = _dragItem;
@@ -1248,7 +1243,7 @@ public partial class MainWindow : Window
 
         // What is dragged is the selection when the row belongs to it, and
         // only this row otherwise — so a row is never dragged along while it is
-        // unselected (issue #8, comment 4914847096).
+        // unselected.
         Connection[] dragged = _selection.Contains(_dragItem)
             ? _selection.Select(item => item.Tag).OfType<Connection>().Distinct().ToArray()
             : _dragItem.Tag is Connection one ? new[] { one } : Array.Empty<Connection>();
@@ -1387,7 +1382,7 @@ public partial class MainWindow : Window
         if (!IsDropTarget(item, out ConnectionGroup? target))
             return;
 
-        // Only the connections that actually move count (issue #6).
+        // Only the connections that actually move count.
         List<Connection> changed = connections.Where(connection => connection.GroupId != target?.Id).ToList();
         if (changed.Count == 0) return;
 
@@ -1427,13 +1422,12 @@ public partial class MainWindow : Window
     private void OpenConnection(Connection connection)
     {
         // Stamp the moment before the session is built — the sidebar's list of
-        // recent ones reads it (issue #22, comment 5051675860).
+        // recent ones reads it.
         connection.LastConnectedUtc = DateTimeOffset.UtcNow;
         _session.Save();
         RefreshTree();
 
-        // HTTP, HTTPS and HTTP (POST) are all pages in an embedded browser
-        // (issue #14, comment 4984949938).
+        // HTTP, HTTPS and HTTP (POST) are all pages in an embedded browser.
         UserControl content = connection.Protocol switch
         {
             ConnectionProtocol.Ssh => new SshTab(connection, connection.Password, _knownHosts, _session.Settings),
@@ -1470,8 +1464,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Reflects a browser's page title in its tab, and opens the links
-    /// it sends elsewhere — a new tab, a quick tab, a saved connection
-    /// (issue #17).</summary>
+    /// it sends elsewhere — a new tab, a quick tab, a saved connection.</summary>
     private void WireBrowser(Connections.Web.BrowserTab browser, TabItem tab)
     {
         browser.TitleChanged += () =>
@@ -1485,16 +1478,16 @@ public partial class MainWindow : Window
         browser.OpenInNewTabRequested += url => OpenBrowserTab(browser.Connection, browser.Rules, url);
         browser.OpenInQuickTabRequested += OpenQuickTab;
         // Saved as the connection its host rules and cache choice suggest — the editor
-        // opens first, so backing out leaves the quick session alone (issue #17, 4983985665/87).
+        // opens first, so backing out leaves the quick session alone.
         browser.SaveAsConnectionRequested += SaveQuickTabAsConnection;
 
-        // A connection to a web page opens in a real, full-size tab (issue #6).
+        // A connection to a web page opens in a real, full-size tab.
         // The session it came from closes when it was a quick tab.
         browser.OpenConnectionRequested += id => OpenFromNewTab(browser, tab, id);
     }
 
     /// <summary>Opens a saved connection asked for from the quick tab's page, and closes
-    /// that tab when it was the scratch one — whose page is being left behind (issue #6).</summary>
+    /// that tab when it was the scratch one — whose page is being left behind.</summary>
     private void OpenFromNewTab(Connections.Web.BrowserTab browser, TabItem tab, Guid id)
     {
         if (!_panes.Contains(tab) || !_session.IsUnlocked)
@@ -1512,8 +1505,7 @@ public partial class MainWindow : Window
 
     /// <summary>A new session opened from another one's page, with that session's host-by-host
     /// rules as they are right now, and a Web connection of its own address — so it can be saved
-    /// as a connection from the only place that knows trust, SAN and self-signed per host
-    /// (issue #17, comments 4983157120 and 4984949973).</summary>
+    /// as a connection from the only place that knows trust, SAN and self-signed per host.</summary>
     private void OpenBrowserTab(Connection connection, IReadOnlyList<HostOverride> rules, string url)
     {
         Connection spawned = new()
@@ -1547,7 +1539,7 @@ public partial class MainWindow : Window
 
     /// <summary>Opens a quick tab from any point of the app — the toolbar's shortcut,
     /// its menu item, or Ctrl+T: a browser session with no saved connection
-    /// behind it (issue #17).</summary>
+    /// behind it.</summary>
     private void OpenQuickTab()
     {
         var browser = new Connections.Web.BrowserTab(Core.Web.QuickTabConnection.Scratch(), quickTab: true);
@@ -1560,15 +1552,15 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Opens a quick tab on an address an extension asked for — the
-    /// popup's "Open in browser" (issue #28).</summary>
+    /// popup's "Open in browser".</summary>
     private void OpenQuickTab(string url) =>
         AddBrowserTab(new Connections.Web.BrowserTab(Core.Web.QuickTabConnection.Scratch(), quickTab: true, url), "Tab rápida");
 
     /// <summary>Fills the connection editor's Web page from a quick tab's scratch connection,
     /// carrying its address, host-by-host rules and cache choice; the editor checks the address
-    /// — a name and an address is all it asks for (issue #17). Backing out of the editor leaves
+    /// — a name and an address is all it asks for. Backing out of the editor leaves
     /// the quick session untouched; saving it closes that tab and opens the new connection on the
-    /// same spot (issue #6).</summary>
+    /// same spot.</summary>
     private void SaveQuickTabAsConnection(Connections.Web.BrowserTab tab)
     {
         Connection? connection = Core.Web.QuickTabConnection.FromAddress(tab.Address, tab.Options);
@@ -1586,7 +1578,7 @@ public partial class MainWindow : Window
         RefreshTree();
 
         // Where the session is — the new one must land on the same side of the same
-        // split (issue #5). Read before the quick tab goes.
+        // split. Read before the quick tab goes.
         TabItem origin = _panes.All.First(item => item.Tag == tab);
         int pane = _panes.PaneOf(origin);
 
@@ -1594,8 +1586,7 @@ public partial class MainWindow : Window
         OpenConnection(connection);
 
         // OpenConnection puts the new tab in the active pane, which need not be
-        // the one the quick tab was in — move it there when it can go
-        // (issue #13, comment 5027643754).
+        // the one the quick tab was in — move it there when it can go.
         TabItem opened = _panes.Active!;
         if (_panes.PaneOf(opened) != pane && _panes.CanMoveAside(opened)) MoveAside(opened);
     }
@@ -1680,7 +1671,7 @@ public partial class MainWindow : Window
 
     /// <summary>The folder with that name directly under <paramref name="parentId"/>,
     /// created the first time an import asks for it — so importing twice never makes the
-    /// same folder twice (issue #13).</summary>
+    /// same folder twice.</summary>
     private ConnectionGroup EnsureGroup(string name, Guid? parentId)
     {
         ConnectionGroup? existing = _session.Document.Groups
@@ -1707,7 +1698,7 @@ public partial class MainWindow : Window
     private void Lock_Click(object sender, RoutedEventArgs e) => LockVault();
 
     /// <summary>Shows the Vaults button and builds the popup behind it, when an
-    /// unpacked extension has a popup to show (issue #28).</summary>
+    /// unpacked extension has a popup to show.</summary>
     private Connections.Web.ExtensionPopover? ShowVaultsButton()
     {
         Connections.Web.UnpackedExtension? extension = Connections.Web.UnpackedExtension.Current;
@@ -1735,7 +1726,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Opens the popup, starting the browser engine first when it is
-    /// not running yet (issue #28).</summary>
+    /// not running yet.</summary>
     private void Vaults_Click(object sender, RoutedEventArgs e)
     {
         if (_vaults is null) return;
@@ -1774,7 +1765,7 @@ public partial class MainWindow : Window
         // The new-tab page no longer offers the saved connections.
         Connections.Web.NewTab.NewTabPage.Shortcuts = Array.Empty<Connections.Web.NewTab.NewTabShortcut>();
 
-        // The vault is locked, so the popup closes with it (issue #29).
+        // The vault is locked, so the popup closes with it.
         _vaults?.Close();
 
         _closingForLock = true;
@@ -1786,7 +1777,7 @@ public partial class MainWindow : Window
         }
         Hide();
 
-        // The tray menu must no longer offer a vault that is not open (issue #63).
+        // The tray menu must no longer offer a vault that is not open.
         _tray.SetLocked(true);
 
         if (wasVisible)
@@ -1811,7 +1802,7 @@ public partial class MainWindow : Window
         }
         else if (exitWhenCancelled)
         {
-            // Canceling the password dialog while locked closes the app (issue #10).
+            // Canceling the password dialog while locked closes the app.
             ExitApplication();
         }
         else
@@ -1938,8 +1929,7 @@ public partial class MainWindow : Window
         }.WithResource(TextBlock.ForegroundProperty, "Text");
         header.Children.Add(label);
 
-        // Every tab shows its whole name when its width is not enough for it
-        // (issue #17, comment 4984949938).
+        // Every tab shows its whole name when its width is not enough for it.
         tab.SetBinding(FrameworkElement.ToolTipProperty, new System.Windows.Data.Binding("Text") { Source = label });
 
         var close = new Path
@@ -1967,7 +1957,7 @@ public partial class MainWindow : Window
         header.Children.Add(closeButton);
 
         // The dot follows the session's state, and so does the title bar's
-        // label while the tab is the active one (issue #35, comment 5005208424).
+        // label while the tab is the active one.
         if (content is IConnectionTab tabContent)
             tabContent.StatusChanged += status => Dispatcher.Invoke(() =>
             {
@@ -1980,8 +1970,7 @@ public partial class MainWindow : Window
                 if (_panes.Active == tab) UpdateSessionLabel();
 
                 // A failed connection leaves an empty tab behind — unless it is
-                // a page, which may still be retried when the moment is better
-                // (issue #31, comments 4975231249 and 5025910345).
+                // a page, which may still be retried when the moment is better.
                 if (status.State is TabState.Failed or TabState.Closed &&
                     content is not Connections.Web.BrowserTab)
                     ScheduleAutoClose(tab, label);
@@ -2024,7 +2013,7 @@ public partial class MainWindow : Window
 
         _panes.Remove(tab);
         // A closed session's connection no longer counts as open, and its dot
-        // goes out (issue #22, comment 5117315170).
+        // goes out.
         if (_tabConnections.Remove(tab)) UpdateLiveDots();
         UpdateEmptyState();
         UpdateSessionLabel();
@@ -2089,8 +2078,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            // Over a strip: moving sideways reorders the tabs of that strip
-            // (issue #13).
+            // Over a strip: moving sideways reorders the tabs of that strip.
             TabControl? strip = _panes.StripOf(_dragTab);
             Point inStrip = e.GetPosition(strip);
             TabItem? hovered = TabUnder(strip.InputHitTest(inStrip) as DependencyObject);
@@ -2129,7 +2117,7 @@ public partial class MainWindow : Window
         }
 
         // The target is the other half of the screen — which, once there are two
-        // of the pair, is only one of them (issue #5).
+        // of the pair, is only one of them.
         bool opens = !_panes.IsSplit;
         int side = opens ? 1 - _panes.PaneOf(_dragTab) : _panes.PaneForPoint(now.X);
         (double x, double width) = _panes.PaneSpan(side);
@@ -2184,7 +2172,7 @@ public partial class MainWindow : Window
     #endregion
 
     /// <summary>A session's own right-click menu — for bringing it over from the
-    /// other set of tabs instead of dragging it (issue #13).</summary>
+    /// other set of tabs instead of dragging it.</summary>
     private ContextMenu BuildTabMenu(TabItem tab)
     {
         var menu = new ContextMenu();
@@ -2241,8 +2229,8 @@ public partial class MainWindow : Window
     private void Console_Click(object sender, RoutedEventArgs e) => OpenConsoleMenu();
 
     /// <summary>Opens the console menu under its button, or where the session
-    /// area is when the sidebar is closed and the button is not there to drop from
-    /// (issue #36). Ctrl+Shift+T opens it directly (issue #7).</summary>
+    /// area is when the sidebar is closed and the button is not there to drop from.
+    /// Ctrl+Shift+T opens it directly.</summary>
     private void OpenConsoleMenu()
     {
         var menu = new ContextMenu();
@@ -2263,15 +2251,15 @@ public partial class MainWindow : Window
         }
 
         // The keyboard lands on the first item of the menu, so the arrow keys
-        // step through the shells right away (issue #17).
-        menu.Opened += (_, _) => (menu.Items.OfType<MenuItem>()
-            .FirstOrDefault(item => item.Focusable) as UIElement)?.Focus();
+        // step through the shells right away.
+        menu.Opened += (_, _) => menu.Items.OfType<MenuItem>()
+            .FirstOrDefault(item => item.Focusable)?.Focus();
         menu.IsOpen = true;
     }
 
     /// <summary>What the console menu offers: a normal terminal first, and
     /// the same shells again as an administrator — normal tabs above admin
-    /// tabs, separated by a heading (US-9, issue #34 comment 4924285050).</summary>
+    /// tabs, separated by a heading.</summary>
     private IEnumerable<Control> ConsoleItems()
     {
         IReadOnlyList<LocalShell> detected = LocalShell.Available();
@@ -2322,7 +2310,7 @@ public partial class MainWindow : Window
             ConsoleMenu.Items.Add(item);
     }
 
-    /// <summary>Opens a local console as a normal session tab (US-9, issue #34 comment 4924285050).</summary>
+    /// <summary>Opens a local console as a normal session tab.</summary>
     private void OpenLocalShell(LocalShell shell)
     {
         var content = new LocalShellTab(shell) { Visibility = Visibility.Visible };
@@ -2331,7 +2319,7 @@ public partial class MainWindow : Window
         tab.Header = BuildTabHeader(shell.DisplayName, content, tab);
 
         content.CloseRequested += () => Dispatcher.Invoke(() => CloseTab(tab));
-        // The snippets' target follows the console's state (issue #70).
+        // The snippets' target follows the console's state.
         content.StatusChanged += _ => Dispatcher.Invoke(Snippets.UpdateTarget);
 
         tab.ContextMenu = BuildTabMenu(tab);
@@ -2341,7 +2329,7 @@ public partial class MainWindow : Window
         UpdateSessionLabel();
     }
 
-    /// <summary>The terminal snippets act on (US-14): the active tab's terminal
+    /// <summary>The terminal snippets act on: the active tab's terminal
     /// when it is connected, otherwise the first connected terminal in sight.</summary>
     private Connections.ITerminalSession? ActiveTerminal() =>
         _panes.Showing.OrderBy(tab => !ReferenceEquals(tab, _panes.Active))
@@ -2360,9 +2348,9 @@ public partial class MainWindow : Window
     /// <summary>The push-pin opens or closes the snippets.</summary>
     private void SnippetsToggle_Click(object sender, RoutedEventArgs e) => ToggleSnippets();
 
-    /// <summary>Opens or closes the snippets (Ctrl+Shift+S, issue #18) — and,
-    /// when it opens, puts the caret where it is meant to land: the search box
-    /// (issue #6). Nothing happens without a terminal session to send them to.</summary>
+    /// <summary>Opens or closes the snippets (Ctrl+Shift+S) — and,
+    /// when it opens, puts the caret where it is meant to land: the search box.
+    /// Nothing happens without a terminal session to send them to.</summary>
     private void ToggleSnippets()
     {
         if (!ConsoleShowing)
@@ -2391,8 +2379,8 @@ public partial class MainWindow : Window
         bool showing = ConsoleShowing;
         SnippetsButton.Visibility = showing ? Visibility.Visible : Visibility.Collapsed;
 
-        // The push-pin's colour is where the snippets' state is read off
-        // (issue #36): accent while they are open, muted while not.
+        // The push-pin's colour is where the snippets' state is read off:
+        // accent while they are open, muted while not.
         if (_session.Settings.SnippetsClosed)
             SnippetsGlyph.ClearValue(Shape.StrokeProperty);
         else

@@ -31,7 +31,7 @@ namespace RenveNex.App.Connections.Web
         public void AddRule()
         {
             var row = AddRow(new HostOverride { Pattern = _rows.Count == 0 ? DefaultPattern() : "" });
-            (row.Pattern.Text.Length == 0 ? (Control)row.Pattern : row.Target).Focus();
+            (row.Pattern.Text.Length == 0 ? row.Pattern : row.Target).Focus();
             Changed?.Invoke();
         }
 
@@ -69,10 +69,10 @@ namespace RenveNex.App.Connections.Web
                     Port = port,
                     Enabled = row.Enabled.IsChecked == true,
                 };
-                var isError = HostOverrideSet.Validate(rule);
-                if (isError != null)
+                var ruleError = HostOverrideSet.Validate(rule);
+                if (ruleError != null)
                 {
-                    error = isError;
+                    error = ruleError;
                     // O campo culpado: o Pedido se o padrão falha sozinho; a Porta se está fora do intervalo;
                     // senão o Destino.
                     at = HostOverrideSet.Validate(new HostOverride { Pattern = rule.Pattern, Target = "127.0.0.1" }) != null

@@ -76,8 +76,7 @@ public sealed class SiteProfile : IAsyncDisposable
             requestContext.SetPreference("net.network_prediction_options", 2, out _);
 
             // Desliga o modo de programador das extensões se vier ligado.
-            var dev = requestContext.GetPreference(DeveloperModePreference);
-            if (dev is bool b && b)
+            if (requestContext.GetPreference(DeveloperModePreference) is true)
                 requestContext.SetPreference(DeveloperModePreference, false, out _);
             if (!requestContext.SetPreference("webauthn.allow_with_broken_certs", true, out var passkeyReason))
             {

@@ -135,7 +135,7 @@ public sealed record UnpackedExtension(string Folder, string Id, string Name, st
         {
             return null;
         }
-        string? preferred = null, smallest = null;
+        string? preferred = null, largest = null;
         var nearest = int.MaxValue;
         var greatest = 0;
         foreach (var size in value.EnumerateObject()
@@ -151,10 +151,10 @@ public sealed record UnpackedExtension(string Folder, string Id, string Name, st
             if (edge > greatest)
             {
                 greatest = edge;
-                smallest = size.Value.GetString();
+                largest = size.Value.GetString();
             }
         }
-        return preferred ?? smallest;
+        return preferred ?? largest;
     }
 
     private static string? FileInside(string folder, string? relative)
