@@ -1,7 +1,7 @@
 // Stand-in for the Gestão 360 CoreAPI, the remote password-vault service that the program signs in
 // to from Settings and reads passwords from in the connection editor ("Do cofre"). The real service
 // can't be had here, so this small server does the same work from the client's calls
-// (001_RenveNexCore/src/renvenex/Core/SmartCare/Gestao360Client.cs): sign-in, the per-PIN device
+// (001_RenveNexCore/src/RenveNex.Core/Gestao360/Gestao360Client.cs): sign-in, the per-PIN device
 // and its token renewal, the P-256 handshake, search, and the password sealed with Core's
 // VaultEnvelope for the session. Users, PINs and records come from a small JSON file.
 //

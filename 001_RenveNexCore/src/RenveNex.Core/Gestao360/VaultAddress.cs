@@ -56,7 +56,7 @@ public static class VaultAddress
 
         var name = authority[..colon];
         return (IsHost(name) ? name : null,
-            int.TryParse(authority[(colon + 1)..], out var litteralPort) && IsPort(litteralPort) ? litteralPort : null);
+            int.TryParse(authority[(colon + 1)..], out var parsedPort) && IsPort(parsedPort) ? parsedPort : null);
     }
 
     private static bool IsPort(int value) => value is > 0 and <= 65535;

@@ -128,7 +128,7 @@ public sealed class VaultTransport : IDisposable
         var serverParameters = new ECParameters
         {
             Curve = ECCurve.NamedCurves.nistP256,
-            Q = new ECPoint { X = serverKey[1..33], Y = serverKey[33..] }
+            Q = new ECPoint { X = serverKey[1..(1 + CoordinateBytes)], Y = serverKey[(1 + CoordinateBytes)..] }
         };
 
         using var serverEcDh = ECDiffieHellman.Create();

@@ -17,7 +17,7 @@ public static class SnippetCatalog
     private static readonly CompareInfo Compare = CultureInfo.GetCultureInfo("pt-PT").CompareInfo;
     private const CompareOptions Loose = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
 
-    private static readonly StringComparer Names = StringComparer.Create(
+    private static readonly StringComparer NameComparer = StringComparer.Create(
         CultureInfo.GetCultureInfo("pt-PT"), CompareOptions.IgnoreCase);
 
     /// <summary>
@@ -34,13 +34,13 @@ public static class SnippetCatalog
 
         return snippets
             .Where(snippet => words.All(word => Matches(snippet, word)))
-            .GroupBy(snippet => snippet.Group.Trim(), Names)
-            .Select(group => (Ungrouped: group.Key.Length == 0,
+            .GroupBy(snippet => snippet.Group.Trim(), NameComparer)
+            .Select(group => (IsUngrouped: group.Key.Length == 0,
                               Group: new SnippetGroup(
                                   group.Key.Length == 0 ? Ungrouped : group.First().Group.Trim(),
-                                  group.OrderBy(snippet => snippet.Name, Names).ToList())))
-            .OrderBy(entry => entry.Ungrouped)
-            .ThenBy(entry => entry.Group.Name, Names)
+                                  group.OrderBy(snippet => snippet.Name, NameComparer).ToList())))
+            .OrderBy(entry => entry.IsUngrouped)
+            .ThenBy(entry => entry.Group.Name, NameComparer)
             .Select(entry => entry.Group)
             .ToList();
     }
@@ -50,8 +50,8 @@ public static class SnippetCatalog
         => snippets
             .Select(snippet => snippet.Group.Trim())
             .Where(name => name.Length > 0)
-            .Distinct(Names)
-            .OrderBy(name => name, Names)
+            .Distinct(NameComparer)
+            .OrderBy(name => name, NameComparer)
             .ToList();
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed record ReleaseHistoryDocument(
     IReadOnlyList<HistoryRelease> Releases)
 {
     public static ReleaseHistoryDocument Empty(string channel)
-        => new("cymenex-connect", channel, []);
+        => new(ReleaseEntry.ProductId, channel, []);
 
     public string ToJson() => JsonSerializer.Serialize(this, ReleaseEntry.Json);
 
@@ -47,7 +47,7 @@ public sealed record ReleaseHistoryDocument(
         if (!ReleaseSignature.IsValid(text, signature, keys) || FromJson(text) is not { } history)
             return null;
 
-        return history.Product == "cymenex-connect" && history.Channel == channel && history.Releases is not null
+        return history.Product == ReleaseEntry.ProductId && history.Channel == channel && history.Releases is not null
             ? history
             : null;
     }

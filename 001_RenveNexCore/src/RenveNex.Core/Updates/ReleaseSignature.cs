@@ -26,8 +26,7 @@ public static class ReleaseSignature
         ArgumentNullException.ThrowIfNull(text);
         ArgumentNullException.ThrowIfNull(privateKey);
 
-        var signature = privateKey.SignData(Encoding.UTF8.GetBytes(text), Hash, Format);
-        return Convert.ToBase64String(signature);
+        return Convert.ToBase64String(privateKey.SignData(Encoding.UTF8.GetBytes(text), Hash, Format));
     }
 
     /// <summary>

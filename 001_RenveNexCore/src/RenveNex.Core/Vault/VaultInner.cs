@@ -38,8 +38,8 @@ public sealed record VaultInner(byte[] HeaderJson, byte[] WrappedContentKey, byt
         var offset = Magic.Length + 1;
         var header = ReadBlock(bytes, ref offset);
         var wrapped = ReadBlock(bytes, ref offset);
-        var sealed_ = ReadBlock(bytes, ref offset);
-        return new VaultInner(header, wrapped, sealed_);
+        var sealedContent = ReadBlock(bytes, ref offset);
+        return new VaultInner(header, wrapped, sealedContent);
     }
 
     // HeaderJson é o JSON do cabeçalho em claro, por isso desserializa-se aqui.

@@ -9,8 +9,7 @@ public static class CacheBuster
 
     public static bool Has(string url)
     {
-        IEnumerable<string> parts = Parts(Split(url).Query);
-        return parts.Any(IsOurs);
+        return Parts(Split(url).Query).Any(IsOurs);
     }
 
     /// <summary>

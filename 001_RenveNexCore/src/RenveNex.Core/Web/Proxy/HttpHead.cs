@@ -112,7 +112,7 @@ internal sealed class HttpHead
             {
                 var rest = authority[(close + 1)..];
                 return (authority[1..close],
-                    rest.StartsWith(':') && int.TryParse(rest[1..], NumberStyles.None, CultureInfo.InvariantCulture, out var p6) ? p6 : defaultPort);
+                    rest.StartsWith(':') && int.TryParse(rest[1..], NumberStyles.None, CultureInfo.InvariantCulture, out var bracketedPort) ? bracketedPort : defaultPort);
             }
         }
         var colon = authority.LastIndexOf(':');
