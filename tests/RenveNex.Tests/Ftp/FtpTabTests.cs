@@ -21,7 +21,7 @@ namespace RenveNex.Tests.Ftp;
 public class FtpTabTests
 {
     [AvaloniaFact]
-    public async Task Job1_plain_connect_logs_in_portuguese_lists_home_and_religar_retries_a_refused_login()
+    public async Task Plain_connect_logs_in_portuguese_lists_home_and_religar_retries_a_refused_login()
     {
         using var scratch = new FtpScratch();
         var (window, tab) = Open(Vsftpd(TestServers.Ftp, FtpSecurity.None));
@@ -50,7 +50,7 @@ public class FtpTabTests
     }
 
     [AvaloniaFact]
-    public async Task Job2_explicit_ftps_asks_about_an_unknown_certificate_and_trusting_it_remembers_and_lists()
+    public async Task Explicit_ftps_asks_about_an_unknown_certificate_and_trusting_it_remembers_and_lists()
     {
         File.Delete(AppPaths.KnownCertificatesFile);
         using var scratch = new FtpScratch();
@@ -68,7 +68,7 @@ public class FtpTabTests
     }
 
     [AvaloniaFact]
-    public async Task Job3_local_pane_places_navigate_new_folder_rename_copy_path_and_delete_to_the_trash()
+    public async Task Local_pane_places_navigate_new_folder_rename_copy_path_and_delete_to_the_trash()
     {
         using var scratch = new FtpScratch();
         File.WriteAllText(Path.Combine(scratch.Local, "a.txt"), "a");
@@ -126,7 +126,7 @@ public class FtpTabTests
     }
 
     [AvaloniaFact]
-    public async Task Job4_in_active_mode_upload_by_button_download_by_drag_counts_requeues_a_failure_exports_and_clears()
+    public async Task In_active_mode_upload_by_button_download_by_drag_counts_requeues_a_failure_exports_and_clears()
     {
         using var scratch = new FtpScratch();
         File.WriteAllText(Path.Combine(scratch.Local, "sobe.txt"), "para cima");
@@ -173,7 +173,7 @@ public class FtpTabTests
     }
 
     [AvaloniaFact]
-    public async Task Job5_deleting_a_remote_folder_tree_finishes()
+    public async Task Deleting_a_remote_folder_tree_finishes()
     {
         using var scratch = new FtpScratch();
         var tree = Path.Combine(scratch.Remote, "arvore");

@@ -17,7 +17,7 @@ using RenveNex.Desktop.Views;
 using RenveNex.Tests.Editor;
 using RenveNex.Tests.Foundations;
 using RenveNex.Tests.Terminal;
-using Window = RenveNex.Desktop.Views.MainWindow;
+using Shell = RenveNex.Desktop.Views.MainWindow;
 
 namespace RenveNex.Tests.MainWindow;
 
@@ -33,10 +33,10 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         File.Delete(_marker);
     }
 
-    private Window Show()
+    private Shell Show()
     {
         FreshFont();
-        var window = new Window(_vault.Session) { Width = 1280, Height = 800 };
+        var window = new Shell(_vault.Session) { Width = 1280, Height = 800 };
         window.Show();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         return window;
@@ -53,28 +53,28 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
         return connection;
     }
 
-    private static TreeViewItem Row(Window window, Connection connection) => window.GetVisualDescendants().OfType<TreeViewItem>()
+    private static TreeViewItem Row(Shell window, Connection connection) => window.GetVisualDescendants().OfType<TreeViewItem>()
         .First(item => (item.DataContext as SidebarNode)?.Connection == connection && item.IsEffectivelyVisible);
 
-    private static Point Centre(Window window, Control control) =>
+    private static Point Centre(Shell window, Control control) =>
         control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
 
-    private static IEnumerable<TabStripItem> Tabs(Window window) => new[] { "Tabs", "TabsAside" }
+    private static IEnumerable<TabStripItem> Tabs(Shell window) => new[] { "Tabs", "TabsAside" }
         .SelectMany(name => window.FindControl<TabStrip>(name)!.Items.OfType<TabStripItem>());
 
-    private static IEnumerable<IConnectionTab> Open(Window window) => Tabs(window).Select(tab => (IConnectionTab)tab.Tag!);
+    private static IEnumerable<IConnectionTab> Open(Shell window) => Tabs(window).Select(tab => (IConnectionTab)tab.Tag!);
 
-    private static TabStripItem Tab(Window window, Connection connection) => Tabs(window).First(tab => ((IConnectionTab)tab.Tag!).Title == connection.Name);
+    private static TabStripItem Tab(Shell window, Connection connection) => Tabs(window).First(tab => ((IConnectionTab)tab.Tag!).Title == connection.Name);
 
     /// <summary>The control's centre once laid out and drawn: hit tests look at what was last drawn.</summary>
-    private static Point Drawn(Window window, Control control)
+    private static Point Drawn(Shell window, Control control)
     {
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         return Centre(window, control);
     }
 
-    private static void Click(Window window, Control control, MouseButton button = MouseButton.Left)
+    private static void Click(Shell window, Control control, MouseButton button = MouseButton.Left)
     {
         var point = Drawn(window, control);
         window.MouseDown(point, button);
@@ -83,7 +83,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
     }
 
     /// <summary>Presses on the control, moves through the offsets from there, and lets go at the last.</summary>
-    private static void Drag(Window window, Control control, params Point[] path)
+    private static void Drag(Shell window, Control control, params Point[] path)
     {
         var from = Drawn(window, control);
         window.MouseDown(from, MouseButton.Left);
@@ -97,7 +97,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
     }
 
     /// <summary>The tab's context menu, opened, and its item with <paramref name="header"/>.</summary>
-    private static MenuItem Menu(Window window, TabStripItem tab, string header)
+    private static MenuItem Menu(Shell window, TabStripItem tab, string header)
     {
         Click(window, tab, MouseButton.Right);
         return tab.ContextMenu!.Items.OfType<MenuItem>().Single(item => item.Header as string == header);
@@ -106,7 +106,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
     private static Task Until(Func<bool> done, string what, int seconds = 20) => Ui.Until(done, seconds, what);
 
     [AvaloniaFact]
-    public async Task Job4_each_protocol_opens_from_the_tree_fails_count_down_tabs_close_and_split()
+    public async Task Each_protocol_opens_from_the_tree_fails_count_down_tabs_close_and_split()
     {
         var folder = Directory.CreateTempSubdirectory("renvenex-browser-").FullName;    // the system browser: a script that does nothing
         File.WriteAllText(Path.Combine(folder, "b.sh"), "#!/bin/sh\n");
@@ -175,7 +175,7 @@ public sealed class SessionsTests : TerminalTesting, IDisposable
     }
 
     [AvaloniaFact]
-    public void Job5_console_shortcut_opens_the_shell_and_the_snippets_panel_runs_pastes_and_says_when_there_is_no_console()
+    public void Console_shortcut_opens_the_shell_and_the_snippets_panel_runs_pastes_and_says_when_there_is_no_console()
     {
         _vault.Session.Document.Snippets.Add(new Snippet { Name = "Eco", Group = "Testes", Command = "echo snippet-$((6*7))" });
         var window = Show();

@@ -20,7 +20,7 @@ public class SftpPanelTests
             ProtectedSecret.FromChars(password), new AppSettings(), SftpLogin.TrustOnFirstUse(known, TestServers.Host)) { IsVisible = false };
 
     [AvaloniaFact]
-    public async Task Job1_showing_the_pane_lists_home_and_remembers_the_host_key_and_a_wrong_password_offers_religar()
+    public async Task Showing_the_pane_lists_home_and_remembers_the_host_key_and_a_wrong_password_offers_religar()
     {
         using var scratch = await SftpScratch.OpenAsync();
         var knownFile = Path.Combine(scratch.Local, "known_hosts.json");
@@ -42,7 +42,7 @@ public class SftpPanelTests
     }
 
     [AvaloniaFact]
-    public async Task Job2_browse_open_up_home_typed_path_refresh_hidden_and_columns()
+    public async Task Browse_open_up_home_typed_path_refresh_hidden_and_columns()
     {
         using var scratch = await SftpScratch.OpenAsync();
         await scratch.Files.CreateDirectoryAsync(scratch.Remote + "/sub");
@@ -87,7 +87,7 @@ public class SftpPanelTests
     }
 
     [AvaloniaFact]
-    public async Task Job3_new_folder_rename_permissions_and_a_confirmed_recursive_delete()
+    public async Task New_folder_rename_permissions_and_a_confirmed_recursive_delete()
     {
         using var scratch = await SftpScratch.OpenAsync();
         await scratch.PutAsync("f.txt", "f");
@@ -115,7 +115,7 @@ public class SftpPanelTests
     }
 
     [AvaloniaFact]
-    public async Task Job4_upload_and_download_on_the_queue_strip_with_a_collision_renamed()
+    public async Task Upload_and_download_on_the_queue_strip_with_a_collision_renamed()
     {
         using var scratch = await SftpScratch.OpenAsync();
         var local = Path.Combine(scratch.Local, "r.txt");
@@ -138,7 +138,7 @@ public class SftpPanelTests
     }
 
     [AvaloniaFact]
-    public async Task Job5_copy_path_and_edit_a_file_through_the_system_opener()
+    public async Task Copy_path_and_edit_a_file_through_the_system_opener()
     {
         using var scratch = await SftpScratch.OpenAsync();
         var remote = await scratch.PutAsync("nota.txt", "antes\n");

@@ -12,12 +12,12 @@ namespace RenveNex.Tests.Terminal;
 
 public class TerminalControlTests : TerminalTesting
 {
-    static (Window Window, TerminalControl Terminal, List<string> Sent, List<(int, int)> Grids) Show()
+    static (Window Window, TerminalControl Terminal, List<string> Sent, List<(int Columns, int Rows)> Grids) Show()
     {
         FreshFont();
         var terminal = new TerminalControl();
         var sent = new List<string>();
-        var grids = new List<(int, int)>();
+        var grids = new List<(int Columns, int Rows)>();
         terminal.DataEntered += sent.Add;
         terminal.GridChanged += (columns, rows) => grids.Add((columns, rows));
         var window = new Window { Width = 800, Height = 400, Content = terminal };
@@ -36,7 +36,7 @@ public class TerminalControlTests : TerminalTesting
         Assert.Equal("olá\nmundo", terminal.SnapshotText());
         window.Width = 400;
         Dispatcher.UIThread.RunJobs();
-        Assert.True(grids[^1].Item1 < grids[0].Item1);
+        Assert.True(grids[^1].Columns < grids[0].Columns);
         window.Width = 1;
         window.Height = 1;
         Dispatcher.UIThread.RunJobs();

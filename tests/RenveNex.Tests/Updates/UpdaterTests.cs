@@ -38,8 +38,8 @@ internal sealed class LoopbackFeed : IDisposable
         var text = entry.ToJson();
         var signature = ReleaseSignature.Sign(text, signer ?? Key);
         if (tamper) text = text.Replace("Novidade", "Novidadf");
-        Put($"estavel/{Platforms.MacArm64}/latest.json", ServiceProtocol.Line(new SignedRelease(text, signature)));
-        _files[$"estavel/{Platforms.MacArm64}/{Uri.EscapeDataString(entry.File)}"] = Package;
+        Put($"{Channels.Stable}/{Platforms.MacArm64}/latest.json", ServiceProtocol.Line(new SignedRelease(text, signature)));
+        _files[$"{Channels.Stable}/{Platforms.MacArm64}/{Uri.EscapeDataString(entry.File)}"] = Package;
     }
 
     public void Put(string path, string text) => _files[path] = Encoding.UTF8.GetBytes(text);
@@ -167,12 +167,12 @@ public sealed class UpdaterTests : IDisposable
     {
         var text = ReleaseHistoryDocument.Empty(Channels.Stable)
             .With(new HistoryRelease("1.2.0", DateTimeOffset.UtcNow, ["Novidade"])).ToJson();
-        _feed.Put("estavel/historico.json", text);
-        _feed.Put("estavel/historico.json.sig", ReleaseSignature.Sign(text, _feed.Key));
+        _feed.Put($"{Channels.Stable}/historico.json", text);
+        _feed.Put($"{Channels.Stable}/historico.json.sig", ReleaseSignature.Sign(text, _feed.Key));
         var updater = _feed.Updater("1.0.0", _folder);
 
         var history = await updater.HistoryAsync(TestContext.Current.CancellationToken);
-        _feed.Put("estavel/historico.json", text.Replace("1.2.0", "9.9.9"));
+        _feed.Put($"{Channels.Stable}/historico.json", text.Replace("1.2.0", "9.9.9"));
         var forged = await updater.HistoryAsync(TestContext.Current.CancellationToken);
 
         Assert.Equal("1.2.0", Assert.Single(history!.Releases).Version);

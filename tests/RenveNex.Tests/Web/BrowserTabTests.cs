@@ -61,7 +61,7 @@ public sealed class BrowserTabTests
     {
         var connection = new Connection
         {
-            Name = "Intranet de teste", Protocol = ConnectionProtocol.Http, Host = "http://127.0.0.1:8000", Port = 8000,
+            Name = "Intranet de teste", Protocol = ConnectionProtocol.Http, Host = "http://127.0.0.1:8000", Port = TestServers.Http,
             Web = { Path = "/index.html" },
         };
 

@@ -17,12 +17,12 @@ public class HostRulesTests
         new Window { Content = editor }.Show();
         editor.AddRule();
         var boxes = editor.GetLogicalDescendants().OfType<TextBox>().ToList();
-        (boxes[0].Text, boxes[1].Text, boxes[2].Text) = ("*.teste.pt", "127.0.0.1", "8000");
+        (boxes[0].Text, boxes[1].Text, boxes[2].Text) = ("*.teste.pt", "127.0.0.1", TestServers.Http.ToString());
 
         var (rules, error, _) = editor.Read();
         Assert.Null(error);
         var rule = new HostOverrideSet(rules).Resolve("www.teste.pt", 80);
-        Assert.Equal(("127.0.0.1", 8000), (rule?.Target, rule?.Port));
+        Assert.Equal(("127.0.0.1", TestServers.Http), (rule?.Target, rule?.Port));
 
         boxes[2].Text = "abc";
         var (_, portError, field) = editor.Read();
