@@ -31,7 +31,7 @@ internal sealed class TerminalPaint
         var foreground = TerminalPalette.Resolve(style.Foreground, Dark, bold) ?? Foreground;
         IBrush? background = TerminalPalette.Resolve(style.Background, Dark, false);
 
-        if (style.Has(CellFlags.Typed) && style.Foreground == -1)
+        if (style.Has(CellFlags.Typed) && style.Foreground == TerminalStyle.DefaultColour)
         {
             foreground = Typed;
         }

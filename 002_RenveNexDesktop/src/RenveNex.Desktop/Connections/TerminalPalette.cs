@@ -31,12 +31,12 @@ internal static class TerminalPalette
     /// A brush for one script colour, or null when the colour is the default.
     public static IImmutableSolidColorBrush? Resolve(int colour, bool dark, bool bold)
     {
-        if (colour == -1)
+        if (colour == TerminalStyle.DefaultColour)
         {
             return null;
         }
 
-        if ((colour & 0x1000000) != 0)
+        if ((colour & TerminalStyle.RgbFlag) != 0)
         {
             return Cached((uint)(colour & 0xFFFFFF));
         }

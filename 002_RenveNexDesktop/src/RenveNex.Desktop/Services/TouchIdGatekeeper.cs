@@ -11,7 +11,7 @@ internal sealed class TouchIdPrompt : IBiometricPrompt
         using var context = new LAContext();
         var (ok, code) = context.CanEvaluate();
 
-        return new BiometricProbe(ok, code, context.BiometryType != 0, ok ? context.DomainState : null);
+        return new BiometricProbe(ok, code, context.BiometryType != LAContext.BiometryTypeNone, ok ? context.DomainState : null);
     }
 
     public async Task<BiometricApproval?> AuthenticateAsync(string reason, bool offerPassword)
@@ -28,7 +28,7 @@ internal sealed class TouchIdPrompt : IBiometricPrompt
             }
 
             // Cancelled by the app, the system or the person, or the fallback button was chosen: not an error.
-            if (result.Code is -9 or -4 or -3 or -2)
+            if (result.Code is LAContext.AppCancel or LAContext.SystemCancel or LAContext.UserFallback or LAContext.UserCancel)
             {
                 return null;
             }

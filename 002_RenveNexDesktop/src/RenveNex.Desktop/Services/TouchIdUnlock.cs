@@ -171,13 +171,13 @@ public sealed class TouchIdUnlock
         {
             return null;
         }
-        catch (KeychainException exception) when (exception.Domain == "CryptoTokenKit")
+        catch (KeychainException exception) when (exception.Domain == KeychainException.CryptoTokenKitDomain)
         {
             // A chave deixou de estar no Secure Enclave desta máquina; a palavra-passe continua a abrir o cofre.
             Disable();
             throw new InvalidOperationException(KeyGoneMessage, exception);
         }
-        catch (KeychainException exception) when (exception.Domain == "NSOSStatusErrorDomain" && exception.Code == KeychainStatus.InvalidParameter)
+        catch (KeychainException exception) when (exception.Domain == KeychainException.OSStatusDomain && exception.Code == KeychainStatus.InvalidParameter)
         {
             throw new InvalidOperationException(DamagedMessage, exception);
         }
@@ -234,8 +234,8 @@ public sealed class TouchIdUnlock
     };
 
     private static bool IsCancellation(KeychainException ex)
-        => (ex.Domain == "com.apple.LocalAuthentication" && ex.Code is BiometricErrorCode.UserCanceled or BiometricErrorCode.SystemCanceled or BiometricErrorCode.UserFallback or BiometricErrorCode.AppCanceled)
-           || (ex.Domain == "NSOSStatusErrorDomain" && ex.Code == KeychainStatus.UserCanceled);
+        => (ex.Domain == KeychainException.LocalAuthenticationDomain && ex.Code is BiometricErrorCode.UserCanceled or BiometricErrorCode.SystemCanceled or BiometricErrorCode.UserFallback or BiometricErrorCode.AppCanceled)
+           || (ex.Domain == KeychainException.OSStatusDomain && ex.Code == KeychainStatus.UserCanceled);
 
     // --- Registo ---
 

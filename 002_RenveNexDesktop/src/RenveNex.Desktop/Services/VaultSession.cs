@@ -20,8 +20,8 @@ public sealed class VaultSession
         _idleTimer.Tick += OnIdleTick;
         MachineProtector = machineProtector ?? MachineKeyProtector.ForThisPlatform();
         // Beside the file the vault lives next to: two vaults are two machine keys, never one cache overwritten by each other.
-        Gestao360 = gestao360 ?? new Gestao360Session(MachineProtector, BesideTheVault(store, "gestao360.bin"));
-        TouchId = touchId ?? new TouchIdUnlock(BesideTheVault(store, "touchid.bin"), MachineProtector);
+        Gestao360 = gestao360 ?? new Gestao360Session(MachineProtector, BesideTheVault(store, Gestao360Session.FileName));
+        TouchId = touchId ?? new TouchIdUnlock(BesideTheVault(store, TouchIdUnlock.FileName), MachineProtector);
     }
 
     private static string BesideTheVault(VaultStore store, string name)

@@ -470,7 +470,7 @@ public partial class MainWindow : Window
     {
         if (_autoClose.ContainsKey(tab) || !_tabParts.TryGetValue(tab, out var parts)) return;
 
-        var remaining = 8;
+        var remaining = AutoCloseSeconds;
         var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) =>
         {

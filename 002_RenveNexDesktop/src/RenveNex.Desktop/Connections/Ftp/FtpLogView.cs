@@ -89,7 +89,7 @@ public partial class FtpLogView : UserControl
         foreach (var line in fresh) _shown.Add(line);
         _lastShown = fresh[^1].Sequence;
 
-        while (_shown.Count > 10000) _shown.RemoveAt(0);
+        while (_shown.Count > FtpSessionLog.Capacity) _shown.RemoveAt(0);
         EmptyText.IsVisible = false;
 
         if (_following)

@@ -12,10 +12,10 @@ namespace RenveNex.Desktop.Connections.Sftp;
 public static class FileColumns
 {
     public static readonly AttachedProperty<double> NameWidthProperty =
-        AvaloniaProperty.RegisterAttached<Control, double>("NameWidth", typeof(FileColumns), 220d, inherits: true);
+        AvaloniaProperty.RegisterAttached<Control, double>("NameWidth", typeof(FileColumns), DefaultNameWidth, inherits: true);
 
     public static readonly AttachedProperty<double> SizeWidthProperty =
-        AvaloniaProperty.RegisterAttached<Control, double>("SizeWidth", typeof(FileColumns), 74d, inherits: true);
+        AvaloniaProperty.RegisterAttached<Control, double>("SizeWidth", typeof(FileColumns), DefaultSizeWidth, inherits: true);
 
     public const double DefaultNameWidth = 220d;
     public const double DefaultSizeWidth = 74d;

@@ -20,11 +20,11 @@ public partial class FileColumnsHeader : UserControl
 
     private Control? _list;
     private AppSettings? _settings;
-    private double _nameWidth = 220;
-    private double _sizeWidth = 74;
+    private double _nameWidth = FileColumns.DefaultNameWidth;
+    private double _sizeWidth = FileColumns.DefaultSizeWidth;
     // Widths actually applied, mirroring the grid once the Modified column's floor shows.
-    private double _shownName = 220;
-    private double _shownSize = 74;
+    private double _shownName = FileColumns.DefaultNameWidth;
+    private double _shownSize = FileColumns.DefaultSizeWidth;
 
     public FileListOrder Order { get; private set; } = FileListOrder.ByName;
 

@@ -295,13 +295,12 @@ public partial class VncTab : UserControl, IConnectionTab
     private void SendSecureAttention()
     {
         if (!CanSend) return;
-        const uint control = 0xFFE3, alt = 0xFFE9, delete = 0xFFFF;
-        _client!.SendKey(control, true);
-        _client .SendKey(alt,     true);
-        _client .SendKey(delete,  true);
-        _client .SendKey(delete,  false);
-        _client .SendKey(alt,     false);
-        _client .SendKey(control, false);
+        _client!.SendKey(VncKeys.ControlLeft, true);
+        _client .SendKey(VncKeys.AltLeft,     true);
+        _client .SendKey(VncKeys.Delete,      true);
+        _client .SendKey(VncKeys.Delete,      false);
+        _client .SendKey(VncKeys.AltLeft,     false);
+        _client .SendKey(VncKeys.ControlLeft, false);
     }
 
     private async void SendClipboard()

@@ -18,7 +18,7 @@ internal sealed class Keychain(string service)
 
         var status = Security.SecItemCopyMatching(query.Handle, out var value);
         using var result = new CFObject(value);
-        if (status == -25300)
+        if (status == Security.ItemNotFound)
         {
             return null;
         }
@@ -37,7 +37,7 @@ internal sealed class Keychain(string service)
         var status = Add(account, value, label);
 
         // The item already exists (-25299): replace its secret and keep its other attributes.
-        if (status == -25299)
+        if (status == Security.DuplicateItem)
         {
             using var lookup = this.Query(account);
             using var replacement = CoreFoundation.MutableDictionary();
@@ -53,7 +53,7 @@ internal sealed class Keychain(string service)
         using var query = this.Query(account);
 
         var status = Security.SecItemDelete(query.Handle);
-        if (status == -25300)
+        if (status == Security.ItemNotFound)
         {
             return false;
         }
@@ -82,17 +82,17 @@ internal sealed class Keychain(string service)
             status = this.Add(account, value, label);
         }
 
-        if (status == -25299)
+        if (status == Security.DuplicateItem)
         {
             CryptographicOperations.ZeroMemory(mine);
             return this.Read(account) ?? throw new KeychainException(
-                -25300,
+                Security.ItemNotFound,
                 "O Porta-chaves perdeu a chave acabada de criar.",
-                "NSOSStatusErrorDomain");
+                KeychainException.OSStatusDomain);
         }
 
         // Anything but success must leave no copy of the key behind.
-        if (status != 0)
+        if (status != Security.Success)
         {
             CryptographicOperations.ZeroMemory(mine);
         }
@@ -126,12 +126,12 @@ internal sealed class Keychain(string service)
 
     private static void ThrowIfFailed(int status, string verb)
     {
-        if (status != 0)
+        if (status != Security.Success)
         {
             throw new KeychainException(
                 status,
                 "Não foi possível " + verb + " a chave no Porta-chaves: " + Security.Describe(status),
-                "NSOSStatusErrorDomain");
+                KeychainException.OSStatusDomain);
         }
     }
 }

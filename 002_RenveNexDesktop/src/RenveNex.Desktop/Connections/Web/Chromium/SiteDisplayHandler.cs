@@ -64,7 +64,7 @@ public sealed class SiteDisplayHandler
 
         protected override void OnDownloadData(CefUrlRequest request, Stream data)
         {
-            if (_data.Length <= 256 * 1024)
+            if (_data.Length <= FaviconImage.MaxBytes)
                 data.CopyTo(_data);
         }
 
@@ -72,7 +72,7 @@ public sealed class SiteDisplayHandler
         {
             var ok = request.RequestStatus == CefUrlRequestStatus.Success &&
                      request.GetResponse()?.Status == 200 &&
-                     _data.Length <= 256 * 1024;
+                     _data.Length <= FaviconImage.MaxBytes;
             _done(ok ? _data.ToArray() : null);
         }
 

@@ -14,7 +14,7 @@ public sealed record NewTabRequest(NewTabStep Step, string? Url = null, Guid Con
 
     /// <summary>What <paramref name="requestUrl"/> under the start page's prefix is asking for, decided once whole.</summary>
     public static NewTabRequest Interpret(string requestUrl, string? frameUrl) =>
-        !NewTabPage.IsNewTab(requestUrl) ? new NewTabRequest(NewTabStep.None) : InterpretRest(requestUrl["renvenex://nova-tab/".Length..], frameUrl);
+        !NewTabPage.IsNewTab(requestUrl) ? new NewTabRequest(NewTabStep.None) : InterpretRest(requestUrl[NewTabPage.Url.Length..], frameUrl);
 
     private static NewTabRequest InterpretRest(string rest, string? frameUrl)
     {
