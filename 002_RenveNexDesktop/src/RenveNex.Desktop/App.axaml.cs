@@ -90,14 +90,14 @@ public class App : Application
         {
             // macOS keeps only one copy open of the bundle it started. Without "-n", `open`
             // activates this copy instead of opening a new one and does nothing at all.
-            var Info = new System.Diagnostics.ProcessStartInfo("/usr/bin/open");
-            Info.UseShellExecute = false;
-            Info.ArgumentList.Add("-n");
-            Info.ArgumentList.Add("-a");
-            Info.ArgumentList.Add(bundle);
-            Info.ArgumentList.Add("--args");
-            Info.ArgumentList.Add("--reiniciada");
-            using var _ = System.Diagnostics.Process.Start(Info);
+            var startInfo = new System.Diagnostics.ProcessStartInfo("/usr/bin/open");
+            startInfo.UseShellExecute = false;
+            startInfo.ArgumentList.Add("-n");
+            startInfo.ArgumentList.Add("-a");
+            startInfo.ArgumentList.Add(bundle);
+            startInfo.ArgumentList.Add("--args");
+            startInfo.ArgumentList.Add("--reiniciada");
+            using var _ = System.Diagnostics.Process.Start(startInfo);
         }
         catch (System.ComponentModel.Win32Exception exception)
         {

@@ -15,9 +15,9 @@ internal static class Program
 
         if (DuringInstallation.StepAside(args)) return 0;
 
-        var lifetime = BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        var exitCode = BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         CefHost.Shutdown();
-        return lifetime;
+        return exitCode;
     }
 
     // Also used by the UI designer.

@@ -23,7 +23,7 @@ public static class MacPasteboard
             }
 
             var pasteboard = objc_msgSend(_pasteboardClass, _generalPasteboard);
-            return pasteboard == 0 ? -1 : (long)objc_msgSend(pasteboard, _changeCount);
+            return pasteboard == 0 ? -1 : objc_msgSend(pasteboard, _changeCount);
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         {

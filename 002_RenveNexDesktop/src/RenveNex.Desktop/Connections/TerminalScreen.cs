@@ -456,9 +456,9 @@ public sealed class TerminalScreen
                 case 24: _style = _style.With(CellFlags.Underline, false); break;
                 case 27: _style = _style.With(CellFlags.Inverse, false); break;
                 case >= 30 and <= 37: _style.Foreground = code - 30; break;
-                case 39: _style.Foreground = -1; break;
+                case 39: _style.Foreground = TerminalStyle.DefaultColour; break;
                 case >= 40 and <= 47: _style.Background = code - 40; break;
-                case 49: _style.Background = -1; break;
+                case 49: _style.Background = TerminalStyle.DefaultColour; break;
                 case >= 90 and <= 97: _style.Foreground = code - 90 + 8; break;
                 case >= 100 and <= 107: _style.Background = code - 100 + 8; break;
                 case 38 or 48:
@@ -561,16 +561,16 @@ public sealed class TerminalScreen
 
         private void PushHistory(int row)
         {
-            var cell = RowCells(row);
+            var line = RowCells(row);
             if (_historyCount < MaxScrollback)
             {
-                _history[(_historyStart + _historyCount) % MaxScrollback] = cell;
+                _history[(_historyStart + _historyCount) % MaxScrollback] = line;
                 _historyCount++;
             }
             else
             {
                 // Overwrite the oldest entry
-                _history[_historyStart] = cell;
+                _history[_historyStart] = line;
                 _historyStart = (_historyStart + 1) % MaxScrollback;
                 ScrollbackDropped++;
             }

@@ -62,14 +62,14 @@ public static class Trash
     {
         try
         {
-            var output = new ProcessStartInfo("gio")
+            var startInfo = new ProcessStartInfo("gio")
             {
                 UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
             };
-            output.ArgumentList.Add("trash");
-            output.ArgumentList.Add("--");
-            output.ArgumentList.Add(path);
-            using var gio = Process.Start(output);
+            startInfo.ArgumentList.Add("trash");
+            startInfo.ArgumentList.Add("--");
+            startInfo.ArgumentList.Add(path);
+            using var gio = Process.Start(startInfo);
             if (gio == null || !gio.WaitForExit(30_000))
                 return false;
             return gio.ExitCode == 0;

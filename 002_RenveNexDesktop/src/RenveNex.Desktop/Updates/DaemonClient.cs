@@ -4,8 +4,8 @@ using RenveNex.Core.Updates;
 namespace RenveNex.Desktop.Updates;
 
 /// <summary>
-/// O cliente do serviço privilegiado. Só ele inicia uma instalação — a UI não guarda nada privilegiado
-/// (plano.md, Segurança): ela só pede "instalar", e o processo root decide por conta própria.
+/// O cliente do serviço privilegiado. Só ele inicia uma instalação — a UI não guarda nada privilegiado:
+/// ela só pede "instalar", e o processo root decide por conta própria.
 /// </summary>
 internal static class DaemonClient
 {
@@ -28,7 +28,7 @@ internal static class DaemonClient
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
             linked.CancelAfter(AnswerTimeout);
 
-            // O pedido: o envelope vai completo. Não um link (falsificável) — ele é a prova (plano.md).
+            // O pedido: o envelope vai completo. Não um link (falsificável) — ele é a prova.
             var request = new ServiceRequest("instalar", signed.Entry, signed.Signature, channel);
             await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(ServiceProtocol.Line(request) + "\n"), linked.Token)
                 .ConfigureAwait(false);

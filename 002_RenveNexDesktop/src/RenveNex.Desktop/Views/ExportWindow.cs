@@ -117,7 +117,6 @@ public partial class ExportWindow : Window
         if (!StorageProvider.CanSave)
             return null;
 
-        var storage = StorageProvider;
         var options = new FilePickerSaveOptions
         {
             Title = "Exportar as ligações da CYMENEX Connect",
@@ -127,7 +126,7 @@ public partial class ExportWindow : Window
             ShowOverwritePrompt = true,
         };
         options.FileTypeChoices = [ExportFileType];
-        var file = await storage.SaveFilePickerAsync(options);
+        var file = await StorageProvider.SaveFilePickerAsync(options);
         if (file is null)
             return null;
 

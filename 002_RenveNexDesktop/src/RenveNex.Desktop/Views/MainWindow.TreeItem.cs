@@ -15,11 +15,11 @@ namespace RenveNex.Desktop.Views;
 public partial class MainWindow : Window
 {
     /// <summary>The tree's item template: one row, drawn for the node it is bound to.</summary>
-    private Control BuildTreeItem(SidebarNode node) => (Control)XamlClosure_10.Build_1(this);
+    private Control BuildTreeItem(SidebarNode node) => (Control)TreeItemTemplate.Build(this);
 
-    private partial class XamlClosure_10
+    private partial class TreeItemTemplate
     {
-        public static object Build_1(MainWindow root)
+        public static object Build(MainWindow root)
         {
             var item = new Panel { Background = Brushes.Transparent };
 

@@ -360,12 +360,12 @@ public partial class SnippetsPanel : UserControl
         // The search is what one was looking for when the idea came about: when it names
         // an existing group, the new snippet starts in that group rather than in a second
         // spelling of it.
-        var groups = _session.Document.Snippets;
-        var existing = SnippetCatalog.GroupNames(groups);
+        var snippets = _session.Document.Snippets;
+        var existing = SnippetCatalog.GroupNames(snippets);
         var search = Query.Trim();
         var group = existing.FirstOrDefault(name => string.Equals(name, search, StringComparison.CurrentCultureIgnoreCase)) ?? "";
 
-        var created = await SnippetEditor.EditAsync(owner, new Snippet { Group = group }, groups, creating: true);
+        var created = await SnippetEditor.EditAsync(owner, new Snippet { Group = group }, snippets, creating: true);
         if (created is null || !_session.IsUnlocked)
             return;
 

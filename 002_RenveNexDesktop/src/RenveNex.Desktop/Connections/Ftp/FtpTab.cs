@@ -289,15 +289,13 @@ public partial class FtpTab : UserControl, IConnectionTab
                 $"Impressão digital (SHA-256): {question.Fingerprint}\n\n" +
                 $"Motivo: {question.Problem}";
 
-            bool trusted = question.Changed
+            return question.Changed
                 ? await ConfirmWindow.AskDeleteAsync(owner, "O certificado do servidor MUDOU",
                     $"O certificado de {question.Address} não é o que foi aceite antes. Pode ser uma renovação normal, " +
                     $"ou alguém pelo meio.\n\n{details}", "Confiar mesmo assim")
                 : await ConfirmWindow.AskAsync(owner, "Certificado por confirmar",
                     $"Não foi possível validar o certificado de {question.Address}. Confirme a impressão digital com " +
                     $"quem administra o servidor antes de aceitar.\n\n{details}", "Confiar e continuar", "IconLock");
-
-            return trusted;
         }).GetAwaiter().GetResult();
     }
 

@@ -391,7 +391,6 @@ public sealed class PseudoTerminal : IDisposable
             ? [HelperPath, program, program, .. arguments]
             : [program, .. arguments];
 
-        var strings = startedArguments;
         var variables = environment
             .Where(entry => entry.Key.Length > 0 && !entry.Key.Contains('='))
             .Select(entry => $"{entry.Key}={entry.Value}")
@@ -450,7 +449,7 @@ public sealed class PseudoTerminal : IDisposable
             Check(posix_spawnattr_setsigdefault(attributes, fullMask), "posix_spawnattr_setsigdefault");
             Check(posix_spawnattr_setflags(attributes, platform.SpawnFlags), "posix_spawnattr_setflags");
 
-            var argv = Pointers(strings, allocated);
+            var argv = Pointers(startedArguments, allocated);
             var envp = Pointers(variables, allocated);
             Check(posix_spawn(out int pid, startedProgram, actions, attributes, argv, envp),
                 $"Não consegui iniciar {program}");

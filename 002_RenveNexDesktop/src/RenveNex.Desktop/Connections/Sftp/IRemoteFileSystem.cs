@@ -15,7 +15,7 @@ public interface IRemoteFileSystem {
     Task UploadAsync(Stream source, string remotePath, bool overwrite, IProgress<long>? progress = null, CancellationToken cancellationToken = default);
     Task CreateDirectoryAsync(string path, CancellationToken token = default);
     Task RenameAsync(string from, string to, CancellationToken token = default);
-    Task DeleteAsync(string path, bool recursive, CancellationToken token = default);
+    Task DeleteAsync(string path, bool isDirectory, CancellationToken token = default);
     Task ChangePermissionsAsync(string path, short mode, CancellationToken token = default);
     Task<bool> ExistsAsync(string path, CancellationToken token);
 }

@@ -92,7 +92,7 @@ public static class RemoteOperations
         token.ThrowIfCancellationRequested();
         if (!entry.IsDirectory || entry.IsSymbolicLink)
         {
-            await fileSystem.DeleteAsync(entry.FullPath, recursive: false, token).ConfigureAwait(false);
+            await fileSystem.DeleteAsync(entry.FullPath, isDirectory: false, token).ConfigureAwait(false);
             return;
         }
 
@@ -101,7 +101,7 @@ public static class RemoteOperations
         {
             await DeleteRecursiveAsync(fileSystem, child, token).ConfigureAwait(false);
         }
-        await fileSystem.DeleteAsync(entry.FullPath, recursive: true, token).ConfigureAwait(false);
+        await fileSystem.DeleteAsync(entry.FullPath, isDirectory: true, token).ConfigureAwait(false);
     }
 
     /// <summary>

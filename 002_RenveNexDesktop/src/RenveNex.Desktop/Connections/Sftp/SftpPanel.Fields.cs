@@ -54,7 +54,7 @@ public partial class SftpPanel : UserControl, IDisposable
         RefreshQueue();
         MaybeAutoClear();
     }
-    void WindowClosing(object? s, System.ComponentModel.CancelEventArgs e)
+    void EntryMenu_Opening(object? s, System.ComponentModel.CancelEventArgs e)
     {
         _pressing = false;
         NameTheOtherPanel();

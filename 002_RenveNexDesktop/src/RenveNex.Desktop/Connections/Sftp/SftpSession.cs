@@ -123,9 +123,8 @@ public sealed class SftpSession : IRemoteFileSystem
         // SSH.NET's SetPermissions takes the mode written as octal digits, so hand it the
         // permission bits alone in that form.
         ISftpFile file = await _client.GetAsync(path, token).ConfigureAwait(false);
-        ISftpFile local = file;
         short chmod = ToOctalDigits(mode);
-        await Task.Run(() => local.SetPermissions(chmod), token).ConfigureAwait(false);
+        await Task.Run(() => file.SetPermissions(chmod), token).ConfigureAwait(false);
     }
 
     private static short ToOctalDigits(short mode)

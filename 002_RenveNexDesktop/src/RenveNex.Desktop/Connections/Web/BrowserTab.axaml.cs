@@ -35,7 +35,7 @@ namespace RenveNex.Desktop.Connections.Web
         private bool _shiftDown;
 
         /// <summary>Para o XAML do tema; fora daí abre-se sempre uma ligação.</summary>
-        public BrowserTab() : this(QuickTabConnection.Scratch(), true, "renvenex://nova-tab/", false)
+        public BrowserTab() : this(QuickTabConnection.Scratch(), true, NewTabPage.Url, false)
         {
         }
 
@@ -53,7 +53,7 @@ namespace RenveNex.Desktop.Connections.Web
             _rules = HostRules.Copy(connection.Web.Overrides);
             IsQuickTab = isQuickTab;
             Options = connection.Web.Cache.Clone();
-            _initialUrl = initialUrl ?? (isQuickTab ? "renvenex://nova-tab/" : WebAddress.BuildUrl(connection));
+            _initialUrl = initialUrl ?? (isQuickTab ? NewTabPage.Url : WebAddress.BuildUrl(connection));
 
             InitializeComponent();
             NewTabPage.FollowTheme();
@@ -566,11 +566,11 @@ namespace RenveNex.Desktop.Connections.Web
             var active = _rules.Where(rule => rule.Enabled).ToList();
             // Regras mudadas nesta tab e ainda não gravadas: avisa-se em vez de parecerem as da ligação.
             var unsaved = !HostRules.Same(_rules, Connection.Web.Overrides);
-            var idle = active.Count == 0 ? "Text" : unsaved ? "Warning" : "Accent";
+            var brushKey = active.Count == 0 ? "Text" : unsaved ? "Warning" : "Accent";
             RulesText.Text = active.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
             RulesText.IsVisible = active.Count > 0;
-            SetBrush(RulesText, TextBlock.ForegroundProperty, idle);
-            SetBrush(RulesIcon, Shape.StrokeProperty, idle);
+            SetBrush(RulesText, TextBlock.ForegroundProperty, brushKey);
+            SetBrush(RulesIcon, Shape.StrokeProperty, brushKey);
 
             if (active.Count > 0 && !unsaved)
                 SetBrush(RulesButton, BackgroundProperty, "AccentSoft");

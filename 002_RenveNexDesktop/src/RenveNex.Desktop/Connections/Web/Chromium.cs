@@ -137,7 +137,7 @@ public sealed record UnpackedExtension(
         var root = document.RootElement;
         var key = StringOf(root, "key");
         var id = key is null ? IdForPath(path) : IdFor(Convert.FromBase64String(key));
-        var action = root.TryGetProperty("action", out var action2) ? action2
+        var action = root.TryGetProperty("action", out var declared) ? declared
                      : root.TryGetProperty("browser_action", out var legacy) ? legacy
                      : default;
         var popup = action.ValueKind == System.Text.Json.JsonValueKind.Object
@@ -183,7 +183,7 @@ public sealed record UnpackedExtension(
     public static string IdFor(ReadOnlySpan<byte> input)
     {
         var hash = System.Security.Cryptography.SHA256.HashData(input);
-        var builder = new System.Text.StringBuilder(PreferredIconSize);
+        var builder = new System.Text.StringBuilder(IdBytes * 2);
         foreach (var value in hash.AsSpan(0, IdBytes))
             builder.Append((char)('a' + (value >> 4))).Append((char)('a' + (value & 0xF)));
         return builder.ToString();
