@@ -63,14 +63,20 @@ public sealed class ExtensionPageAgent : IDisposable
     public async Task<string> FillAsync(string host, string origin, string source,
                                         string username, string password)
     {
-        var page = CurrentUrl;
-        var current = SiteAddress.HostOf(page);
-        // A page that has moved to another host since the popup opened is not filled.
-        if (current is null || current != host)
-            return new FillOutcome(false, false, "A página mudou de endereço. Volte a abrir o popup.").ToJson();
-        // A login for an HTTPS origin is not filled into a page that is no longer HTTPS.
-        if (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(page))
-            return new FillOutcome(false, false, "Esta página deixou de estar em HTTPS; a password não foi preenchida.").ToJson();
+        // Asked before anything is done, and again once the world is made: the page may move meanwhile.
+        string? Refusal(string? page)
+        {
+            var current = SiteAddress.HostOf(page);
+            // A page that has moved to another host since the popup opened is not filled.
+            if (current is null || current != host)
+                return new FillOutcome(false, false, "A página mudou de endereço. Volte a abrir o popup.").ToJson();
+            // A login for an HTTPS origin is not filled into a page that is no longer HTTPS.
+            if (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(page))
+                return new FillOutcome(false, false, "Esta página deixou de estar em HTTPS; a password não foi preenchida.").ToJson();
+            return null;
+        }
+
+        if (Refusal(CurrentUrl) is { } refused) return refused;
 
         try
         {
@@ -78,11 +84,7 @@ public sealed class ExtensionPageAgent : IDisposable
             if (_devTools is not { } devTools) return new FillOutcome(false, false, FillFailed).ToJson();
 
             var world = await CreateWorldAsync(devTools);
-            // The page may have moved while the world was being made, so it is checked again.
-            var now = CurrentUrl;
-            if (SiteAddress.HostOf(now) is not { } nowHost || nowHost != host
-                || (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(now)))
-                return new FillOutcome(false, false, "A página mudou de endereço. Volte a abrir o popup.").ToJson();
+            if (Refusal(CurrentUrl) is { } moved) return moved;
             var expression = $"JSON.stringify(({source})("
                            + $"{JsonSerializer.Serialize(username)}, {JsonSerializer.Serialize(password)}))";
             var reply = await devTools.Runtime
@@ -91,7 +93,7 @@ public sealed class ExtensionPageAgent : IDisposable
             if (reply.ExceptionDetails is not null
                 || FillOutcome.Parse(TextOf(reply.Result?.Value)) is not { } outcome)
                 return new FillOutcome(false, false, FillFailed).ToJson();
-            if (outcome.Filled && !outcome.Partial) _captures.Filled(current);
+            if (outcome.Filled && !outcome.Partial) _captures.Filled(host);
             return outcome.ToJson();
         }
         catch (Exception)

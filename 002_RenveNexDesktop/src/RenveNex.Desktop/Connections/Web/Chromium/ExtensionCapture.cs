@@ -52,25 +52,27 @@ public sealed class ExtensionPageAgent : IExtensionPage, IDisposable
     public async Task<string> FillAsync(string host, string origin, string source,
         string username, string password)
     {
-        var current = CurrentUrl;
-        var currentHost = SiteAddress.HostOf(current);
-        if (currentHost is null || currentHost != host)
-            return new FillOutcome(false, false,
-                "A página mudou de endereço. Volte a abrir o popup.").ToJson();
-        if (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(current))
-            return new FillOutcome(false, false,
-                "Esta página deixou de estar em HTTPS; a password não foi preenchida.").ToJson();
+        // Asked before anything is done, and again once the world is made: the page may move meanwhile.
+        string? Refusal(string? current)
+        {
+            var currentHost = SiteAddress.HostOf(current);
+            if (currentHost is null || currentHost != host)
+                return new FillOutcome(false, false,
+                    "A página mudou de endereço. Volte a abrir o popup.").ToJson();
+            if (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(current))
+                return new FillOutcome(false, false,
+                    "Esta página deixou de estar em HTTPS; a password não foi preenchida.").ToJson();
+            return null;
+        }
+
+        if (Refusal(CurrentUrl) is { } refused) return refused;
         try
         {
             await InstallAsync();
             var session = _devTools;
             if (session is null || session.IsDisposed) return new FillOutcome(false, false, FillFailed).ToJson();
             var world = await CreateWorldAsync(session);
-            // The page may have moved while the world was being made, so it is checked again.
-            var now = CurrentUrl;
-            if (SiteAddress.HostOf(now) != host || (SiteAddress.IsHttps(origin) && !SiteAddress.IsHttps(now)))
-                return new FillOutcome(false, false,
-                    "A página mudou de endereço. Volte a abrir o popup.").ToJson();
+            if (Refusal(CurrentUrl) is { } moved) return moved;
             var expression = $"JSON.stringify(({source})({JsonSerializer.Serialize(username)}, {JsonSerializer.Serialize(password)}))";
             var response = await session.CallAsync("Runtime.evaluate", new
             {
@@ -88,7 +90,7 @@ public sealed class ExtensionPageAgent : IExtensionPage, IDisposable
             if (outcome is null)
                 return new FillOutcome(false, false, FillFailed).ToJson();
             if (outcome.Filled && !outcome.Partial)
-                _captures.Filled(currentHost);
+                _captures.Filled(host);
             return outcome.ToJson();
         }
         catch (Exception) { return new FillOutcome(false, false, FillFailed).ToJson(); }
