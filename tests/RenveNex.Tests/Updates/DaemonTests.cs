@@ -30,6 +30,13 @@ public sealed class DaemonTests
         public Task Delay(TimeSpan time, CancellationToken ct) => Task.Delay(time, ct);
     }
 
+    /// <summary>A client that sent its line and went: reading gives the line, every answer fails.</summary>
+    private sealed class GoneClient(string line) : MemoryStream(Encoding.UTF8.GetBytes(line + "\n"))
+    {
+        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default) =>
+            ValueTask.FromException(new IOException("Broken pipe"));
+    }
+
     [Fact]
     public async Task Install_RefusesAForgedEntryAndAWrongPackage_ThenInstallsTheVerifiedOne()
     {
@@ -45,6 +52,10 @@ public sealed class DaemonTests
         var server = SocketServer.ServeAsync(installation, socket, stop.Token, _ => 42, _ => 501);
 
         var entry = LoopbackFeed.Entry("1.2.0", feed.Package);
+        var text = entry.ToJson();
+        await DaemonRequestHandler.HandleAsync(new GoneClient(ServiceProtocol.Line(new ServiceRequest(ServiceProtocol.Install, text,
+            ReleaseSignature.Sign(text, feed.Key), Channels.Stable))), 42, 501, installation, default);
+        Assert.Null(installation.Installing);
         using var other = ReleaseSignature.NewKey();
         var forged = await AskAsync(socket, entry, other, feed.Package);
         var wrong = (byte[])feed.Package.Clone();

@@ -39,7 +39,7 @@ internal sealed class DaemonInstallation
     public event Action<InstallResult>? Completed;
 
     /// <summary>A versão que se está a instalar; null quando nenhuma.</summary>
-    public string? Installing { get; private set; }
+    public string? Installing { get; set; }
 
     private string ResultFile => Path.Combine(_folder, "atualizacao.json");
     private string PendingFile => Path.Combine(_folder, "pendente.json");

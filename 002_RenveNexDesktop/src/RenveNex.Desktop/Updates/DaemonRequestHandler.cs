@@ -30,7 +30,8 @@ internal static class DaemonRequestHandler
                         await AnswerAsync(stream, new ServiceResponse(false, refusal), stop).ConfigureAwait(false);
                         break;
                     }
-                    await AnswerAsync(stream, new ServiceResponse(true), stop).ConfigureAwait(false);
+                    try { await AnswerAsync(stream, new ServiceResponse(true), stop).ConfigureAwait(false); }
+                    catch { installation.Installing = null; throw; }
                     var answer = await installation.ReceiveAsync(entry!, stream, pid, user, stop).ConfigureAwait(false);
                     await AnswerAsync(stream, answer, stop).ConfigureAwait(false);
                     break;
