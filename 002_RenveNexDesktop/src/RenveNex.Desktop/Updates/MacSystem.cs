@@ -163,11 +163,19 @@ internal sealed class MacSystem : IDaemonSystem
         return pid;
     }
 
+    [DllImport("libc", SetLastError = true)]
+    static extern int getpeereid(int socket, out int user, out int group);
+
+    // The user is the connection's own credential, not a later look-up of a pid that may be reused.
+    internal static int UserOf(Socket connection)
+    {
+        if (getpeereid((int)connection.Handle, out var user, out _) != 0)
+            throw new SocketException(Marshal.GetLastPInvokeError());
+        return user;
+    }
+
     // ps prints nothing a number can be read from when there is no such process: the parse is
     // the check.
-    internal static int UserOf(int pid) => UserOrNull(pid)
-        ?? throw new InvalidOperationException("sem utilizador para o processo " + pid.ToString(CultureInfo.InvariantCulture));
-
     static int? UserOrNull(int pid) => int.TryParse(Output("/bin/ps", "-o", "uid=", "-p", pid.ToString(CultureInfo.InvariantCulture)),
         NumberStyles.Integer, CultureInfo.InvariantCulture, out var id) ? id : null;
 

@@ -13,7 +13,7 @@ internal static class SocketServer
     const int AtOnce = 3;
 
     public static async Task ServeAsync(DaemonInstallation installation, string path, CancellationToken stop,
-        Func<Socket, int>? clientPid = null, Func<int, int>? userOf = null)
+        Func<Socket, int>? clientPid = null, Func<Socket, int>? userOf = null)
     {
         clientPid ??= MacSystem.ClientProcess;
         userOf ??= MacSystem.UserOf;
@@ -62,7 +62,7 @@ internal static class SocketServer
     }
 
     static async Task HandleAsync(Socket connection, DaemonInstallation installation, Func<Socket, int> clientPid,
-        Func<int, int> userOf, CancellationToken stop)
+        Func<Socket, int> userOf, CancellationToken stop)
     {
         var stream = new NetworkStream(connection, ownsSocket: true);
         await using var _ = stream.ConfigureAwait(false);
@@ -70,7 +70,7 @@ internal static class SocketServer
         try
         {
             pid = clientPid(connection);
-            user = userOf(pid);
+            user = userOf(connection);
         }
         catch (Exception ex) when (ex is SocketException or InvalidOperationException or Win32Exception)
         {
