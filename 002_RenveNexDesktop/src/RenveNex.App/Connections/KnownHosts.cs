@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using RenveNex.Core.Storage;
+using RenveNex.Desktop.Connections;
 
 namespace RenveNex.App.Connections;
 

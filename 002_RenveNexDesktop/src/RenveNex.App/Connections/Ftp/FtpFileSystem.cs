@@ -4,6 +4,7 @@ using FluentFTP.Exceptions;
 using FluentFTP.GnuTLS;
 using RenveNex.App.Connections.Sftp;
 using RenveNex.Core.Model;
+using RenveNex.Desktop.Connections;
 
 namespace RenveNex.App.Connections.Ftp;
 
@@ -97,7 +98,7 @@ public sealed class FtpFileSystem : IRemoteFileSystem, IDisposable, IAsyncDispos
 		var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(raw);
 		string fingerprint = cert.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256);
 		KnownHostDecision verdict = Known.Evaluate(_address, fingerprint);
-		if (verdict == KnownHostDecision.Match)
+		if (verdict == KnownHostDecision.Known)
 		{
 			e.Accept = true;
 			return;
