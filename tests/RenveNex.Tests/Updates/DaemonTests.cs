@@ -52,9 +52,7 @@ public sealed class DaemonTests
         var server = SocketServer.ServeAsync(installation, socket, stop.Token, _ => 42, _ => 501);
 
         var entry = LoopbackFeed.Entry("1.2.0", feed.Package);
-        var text = entry.ToJson();
-        await DaemonRequestHandler.HandleAsync(new GoneClient(ServiceProtocol.Line(new ServiceRequest(ServiceProtocol.Install, text,
-            ReleaseSignature.Sign(text, feed.Key), Channels.Stable))), 42, 501, installation, default);
+        await DaemonRequestHandler.HandleAsync(new GoneClient(InstallLine(entry, feed.Key)), 42, 501, installation, default);
         Assert.Null(installation.Installing);
         using var other = ReleaseSignature.NewKey();
         var forged = await AskAsync(socket, entry, other, feed.Package);
@@ -85,14 +83,18 @@ public sealed class DaemonTests
         using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         await socket.ConnectAsync(new UnixDomainSocketEndPoint(path));
         await using var stream = new NetworkStream(socket);
-        var text = entry?.ToJson();
-        var request = entry is null
-            ? new ServiceRequest(ServiceProtocol.State)
-            : new ServiceRequest(ServiceProtocol.Install, text, ReleaseSignature.Sign(text!, key!), Channels.Stable);
-        await stream.WriteAsync(Encoding.UTF8.GetBytes(ServiceProtocol.Line(request) + "\n"));
+        var line = entry is null ? ServiceProtocol.Line(new ServiceRequest(ServiceProtocol.State)) : InstallLine(entry, key!);
+        await stream.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
         var answer = ServiceProtocol.Read<ServiceResponse>(await DaemonRequestHandler.ReadLineAsync(stream, default))!;
         if (package is null || !answer.Ok) return answer;
         await stream.WriteAsync(package);
         return ServiceProtocol.Read<ServiceResponse>(await DaemonRequestHandler.ReadLineAsync(stream, default))!;
+    }
+
+    /// <summary>An «instalar» request for the entry, signed with the key.</summary>
+    private static string InstallLine(ReleaseEntry entry, System.Security.Cryptography.ECDsa key)
+    {
+        var text = entry.ToJson();
+        return ServiceProtocol.Line(new ServiceRequest(ServiceProtocol.Install, text, ReleaseSignature.Sign(text, key), Channels.Stable));
     }
 }
