@@ -76,8 +76,9 @@ public sealed partial class TransferQueue
             Changed?.Invoke();
 
             // A espera tambem se cancela: o item fica Pending e quem o para marca-o Cancelled.
+            // Se o parou antes de a espera ter o seu sinal, ela nem comeca.
             using CancellationTokenSource waiting = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
-            lock (_gate) item.Cancellation = waiting;
+            lock (_gate) { item.Cancellation = waiting; if (item.IsFinished) waiting.Cancel(); }
             try { await Task.Delay(delay, waiting.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) { }
             lock (_gate) item.Cancellation = null;
